@@ -200,7 +200,7 @@ namespace SukunaMod
 
         protected static bool Valid(PlayerAvatar p) => p && !p.deadSet && !p.isDisabled;
 
-        protected PlayerAvatar NearestPlayer(float range, bool needSight)
+        protected PlayerAvatar NearestPlayer(float range, bool needSight = false)
         {
             PlayerAvatar best = null;
             // Starting at range means only players strictly closer than range count. Returns null
@@ -334,7 +334,7 @@ namespace SukunaMod
             return me && !me.deadSet && !me.isDisabled && me.playerHealth;
         }
 
-        internal static void Hurt(Cast c, PlayerAvatar me, int damage, Vector3 push, float tumbleTime = 1.5f)
+        internal static void Hurt(Cast c, PlayerAvatar me, int damage, Vector3 push = default, float tumbleTime = 1.5f)
         {
             // The enemy index is -1 when the cast carries no enemy.
             int id = c.Enemy && c.Enemy.enemy ? SemiFunc.EnemyGetIndex(c.Enemy.enemy) : -1;

@@ -13,7 +13,7 @@ namespace SukunaMod
         /// <summary>
         /// None gives no break impulse and only the lowest summon damage (5 before the multiplier).
         /// </summary>
-        internal enum Impact { None, Light, Medium, Heavy }
+        internal enum Impact { None, Light, Medium, Heavy, Slash, Sever }
 
         /// <summary>
         /// Health of a single door hinge before it is destroyed.
@@ -307,12 +307,14 @@ namespace SukunaMod
                     switch (impact)
                     {
                         case Impact.Light:
+                        case Impact.Slash:
                             pgo.lightBreakImpulse = true;
                             break;
                         case Impact.Medium:
                             pgo.mediumBreakImpulse = true;
                             break;
                         case Impact.Heavy:
+                        case Impact.Sever:
                             pgo.heavyBreakImpulse = true;
                             break;
                     }
@@ -381,7 +383,7 @@ namespace SukunaMod
         /// Damage dealt to summons caught in an impact volume, scaled by the configured multiplier.
         /// </summary>
         private static float SummonDamage(Impact impact) =>
-            (impact == Impact.Heavy ? 90f : impact == Impact.Medium ? 35f : impact == Impact.Light ? 12f : 5f) *
+            (impact == Impact.Heavy || impact == Impact.Sever ? 90f : impact == Impact.Medium ? 35f : impact == Impact.Light || impact == Impact.Slash ? 12f : 5f) *
             SukunaConfig.DamageMultiplier.Value;
 
         internal static void HitObjectsSphere(Vector3 center, float radius, Impact impact, float force,

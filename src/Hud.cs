@@ -558,7 +558,7 @@ namespace SukunaMod
             }
         }
 
-        private static void Text(Rect r, string text, GUIStyle style, Color color)
+        internal static void Text(Rect r, string text, GUIStyle style, Color color)
         {
             // Four black copies offset by o make the outline, then the coloured text goes on top.
             // Example: a 34 px font gives o of about 2.4 px. The shared style's textColor is left

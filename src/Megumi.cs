@@ -36,7 +36,7 @@ internal static class ShadowFx
             ? h.point : p;
 
     /// <summary>The ground shadow under her, grown outward from nothing — shadow rising from the earth.</summary>
-    internal static void Pool(Vector3 at, float radius, float life)
+    internal static void Pool(Vector3 at, float radius, float life = 1.2f)
     {
         // Lifted 0.02 above the ground so the disk does not flicker against the floor.
         Vector3 p = Ground(at) + Vector3.up * 0.02f;

@@ -66,7 +66,7 @@ namespace SukunaMod {
         void OnDisable() { Active.Remove(this); }
 
         /// <summary>Damage and break hit summons. Called from technique weapons.</summary>
-        internal static void HurtSphere(Vector3 c, float r, float damage, HashSet<UnityEngine.Object> once) {
+        internal static void HurtSphere(Vector3 c, float r, float damage, HashSet<UnityEngine.Object> once = null) {
             HurtWhere(s => Vector3.Distance(s.Center, c) < r + s.radius, damage, once);
         }
 

@@ -650,7 +650,7 @@ internal static class Vfx
     }
 
     // A short point-light flash that fades out over `life`.
-    internal static void LightFlash(Vector3 pos, Color c, float intensity, float range, float life)
+    internal static void LightFlash(Vector3 pos, Color c, float intensity, float range, float life = 0.4f)
     {
         var go = new GameObject("Sukuna Flash");
         go.transform.position = pos;

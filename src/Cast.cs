@@ -1,0 +1,107 @@
+using ExitGames.Client.Photon;
+using REPOLib.Modules;
+using UnityEngine;
+
+namespace SukunaMod;
+
+/// <summary>Every technique and event that goes on the wire. It travels as a byte.</summary>
+internal enum Tech : byte
+{
+    Dismantle, DismantleBarrage, Cleave, Spiderweb, FugaCharge, Fuga, Rct, Shrine, WorldSlashChant, WorldSlash,
+    ChargeCancel,
+    FingerEaten, FingerRejected, BlindfoldWorn, BlindfoldRejected, TalismanUsed, TalismanRejected,
+    GojoBlue, GojoRed, GojoPurpleCharge, GojoPurple, GojoBlink, GojoInfinity, GojoVoid,
+    MegumiDogs, MegumiNue, MegumiShadowStep, MegumiToad, MegumiElephant, MegumiDomain, MegumiMahoragaChant,
+    MegumiMahoraga, MegumiSerpent, MegumiRabbits, MegumiDeer, MegumiOx, MegumiTiger,
+    SummonHit, SummonKilled,
+    // EnemyFirst is the boss's Blue.
+    EnemyFirst, EnemyRed, EnemyPurpleCharge, EnemyPurple, EnemyTeleport, EnemyVoid, EnemyStrike, EnemyProvoked,
+    EnemyDefeated,
+}
+
+/// <summary>
+/// One cast as every runner reads it. Only SukunaNet makes one, and nothing changes it after:
+/// Power, Hostile and Local are fixed when it is made, so effects that outlive their caster or
+/// boss keep behaving as they did.
+/// </summary>
+internal sealed class Cast
+{
+    internal readonly Tech Tech;
+    /// <summary>Null for a boss cast.</summary>
+    internal readonly PlayerAvatar Caster;
+    internal readonly BossAI Enemy;
+    /// <summary>Dir is a unit vector; moves send to - from and put the distance in Extra.</summary>
+    internal readonly Vector3 Origin, Dir;
+    internal readonly float Extra;
+    /// <summary>Flags bit 1 is Black Flash. Fingers is the boss level for a boss cast.</summary>
+    internal readonly int Flags, Fingers;
+    internal readonly float Power;
+    internal readonly bool Hostile, Local;
+
+    internal Cast(Tech tech, PlayerAvatar caster, BossAI enemy, Vector3 origin, Vector3 dir, float extra, int flags, int fingers)
+    {
+        Tech = tech; Caster = caster; Enemy = enemy; Origin = origin; Dir = dir.normalized;
+        Extra = extra; Flags = flags; Fingers = fingers;
+        Power = SukunaStats.Power(fingers);
+        Hostile = enemy != null;
+        Local = !Hostile && caster != null && caster == PlayerAvatar.instance;
+    }
+
+    /// <summary>The owner of charges and chants: the boss for a hostile cast, else the caster.</summary>
+    internal Object Key => Hostile ? Enemy : Caster;
+}
+
+/// <summary>
+/// Replicates casts. Every cast runs on this client at once (the caster's own client needs its
+/// Local branches) and goes to the other clients as raw values, so each builds the same Cast.
+/// </summary>
+internal static class SukunaNet
+{
+    /// <summary>
+    /// Payload: byte tech, int caster view id, int boss NetId (0 for a player cast), Vector3 origin,
+    /// Vector3 dir, float extra, int flags, int fingers.
+    /// </summary>
+    internal static NetworkedEvent Event;
+
+    internal static void Init()
+    {
+        Event ??= new NetworkedEvent("JJK Cast", Receive);
+    }
+
+    internal static void Send(Tech tech, PlayerAvatar caster, Vector3 origin, Vector3 dir, int fingers, float extra = 0f, int flags = 0)
+        => Run(tech, caster, null, origin, dir, extra, flags, fingers);
+
+    /// <summary>Host only: the boss AIs run on the host.</summary>
+    internal static void SendEnemy(Tech tech, BossAI enemy, Vector3 origin, Vector3 dir, float extra = 0f, int flags = 0, int lvl = 0)
+        => Run(tech, null, enemy, origin, dir, extra, flags, lvl);
+
+    /// <summary>Sent by the host for another player, whose own client then runs it as Local.</summary>
+    internal static void SendFingerEvent(Tech tech, PlayerAvatar player, int fingers, Vector3 at)
+        => Run(tech, player, null, at, Vector3.up, 0f, 0, fingers);
+
+    private static void Run(Tech tech, PlayerAvatar caster, BossAI enemy, Vector3 origin, Vector3 dir, float extra, int flags, int fingers)
+    {
+        Execute(new Cast(tech, caster, enemy, origin, dir, extra, flags, fingers));
+        if (!SemiFunc.IsMultiplayer()) return;
+        object[] data = { (byte)tech, caster ? caster.photonView.ViewID : 0, enemy ? enemy.NetId : 0, origin, dir, extra, flags, fingers };
+        Event.RaiseEvent(data, NetworkingEvents.RaiseOthers, SendOptions.SendReliable);
+    }
+
+    private static void Receive(EventData e)
+    {
+        var d = (object[])e.CustomData;
+        int enemyId = (int)d[2];
+        // A caster or boss this client can't find (gone, or not spawned here yet) drops the cast.
+        BossAI enemy = enemyId != 0 ? BossAI.Find(enemyId) : null;
+        PlayerAvatar caster = enemyId == 0 ? SemiFunc.PlayerAvatarGetFromPhotonID((int)d[1]) : null;
+        if (!enemy && !caster) return;
+        Execute(new Cast((Tech)(byte)d[0], caster, enemy, (Vector3)d[3], (Vector3)d[4], (float)d[5], (int)d[6], (int)d[7]));
+    }
+
+    /// <summary>A failing runner is logged and doesn't stop the caller or the casts after it.</summary>
+    private static void Execute(Cast c)
+    {
+        try { Techniques.Execute(c); }
+        catch (System.Exception e) { Plugin.Log.LogError($"Cast {c.Tech} failed: {e}"); }
+    }
+}
