@@ -1,0 +1,100 @@
+// Stand-in for Unity's player loop (host side, not a Unity API): frames, message dispatch by name, world reset.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine.InputSystem;
+
+namespace UnityEngine
+{
+    public static class EngineLoop
+    {
+        // One frame: Start for behaviours not yet started, Update, LateUpdate, OnGUI (a Layout then a Repaint
+        // pass), the due Destroys, then Time advances. Behaviours created during the frame join the next one.
+        public static void Step(float dt = 1f / 60f)
+        {
+            Time.BeginFrame(dt);
+            var list = new List<MonoBehaviour>();
+            foreach (var o in Object.All)
+                if (o is MonoBehaviour b && !b.destroyed) list.Add(b);
+            foreach (var b in list)
+                if (b.live && !b.started) StartNow(b);
+            foreach (var b in list)
+                if (b.live && (b.started || StartNow(b))) b.Message(Msg.Update);
+            foreach (var b in list)
+                if (b.live && b.started) b.Message(Msg.LateUpdate);
+            foreach (var type in new[] { EventType.Layout, EventType.Repaint })
+            {
+                if (type == EventType.Repaint) GUI.Drawn.Clear();
+                Event.current = new Event { type = type };
+                foreach (var b in list)
+                    if (b.live && b.started && Messages.Has(b, Msg.OnGUI))
+                    {
+                        GUI.BeginPass();
+                        b.Message(Msg.OnGUI);
+                    }
+            }
+            Event.current = null;
+            Object.RunPendingDestroys();
+            Time.EndFrame();
+        }
+
+        static bool StartNow(MonoBehaviour b)
+        {
+            b.started = true;
+            b.Message(Msg.Start);
+            return b.live;
+        }
+
+        public static void Run(float seconds, float dt = 1f / 60f)
+        {
+            for (int n = (int)Math.Ceiling(seconds / dt - 1e-3); n > 0; n--) Step(dt);
+        }
+
+        // A fresh world: every object destroyed (OnDisable/OnDestroy run), registered resources, key state,
+        // the GUI record and state, Screen size, time, and the random seed back to their start.
+        public static void Reset()
+        {
+            Object.DestroyAll();
+            Resources.Clear();
+            Keyboard.current.Clear();
+            GUI.Drawn.Clear();
+            GUI.BeginPass();
+            GUI.depth = 0;
+            Screen.width = 1920;
+            Screen.height = 1080;
+            Event.current = null;
+            Time.Reset();
+            Random.InitState(0);
+        }
+    }
+
+    internal enum Msg { Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy }
+
+    // Unity messages found by name on the concrete type and its bases (any access), once per type.
+    internal static class Messages
+    {
+        static readonly Dictionary<Type, MethodInfo[]> cache = new Dictionary<Type, MethodInfo[]>();
+
+        static MethodInfo[] For(Type type)
+        {
+            if (cache.TryGetValue(type, out var found)) return found;
+            found = new MethodInfo[8];
+            for (int i = 0; i < found.Length; i++)
+                for (var t = type; t != null && t != typeof(MonoBehaviour) && found[i] == null; t = t.BaseType)
+                    found[i] = t.GetMethod(((Msg)i).ToString(),
+                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            return cache[type] = found;
+        }
+
+        internal static bool Has(MonoBehaviour b, Msg m) => For(b.GetType())[(int)m] != null;
+
+        // An exception is logged and the frame goes on.
+        internal static void Call(MonoBehaviour b, Msg m)
+        {
+            var method = For(b.GetType())[(int)m];
+            if (method == null) return;
+            try { method.Invoke(b, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+        }
+    }
+}

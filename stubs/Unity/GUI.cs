@@ -1,0 +1,89 @@
+// Stand-in for Unity's IMGUI (UnityEngine.IMGUIModule) and Screen: holds state, draws nothing, records the labels of the last Repaint pass.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextClipping { Overflow, Clip }
+
+    public sealed class Event
+    {
+        public static Event current { get; set; }
+        public EventType type { get; set; }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+    }
+
+    public class GUI
+    {
+        // Host record (not a Unity API): the text of every Label drawn in the last OnGUI Repaint pass.
+        public static List<string> Drawn { get; } = new List<string>();
+
+        public static Color color { get; set; } = Color.white;
+        public static int depth { get; set; }
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+
+        static GUISkin skinObj;
+        public static GUISkin skin { get => skinObj ? skinObj : (skinObj = new GUISkin()); set => skinObj = value; }
+
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+            if (Event.current != null && Event.current.type == EventType.Repaint) Drawn.Add(text);
+        }
+
+        // Each OnGUI call starts with the default colour and matrix.
+        internal static void BeginPass()
+        {
+            color = Color.white;
+            matrix = Matrix4x4.identity;
+        }
+    }
+
+    public class GUIUtility
+    {
+        public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
+        {
+            var p = new Vector3(pivotPoint.x, pivotPoint.y, 0f);
+            GUI.matrix = Matrix4x4.TRS(p, Quaternion.Euler(0f, 0f, angle), Vector3.one)
+                * Matrix4x4.TRS(-p, Quaternion.identity, Vector3.one) * GUI.matrix;
+        }
+    }
+
+    public sealed class GUISkin : Object
+    {
+        public GUIStyle label { get; set; } = new GUIStyle();
+    }
+
+    public class GUIStyleState
+    {
+        public Color textColor { get; set; } = Color.black;
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+
+        public GUIStyle(GUIStyle other)
+        {
+            normal = new GUIStyleState { textColor = other.normal.textColor };
+            fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            alignment = other.alignment;
+            wordWrap = other.wordWrap;
+            clipping = other.clipping;
+        }
+
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool wordWrap { get; set; }
+        public TextClipping clipping { get; set; }
+    }
+}
