@@ -112,6 +112,8 @@ namespace UnityEngine
             root.name = srcGo.name + "(Clone)";
             var t = root.transform;
             t.SetParent(parent, false);
+            // Without a parent or a place given, the copy stands where the original stands in the world.
+            if (!placed && !parent) (placed, position, rotation) = (true, srcGo.transform.position, srcGo.transform.rotation);
             if (placed) t.SetPositionAndRotation(position, rotation);
             // Built inactive so nothing woke half-copied; now Awake/OnEnable run if it is active in the hierarchy.
             root.SetActive(srcGo.activeSelf);
