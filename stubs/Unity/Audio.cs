@@ -1,4 +1,4 @@
-// Stands in for UnityEngine's AudioClip (it holds its samples) and AudioSource (the type only); nothing is played.
+// Stand-in for UnityEngine's AudioClip (it holds its samples) and AudioSource (the type only); nothing is played.
 namespace UnityEngine
 {
     public sealed class AudioClip : Object

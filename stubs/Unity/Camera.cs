@@ -1,4 +1,4 @@
-// Stands in for UnityEngine's Camera (a perspective projection from its transform and the Screen size), Canvas, RectTransform and RectTransformUtility.
+// Stand-in for UnityEngine's Camera (a perspective projection from its transform and the Screen size), Canvas, RectTransform and RectTransformUtility.
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }

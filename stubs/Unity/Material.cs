@@ -1,4 +1,4 @@
-// Stands in for UnityEngine's Shader and Material: named shaders with their property lists, and property bags.
+// Stand-in for UnityEngine's Shader and Material: named shaders with their property lists, and property bags.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Rendering;

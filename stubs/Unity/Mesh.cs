@@ -1,4 +1,4 @@
-// Stands in for UnityEngine's Mesh, MeshFilter and the primitive meshes: meshes hold their data; nothing is drawn.
+// Stand-in for UnityEngine's Mesh, MeshFilter and the primitive meshes: meshes hold their data; nothing is drawn.
 using System.Collections.Generic;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stands in for UnityEngine.AI's NavMesh: one flat walkable floor at y = 0 across the whole world.
+// Stand-in for UnityEngine.AI's NavMesh: one flat walkable floor at y = 0 across the whole world.
 namespace UnityEngine.AI
 {
     public struct NavMeshHit

@@ -1,4 +1,4 @@
-// Stands in for UnityEngine's ParticleSystem (modules that write through to their system), its renderer, and the curves and gradients it takes; no particles are simulated.
+// Stand-in for UnityEngine's ParticleSystem (modules that write through to their system), its renderer, and the curves and gradients it takes; no particles are simulated.
 namespace UnityEngine
 {
     public enum ParticleSystemRenderMode { Billboard = 0 }

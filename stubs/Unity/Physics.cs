@@ -1,4 +1,4 @@
-// Stands in for UnityEngine's physics module: colliders, rigidbodies and the Physics queries over the live colliders.
+// Stand-in for UnityEngine's physics module: colliders, rigidbodies and the Physics queries over the live colliders.
 using System.Collections.Generic;
 
 namespace UnityEngine

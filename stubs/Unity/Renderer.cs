@@ -1,4 +1,4 @@
-// Stands in for UnityEngine's renderers and lights (Renderer, MeshRenderer, LineRenderer, Light, Animator): they hold their settings; nothing is drawn.
+// Stand-in for UnityEngine's renderers and lights (Renderer, MeshRenderer, LineRenderer, Light, Animator): they hold their settings; nothing is drawn.
 using UnityEngine.Rendering;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stands in for UnityEngine's textures and sprites: they hold their size, settings and pixels; nothing is uploaded.
+// Stand-in for UnityEngine's textures and sprites: they hold their size, settings and pixels; nothing is uploaded.
 using System;
 using System.IO;
 using System.IO.Compression;
