@@ -8,11 +8,13 @@ namespace UnityEngine
 {
     public static class EngineLoop
     {
-        // One frame: Start for behaviours not yet started, Update, LateUpdate, OnGUI (a Layout then a Repaint
-        // pass), the due Destroys, then Time advances. Behaviours created during the frame join the next one.
+        // One frame: the physics step (rigidbodies move, as before Unity's Update), Start for behaviours not
+        // yet started, Update, LateUpdate, OnGUI (a Layout then a Repaint pass), the due Destroys, then Time
+        // advances. Behaviours created during the frame join the next one.
         public static void Step(float dt = 1f / 60f)
         {
             Time.BeginFrame(dt);
+            Physics.Simulate(Time.deltaTime);
             var list = new List<MonoBehaviour>();
             foreach (var o in Object.All)
                 if (o is MonoBehaviour b && !b.destroyed) list.Add(b);

@@ -37,6 +37,8 @@ namespace UnityEngine
             if (Event.current != null && Event.current.type == EventType.Repaint) Drawn.Add(text);
         }
 
+        public static void DrawTexture(Rect position, Texture image) { }
+
         // Each OnGUI call starts with the default colour and matrix.
         internal static void BeginPass()
         {

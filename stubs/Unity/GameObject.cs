@@ -55,6 +55,8 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
+        public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
+
         public T GetComponent<T>()
         {
             foreach (var c in components)
