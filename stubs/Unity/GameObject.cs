@@ -201,7 +201,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool started;
+        [NonSerialized] internal bool started;
 
         protected internal override void OnLiveChanged() => Message(live ? Msg.OnEnable : Msg.OnDisable);
     }
