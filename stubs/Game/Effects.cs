@@ -51,7 +51,7 @@ public class HurtCollider : MonoBehaviour
     }
 }
 
-/// <summary>The game's explosion: fire and smoke particles, a light and a hurt volume. It finds its own parts when made and is gone after a few seconds.</summary>
+/// <summary>The game's explosion: fire and smoke particles, a light and a hurt volume; gone after a few seconds.</summary>
 public class ParticlePrefabExplosion : MonoBehaviour
 {
     public float explosionSize = 1f;
@@ -62,22 +62,6 @@ public class ParticlePrefabExplosion : MonoBehaviour
     public ParticleSystem particleSmoke;
     public HurtCollider HurtCollider;
     public Gradient lightColorOverTime;
-
-    private void Awake()
-    {
-        foreach (ParticleSystem ps in GetComponentsInChildren<ParticleSystem>(true))
-        {
-            if (ps.gameObject.name == "Particle Fire")
-            {
-                particleFire = ps;
-            }
-            else if (ps.gameObject.name == "Particle Smoke")
-            {
-                particleSmoke = ps;
-            }
-        }
-        HurtCollider = GetComponentInChildren<HurtCollider>(true);
-    }
 
     private void Start() => Destroy(gameObject, 3f);
 }

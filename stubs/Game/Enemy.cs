@@ -199,10 +199,6 @@ public class EnemyHealth : MonoBehaviour
     {
         enemy = GetComponent<Enemy>();
         healthCurrent = health;
-        // Each copy gets its own events: listeners added at run time belong to one enemy.
-        onHurt = new UnityEvent();
-        onObjectHurt = new UnityEvent();
-        onDeath = new UnityEvent();
     }
 
     /// <summary>Takes the damage (less any resistance); at 0 the enemy dies, drops its valuable and despawns.</summary>
@@ -261,43 +257,40 @@ public class EnemyHealth : MonoBehaviour
     private void Update() => damageResistanceTimer -= Time.deltaTime;
 }
 
-/// <summary>The enemy's physical body: it follows the Enemy, and a push on its Rigidbody moves the Enemy along the floor.</summary>
+/// <summary>The enemy's physical body, carrying its Visual. It follows the Enemy; when a push on its Rigidbody has moved it along the floor, the Enemy moves with it.</summary>
 public class EnemyRigidbody : MonoBehaviour
 {
     public Rigidbody rb;
     public UnityEvent onGrabbed = new UnityEvent();
     public PlayerAvatar onGrabbedPlayerAvatar;
     private Enemy enemy;
-    private Vector3 offset;
+    private Vector3 offset, followed;
 
     private void Awake()
     {
         rb = GetComponent<Rigidbody>();
-        onGrabbed = new UnityEvent();
         EnemyParent parent = GetComponentInParent<EnemyParent>();
         enemy = parent ? parent.GetComponentInChildren<Enemy>(true) : null;
-        if (enemy)
-        {
-            offset = transform.position - enemy.transform.position;
-        }
+        offset = enemy ? transform.position - enemy.transform.position : Vector3.zero;
+        followed = transform.position;
     }
 
     internal void Follow()
     {
         if (enemy)
         {
-            transform.position = enemy.transform.position + offset;
+            transform.SetPositionAndRotation(enemy.transform.position + offset, enemy.transform.rotation);
         }
+        followed = transform.position;
     }
 
     private void LateUpdate()
     {
-        if (enemy && rb)
+        Vector3 pushed = transform.position - followed;
+        pushed.y = 0f;
+        if (enemy)
         {
-            Vector3 v = rb.linearVelocity;
-            v.y = 0f;
-            enemy.transform.position += v * Time.deltaTime;
-            rb.linearVelocity = v * Mathf.Max(0f, 1f - 6f * Time.deltaTime);
+            enemy.transform.position += pushed;
         }
         Follow();
     }
@@ -316,7 +309,6 @@ public class EnemyVision : MonoBehaviour
     private void Awake()
     {
         enemy = GetComponent<Enemy>();
-        onVisionTriggered = new UnityEvent();
     }
 
     /// <summary>Four times a second: each living player within range, inside the view cone and not behind a wall is seen.</summary>
@@ -350,8 +342,6 @@ public class EnemyVision : MonoBehaviour
 public class EnemyStateSpawn : MonoBehaviour
 {
     public UnityEvent OnSpawn = new UnityEvent();
-
-    private void Awake() => OnSpawn = new UnityEvent();
 }
 
 public class EnemyStateStunned : MonoBehaviour

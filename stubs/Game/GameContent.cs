@@ -1,5 +1,6 @@
 // Stand-in for what the running game holds before a level: its managers, and the content the plug-in looks up by name (the Robe enemy, the small health pack, the explosion effect).
 using System.Collections.Generic;
+using Photon.Pun;
 using UnityEngine;
 
 public static class GameContent
@@ -106,7 +107,7 @@ public static class GameContent
         AddRenderer(Child("Cloak", visual), "Robe Cloak");
         var light = Child("Eye Light", visual).AddComponent<Light>();
         light.type = LightType.Point;
-        light.color = Color.red;
+        light.color = new Color(1f, 0.1f, 0.1f);
         light.range = 3f;
         GameObject hurt = Child("Hurt Collider", visual);
         hurt.AddComponent<BoxCollider>().isTrigger = true;
@@ -119,7 +120,7 @@ public static class GameContent
         return root;
     }
 
-    /// <summary>Item Health Pack Small [ItemAttributes, ItemToggle, ItemHealthPack, PhysGrabObject, Rigidbody, PhotonView] / Mesh [cube renderer, box collider].</summary>
+    /// <summary>Item Health Pack Small [ItemAttributes, ItemToggle, ItemHealthPack, PhysGrabObject, Rigidbody, PhotonView] / Mesh [sphere renderer and collider].</summary>
     private static GameObject HealthPackPrefab()
     {
         GameObject pack = Child("Item Health Pack Small", Prefabs);
@@ -130,7 +131,7 @@ public static class GameContent
         pack.AddComponent<ItemAttributes>().item = HealthPackSmall;
         pack.AddComponent<ItemToggle>();
         pack.AddComponent<ItemHealthPack>().healAmount = 25;
-        GameObject mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        GameObject mesh = GameObject.CreatePrimitive(PrimitiveType.Sphere);
         mesh.name = "Mesh";
         mesh.layer = pack.layer;
         mesh.transform.SetParent(pack.transform, false);

@@ -149,13 +149,13 @@ public class PlayerTumble : MonoBehaviour
 
     public void TumbleOverrideTime(float time) => tumbleOverrideTimer = time;
 
-    /// <summary>A tumbling player is thrown by the force (an impulse on the body's Rigidbody).</summary>
+    /// <summary>A tumbling player is thrown by the force (a velocity change of the body's Rigidbody).</summary>
     public void TumbleForce(Vector3 force)
     {
         Rigidbody rb = GetComponentInParent<Rigidbody>();
         if (isTumbling && rb)
         {
-            rb.AddForce(force, ForceMode.Impulse);
+            rb.AddForce(force, ForceMode.VelocityChange);
         }
     }
 
