@@ -46,8 +46,11 @@ namespace UnityEngine
         }
 
         // Awake (and OnEnable) run at once when the object is active in the hierarchy; otherwise when it becomes so.
+        // Components a [RequireComponent] names are added first.
         public Component AddComponent(Type componentType)
         {
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                if (!components.Exists(r.m_Type0.IsInstanceOfType)) AddComponent(r.m_Type0);
             var c = Attach((Component)Activator.CreateInstance(componentType, true));
             c.Refresh();
             return c;
@@ -126,6 +129,13 @@ namespace UnityEngine
             }
             destroyed = true;
         }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0;
+        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
     }
 
     public class Component : Object

@@ -101,7 +101,7 @@ namespace UnityEngine
             }
             var srcGo = original is Component oc ? oc.gameObject : (GameObject)(Object)original;
             var map = new Dictionary<Object, Object>();
-            var root = CloneTree(srcGo, map);
+            var root = CloneTree(srcGo, null, map);
             foreach (var pair in map)
                 if (pair.Key is Component sc && !(sc is Transform))
                 {
@@ -121,10 +121,16 @@ namespace UnityEngine
         }
 
         // Copies the hierarchy's GameObjects, transforms and bare components (fields come after, once all exist).
-        static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
+        // Built top-down under a root kept inactive, so nothing in the copy wakes before it is complete.
+        static GameObject CloneTree(GameObject src, Transform parent, Dictionary<Object, Object> map)
         {
             var go = new GameObject(src.name) { tag = src.tag, layer = src.layer };
-            if (map.Count == 0) go.SetActive(false); else go.activeSelf = src.activeSelf;
+            if (parent is null) go.SetActive(false);
+            else
+            {
+                go.activeSelf = src.activeSelf;
+                go.transform.SetParent(parent, false);
+            }
             map[src] = go;
             var st = src.transform;
             map[st] = go.transform;
@@ -135,7 +141,7 @@ namespace UnityEngine
                 if (!(c is Transform) && !c.destroyed)
                     map[c] = go.Attach((Component)Activator.CreateInstance(c.GetType(), true));
             foreach (var child in st.children)
-                CloneTree(child.gameObject, map).transform.SetParent(go.transform, false);
+                CloneTree(child.gameObject, go.transform, map);
             return go;
         }
 

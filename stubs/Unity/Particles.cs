@@ -69,6 +69,7 @@ namespace UnityEngine
         public ParticleSystemRenderMode renderMode { get; set; }
     }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         public struct MinMaxCurve
