@@ -44,12 +44,12 @@ namespace BepInEx
         private ConfigFile config;
         private ManualLogSource logger;
 
-        public BepInPlugin Info => GetType().GetCustomAttribute<BepInPlugin>();
+        private BepInPlugin Metadata => GetType().GetCustomAttribute<BepInPlugin>();
 
         /// <summary>&lt;ConfigDirectory&gt;/&lt;GUID&gt;.cfg, made on first use.</summary>
-        public ConfigFile Config => config ??= new ConfigFile(Path.Combine(ConfigDirectory, (Info?.GUID ?? GetType().Name) + ".cfg"), false, Info);
+        public ConfigFile Config => config ??= new ConfigFile(Path.Combine(ConfigDirectory, (Metadata?.GUID ?? GetType().Name) + ".cfg"), false, Metadata);
 
-        public ManualLogSource Logger => logger ??= new ManualLogSource(Info?.Name ?? GetType().Name);
+        public ManualLogSource Logger => logger ??= new ManualLogSource(Metadata?.Name ?? GetType().Name);
     }
 }
 

@@ -166,6 +166,7 @@ namespace REPOLib.Modules
             Sent.Add((this, content, options));
             if (options.Receivers == ReceiverGroup.All || options.Receivers == ReceiverGroup.MasterClient && PhotonNetwork.IsMasterClient)
             {
+                // The one local client is actor 1.
                 EventAction?.Invoke(new EventData { Code = EventCode, Sender = 1, CustomData = content });
             }
         }
