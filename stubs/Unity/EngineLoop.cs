@@ -52,6 +52,14 @@ namespace UnityEngine
             for (int n = (int)Math.Ceiling(seconds / dt - 1e-3); n > 0; n--) Step(dt);
         }
 
+        // A scene load, as when the game moves to the next level: every root object not kept by
+        // DontDestroyOnLoad is destroyed at once.
+        public static void LoadScene()
+        {
+            foreach (var o in Object.All.ToArray())
+                if (o is GameObject go && !go.kept && go.transform.parent == null) Object.DestroyNow(go);
+        }
+
         // A fresh world: every object destroyed (OnDisable/OnDestroy run), registered resources, key state,
         // the GUI record and state, Screen size, time, and the random seed back to their start.
         public static void Reset()

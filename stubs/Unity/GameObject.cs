@@ -8,6 +8,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool dying;
+        internal bool kept; // DontDestroyOnLoad
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)

@@ -62,7 +62,13 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
 
         // There is a single scene that is never unloaded, so every object already survives.
-        public static void DontDestroyOnLoad(Object target) { }
+        // Marks the object's root to survive EngineLoop.LoadScene.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var t = (target as GameObject)?.transform ?? (target as Component)?.transform;
+            while (t && t.parent) t = t.parent;
+            if (t) t.gameObject.kept = true;
+        }
 
         public static T[] FindObjectsOfType<T>() where T : Object
         {

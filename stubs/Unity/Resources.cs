@@ -21,6 +21,7 @@ namespace UnityEngine
                 {
                     holder = new GameObject("Resources");
                     holder.SetActive(false);
+                    holder.kept = true;
                 }
                 go.transform.SetParent(holder.transform, false);
             }
