@@ -187,7 +187,7 @@ public static class Host
 
     /// <summary>Unity's key names, with digits as typed ("4" is Digit4).</summary>
     public static Key ParseKey(string name) =>
-        name.Length == 1 && char.IsDigit(name[0]) ? Key.Digit0 + (name[0] - '0') : Enum.Parse<Key>(name, true);
+        name.Length == 1 && char.IsDigit(name[0]) ? Enum.Parse<Key>("Digit" + name) : Enum.Parse<Key>(name, true);
 
     public static string Shop()
     {
@@ -206,6 +206,10 @@ public static class Host
         if (hud != null)
         {
             s.Append($", energy {hud.Energy:0}/{hud.MaxEnergy:0} {hud.EnergyTag}");
+        }
+        if (PlayerController.instance && PlayerController.instance.SpeedMultiplier != 1f)
+        {
+            s.Append($", speed x{PlayerController.instance.SpeedMultiplier:0.##}");
         }
         s.AppendLine($"\nlevel {RunManager.instance.levelCurrent.name}");
         foreach (var e in Enemies())
