@@ -205,7 +205,7 @@ public class BossTests : IDisposable
     }
 
     [Fact]
-    public void AHitAGrabOrAThrowProvokesAndTheBannerShowsOnlyToPlayersNear()
+    public void AHitAGrabOrAThrowProvokesTheBannerShowsToPlayersNearAndBlowsLandOnEachOwnClient()
     {
         // Sukuna, far off, unseen: not yet
         var sukuna = Spawn(Bosses.Sukuna, 26f);
@@ -224,7 +224,7 @@ public class BossTests : IDisposable
         Assert.Contains("SATORU GOJO", Hud);
         Assert.DoesNotContain("MEGUMI FUSHIGURO", Hud);
 
-        // a client near Megumi hears of it from the host
+        // a client near Megumi hears of it from the host, and a blow sent at them hurts them there
         PhotonNetwork.InRoom = true;
         PhotonNetwork.IsMasterClient = false;
         Game.Me.transform.position = megumi.transform.position + Vector3.forward * -5f;
@@ -232,6 +232,10 @@ public class BossTests : IDisposable
         SukunaNet.Event.EventAction(new EventData { Code = SukunaNet.Event.EventCode, CustomData = provoked });
         Host.Wait(0.1f);
         Assert.Contains("MEGUMI FUSHIGURO", Hud);
+        object[] slash = { (byte)Tech.Dismantle, 0, sukuna.NetId, BossHits.Center(Game.Me) + Vector3.forward * 5f, -Vector3.forward, 0f, 0, 8 };
+        SukunaNet.Event.EventAction(new EventData { Code = SukunaNet.Event.EventCode, CustomData = slash });
+        Host.Wait(1f);
+        Assert.Equal(988, Health);
     }
 
     [Fact]
