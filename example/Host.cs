@@ -148,6 +148,20 @@ public static class Host
             case "hold" when words.Length > 1:
                 Hold(ParseKey(words[1]), Number(2, 1f));
                 return $"{words[1]} held {Number(2, 1f):0.##} s";
+            case "press" when words.Length > 1:
+                // the key stays down through the commands after, until released
+                Keyboard.current.Press(ParseKey(words[1]));
+                EngineLoop.Step(Frame);
+                return $"{words[1]} down";
+            case "release" when words.Length > 1:
+                Keyboard.current.Release(ParseKey(words[1]));
+                EngineLoop.Step(Frame);
+                return $"{words[1]} released";
+            case "walk":
+                // the game's movement keys: the player walks forward (negative: back) along where they face
+                Player.transform.position += Player.transform.forward * Number(1, 1f);
+                EngineLoop.Step(Frame);
+                return $"at {Player.transform.position}";
             case "wait":
                 Wait(Number(1, 1f));
                 return $"waited {Number(1, 1f):0.##} s";
@@ -182,12 +196,12 @@ public static class Host
             case "quit":
                 return null;
         }
-        return "commands: key K | hold K seconds | wait seconds | use | look yaw pitch | hurt N | menu | level | shop | status | quit";
+        return "commands: key K | hold K seconds | press K | release K | walk metres | wait seconds | use | look yaw pitch | hurt N | menu | level | shop | status | quit";
     }
 
     /// <summary>Unity's key names, with digits as typed ("4" is Digit4).</summary>
     public static Key ParseKey(string name) =>
-        name.Length == 1 && char.IsDigit(name[0]) ? Key.Digit0 + (name[0] - '0') : Enum.Parse<Key>(name, true);
+        Enum.Parse<Key>(name.Length == 1 && char.IsDigit(name[0]) ? "Digit" + name : name, true);
 
     public static string Shop()
     {
