@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
-using BepInEx;
 using BepInEx.Logging;
 using ExitGames.Client.Photon;
 using HarmonyLib;
@@ -17,7 +15,7 @@ public class CastTests
     static bool patched;
     static void Record(Cast c) => Ran.Add(c);
 
-    /// <summary>A fresh world with the plug-in started and a local player on view 7; every cast run here is recorded.</summary>
+    /// <summary>The plug-in started as the example starts it, in a new run; every cast run here is recorded.</summary>
     static PlayerAvatar Start()
     {
         if (!patched)
@@ -26,17 +24,10 @@ public class CastTests
                 prefix: new HarmonyMethod(typeof(CastTests), nameof(Record)));
             patched = true;
         }
-        EngineLoop.Reset();
-        PhotonNetwork.InRoom = false;
+        Game.Fresh();
         NetworkedEvent.Sent.Clear();
-        BaseUnityPlugin.ConfigDirectory = Path.Combine(Path.GetTempPath(), "sukuna-cast-tests");
-        GameContent.Install();
-        var player = new GameObject("Player");
-        player.AddComponent<PhotonView>().ViewID = 7;
-        var me = player.AddComponent<PlayerAvatar>();
-        new GameObject("BepInEx").AddComponent<Plugin>();
         Ran.Clear();
-        return me;
+        return Game.Me;
     }
 
     static void Receive(byte tech, int caster, int boss) =>
@@ -58,7 +49,7 @@ public class CastTests
         SukunaNet.Send(Tech.GojoBlink, me, o, to, 0, 10f);
         var (_, content, options) = Assert.Single(NetworkedEvent.Sent);
         Assert.Same(NetworkingEvents.RaiseOthers, options);
-        Assert.Equal(new object[] { (byte)Tech.GojoBlink, 7, 0, o, to, 10f, 0, 0 }, (object[])content);
+        Assert.Equal(new object[] { (byte)Tech.GojoBlink, me.photonView.ViewID, 0, o, to, 10f, 0, 0 }, (object[])content);
         // Another client builds the same cast from it.
         SukunaNet.Event.EventAction(new EventData { CustomData = content });
         Assert.Equal(3, Ran.Count);
@@ -71,12 +62,12 @@ public class CastTests
         var me = Start();
         var boss = new GameObject("Gojo").AddComponent<GojoEnemyAI>();
         int errors = ManualLogSource.Lines.FindAll(l => l.StartsWith("[Error")).Count;
-        Receive((byte)Tech.ChargeCancel, 99, 0);
+        Receive((byte)Tech.ChargeCancel, me.photonView.ViewID + 1000, 0);
         Receive((byte)Tech.ChargeCancel, 0, boss.NetId - 100);
         Assert.Empty(Ran);
         Assert.Equal(errors, ManualLogSource.Lines.FindAll(l => l.StartsWith("[Error")).Count);
 
-        Receive((byte)Tech.ChargeCancel, 7, 0);
+        Receive((byte)Tech.ChargeCancel, me.photonView.ViewID, 0);
         Receive((byte)Tech.ChargeCancel, 0, boss.NetId);
         Assert.Equal(2, Ran.Count);
         Assert.True(Ran[0].Local && !Ran[0].Hostile && Ran[0].Key == me);

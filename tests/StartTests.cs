@@ -17,7 +17,7 @@ public class StartTests
         {
             Assert.Contains(name + " registered.", log);
         }
-        var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
+        var patched = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.ModId)).Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
         Assert.Equal(new[] { "HurtCollider.OnDisable", "HurtCollider.OnEnable", "PlayerHealth.Hurt", "ShopManager.GetAllItemsFromStatsManager", "StatsManager.Start" },
             patched.OrderBy(n => n, System.StringComparer.Ordinal));
         var cfg = File.ReadAllText(Path.Combine(Game.ConfigDirectory, Plugin.ModId + ".cfg"));
