@@ -152,8 +152,9 @@ public static class Host
                 Wait(Number(1, 1f));
                 return $"waited {Number(1, 1f):0.##} s";
             case "use":
+                // an eaten item is gone by now (a Unity null), its asset is not
                 var used = Use();
-                return used ? "used " + used.item.itemName : "no item to use";
+                return used is null ? "no item to use" : "used " + used.item.itemName;
             case "look":
                 // yaw turns the player, pitch (down positive) tilts the eyes
                 Player.transform.rotation = Quaternion.Euler(0f, Number(1, 0f), 0f);
@@ -192,7 +193,7 @@ public static class Host
     public static string Shop()
     {
         var shop = ShopManager.instance;
-        string Names(List<Item> items) => string.Join(", ", items.Select(i => i.itemName));
+        string Names(List<Item> items) => string.Join(", ", items.Select(i => $"{i.itemName} ({i.value.valueMin:0}-{i.value.valueMax:0})"));
         return $"shop items: {Names(shop.potentialItems)}\nshop health packs: {Names(shop.potentialItemHealthPacks)}";
     }
 
@@ -205,7 +206,7 @@ public static class Host
         var hud = PowerHud.Current;
         if (hud != null)
         {
-            s.Append($", energy {hud.Energy:0}/{hud.MaxEnergy:0} {hud.EnergyTag}");
+            s.Append($", energy {hud.Energy:0}/{hud.MaxEnergy:0} {hud.EnergyTag}".TrimEnd() + $", icon {(hud.Icon ? hud.Icon.name : "none")}");
         }
         s.AppendLine($"\nlevel {RunManager.instance.levelCurrent.name}");
         foreach (var e in Enemies())
@@ -216,7 +217,7 @@ public static class Host
         }
         foreach (var item in Items())
         {
-            s.AppendLine($"item {item.item.itemName} at {item.transform.position}");
+            s.AppendLine($"item {item.item.itemName} at {item.transform.position}{(item.icon ? ", with its icon" : ", no icon")}");
         }
         // The HUD draws each text with an outline: the same text several times over.
         string last = null;
