@@ -187,7 +187,7 @@ public static class Host
 
     /// <summary>Unity's key names, with digits as typed ("4" is Digit4).</summary>
     public static Key ParseKey(string name) =>
-        name.Length == 1 && char.IsDigit(name[0]) ? Key.Digit0 + (name[0] - '0') : Enum.Parse<Key>(name, true);
+        Enum.Parse<Key>(name.Length == 1 && char.IsDigit(name[0]) ? "Digit" + name : name, true);
 
     public static string Shop()
     {
