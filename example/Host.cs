@@ -212,7 +212,7 @@ public static class Host
         {
             var health = e.Enemy.Health;
             s.AppendLine($"enemy {e.enemyName}: health {health.healthCurrent}/{health.health}{(health.dead ? " dead" : "")}"
-                + $"{(e.Enemy.IsStunned() ? " stunned" : "")}{(e.Spawned ? "" : " despawned")} at {e.Enemy.CenterTransform.position}");
+                + $"{(e.Enemy.IsStunned() ? " stunned" : "")}{(e.Enemy.FreezeTimer > 0f ? " frozen" : "")}{(e.Spawned ? "" : " despawned")} at {e.Enemy.CenterTransform.position}");
         }
         foreach (var item in Items())
         {
