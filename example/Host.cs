@@ -188,7 +188,7 @@ public static class Host
 
     /// <summary>Unity's key names, with digits as typed ("4" is Digit4).</summary>
     public static Key ParseKey(string name) =>
-        name.Length == 1 && char.IsDigit(name[0]) ? Enum.Parse<Key>("Digit" + name) : Enum.Parse<Key>(name, true);
+        Enum.Parse<Key>(name.Length == 1 && char.IsDigit(name[0]) ? "Digit" + name : name, true);
 
     public static string Shop()
     {
@@ -217,7 +217,7 @@ public static class Host
         {
             var health = e.Enemy.Health;
             s.AppendLine($"enemy {e.enemyName}: health {health.healthCurrent}/{health.health}{(health.dead ? " dead" : "")}"
-                + $"{(e.Enemy.IsStunned() ? " stunned" : "")}{(e.Spawned ? "" : " despawned")} at {e.Enemy.CenterTransform.position}");
+                + $"{(e.Enemy.IsStunned() ? " stunned" : "")}{(e.Enemy.FreezeTimer > 0f ? " frozen" : "")}{(e.Spawned ? "" : " despawned")} at {e.Enemy.CenterTransform.position}");
         }
         foreach (var item in Items())
         {
