@@ -26,7 +26,7 @@ namespace UnityEngine
                 if (b.live && b.started) b.Message(Msg.LateUpdate);
             foreach (var type in new[] { EventType.Layout, EventType.Repaint })
             {
-                if (type == EventType.Repaint) GUI.Drawn.Clear();
+                if (type == EventType.Repaint) { GUI.Drawn.Clear(); GUI.DrawnTextures.Clear(); }
                 Event.current = new Event { type = type };
                 foreach (var b in list)
                     if (b.live && b.started && Messages.Has(b, Msg.OnGUI))
@@ -68,6 +68,7 @@ namespace UnityEngine
             Resources.Clear();
             Keyboard.current.Clear();
             GUI.Drawn.Clear();
+            GUI.DrawnTextures.Clear();
             GUI.BeginPass();
             GUI.depth = 0;
             Screen.width = 1920;

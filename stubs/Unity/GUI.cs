@@ -1,4 +1,4 @@
-// Stand-in for Unity's IMGUI (UnityEngine.IMGUIModule) and Screen: holds state, draws nothing, records the labels of the last Repaint pass.
+// Stand-in for Unity's IMGUI (UnityEngine.IMGUIModule) and Screen: holds state, draws nothing, records the labels and textures of the last Repaint pass.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -24,6 +24,8 @@ namespace UnityEngine
     {
         // Host record (not a Unity API): the text of every Label drawn in the last OnGUI Repaint pass.
         public static List<string> Drawn { get; } = new List<string>();
+        // Host record (not a Unity API): every DrawTexture of that pass, with the GUI.color it was drawn in.
+        public static List<(Rect rect, Texture image, Color color)> DrawnTextures { get; } = new List<(Rect, Texture, Color)>();
 
         public static Color color { get; set; } = Color.white;
         public static int depth { get; set; }
@@ -37,7 +39,10 @@ namespace UnityEngine
             if (Event.current != null && Event.current.type == EventType.Repaint) Drawn.Add(text);
         }
 
-        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image)
+        {
+            if (Event.current != null && Event.current.type == EventType.Repaint) DrawnTextures.Add((position, image, color));
+        }
 
         // Each OnGUI call starts with the default colour and matrix.
         internal static void BeginPass()
