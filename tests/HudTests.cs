@@ -67,15 +67,19 @@ public class HudTests : IDisposable
         Game.Key(Key.H);
         Assert.Equal("GOJO", Drawn()[0]);
         Assert.StartsWith("INFINITY  ", Drawn()[1]);
+        // without the rail the chant and its bar still show
+        Game.Key(Key.F10);
         try
         {
             SukunaConfig.ShowHud.Value = false;
-            Host.Wait(0.1f);
-            Assert.DoesNotContain("GOJO", Drawn());
-            Assert.Contains("THE SIX EYES OPEN", Drawn());
+            Keyboard.current.Press(Key.Z);
+            Host.Wait(1f);
+            Assert.Equal(new[] { "With this treasure I summon...", "Eight-Handled Sword Divergent Sila Divine General", "Keep holding..." }, Drawn().Take(3));
+            Assert.DoesNotContain("MEGUMI", Drawn());
         }
         finally
         {
+            Keyboard.current.Release(Key.Z);
             SukunaConfig.ShowHud.Value = true;
         }
     }
