@@ -156,10 +156,10 @@ public class HudTests : IDisposable
         Assert.True(Vector3.Distance(new Vector3(0f, 1.5f, 1.2f), finger.transform.position) < 0.1f);
 
         var sukuna = SukunaController.Instance;
-        Game.Key(Key.F);
-        Assert.True(sukuna.Energy < sukuna.MaxEnergy && sukuna.Cooldown(TechInfo.Cleave) > 0f);
+        Game.Key(Key.R);
+        Assert.True(sukuna.Energy < sukuna.MaxEnergy && sukuna.Cooldown(TechInfo.Dismantle) > 0f);
         Game.Key(Key.F6);
-        Assert.True(sukuna.Energy == sukuna.MaxEnergy && sukuna.Cooldown(TechInfo.Cleave) == 0f);
+        Assert.True(sukuna.Energy == sukuna.MaxEnergy && sukuna.Cooldown(TechInfo.Dismantle) == 0f);
         Assert.Contains("Cursed energy refilled", Drawn());
 
         // the next boss in the rotation Gojo, Sukuna, Megumi, 8 m ahead
