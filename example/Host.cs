@@ -148,12 +148,27 @@ public static class Host
             case "hold" when words.Length > 1:
                 Hold(ParseKey(words[1]), Number(2, 1f));
                 return $"{words[1]} held {Number(2, 1f):0.##} s";
+            case "press" when words.Length > 1:
+                // the key stays down through the commands after, until released
+                Keyboard.current.Press(ParseKey(words[1]));
+                EngineLoop.Step(Frame);
+                return $"{words[1]} down";
+            case "release" when words.Length > 1:
+                Keyboard.current.Release(ParseKey(words[1]));
+                EngineLoop.Step(Frame);
+                return $"{words[1]} released";
+            case "walk":
+                // the game's movement keys: the player walks forward (negative: back) along where they face
+                Player.transform.position += Player.transform.forward * Number(1, 1f);
+                EngineLoop.Step(Frame);
+                return $"at {Player.transform.position}";
             case "wait":
                 Wait(Number(1, 1f));
                 return $"waited {Number(1, 1f):0.##} s";
             case "use":
+                // an eaten item is gone by now (a Unity null), its asset is not
                 var used = Use();
-                return used ? "used " + used.item.itemName : "no item to use";
+                return used is null ? "no item to use" : "used " + used.item.itemName;
             case "look":
                 // yaw turns the player, pitch (down positive) tilts the eyes
                 Player.transform.rotation = Quaternion.Euler(0f, Number(1, 0f), 0f);
@@ -182,17 +197,17 @@ public static class Host
             case "quit":
                 return null;
         }
-        return "commands: key K | hold K seconds | wait seconds | use | look yaw pitch | hurt N | menu | level | shop | status | quit";
+        return "commands: key K | hold K seconds | press K | release K | walk metres | wait seconds | use | look yaw pitch | hurt N | menu | level | shop | status | quit";
     }
 
     /// <summary>Unity's key names, with digits as typed ("4" is Digit4).</summary>
     public static Key ParseKey(string name) =>
-        name.Length == 1 && char.IsDigit(name[0]) ? Enum.Parse<Key>("Digit" + name) : Enum.Parse<Key>(name, true);
+        Enum.Parse<Key>(name.Length == 1 && char.IsDigit(name[0]) ? "Digit" + name : name, true);
 
     public static string Shop()
     {
         var shop = ShopManager.instance;
-        string Names(List<Item> items) => string.Join(", ", items.Select(i => i.itemName));
+        string Names(List<Item> items) => string.Join(", ", items.Select(i => $"{i.itemName} ({i.value.valueMin:0}-{i.value.valueMax:0})"));
         return $"shop items: {Names(shop.potentialItems)}\nshop health packs: {Names(shop.potentialItemHealthPacks)}";
     }
 
@@ -205,7 +220,7 @@ public static class Host
         var hud = PowerHud.Current;
         if (hud != null)
         {
-            s.Append($", energy {hud.Energy:0}/{hud.MaxEnergy:0} {hud.EnergyTag}");
+            s.Append($", energy {hud.Energy:0}/{hud.MaxEnergy:0} {hud.EnergyTag}".TrimEnd() + $", icon {(hud.Icon ? hud.Icon.name : "none")}");
         }
         if (PlayerController.instance && PlayerController.instance.SpeedMultiplier != 1f)
         {
@@ -216,11 +231,11 @@ public static class Host
         {
             var health = e.Enemy.Health;
             s.AppendLine($"enemy {e.enemyName}: health {health.healthCurrent}/{health.health}{(health.dead ? " dead" : "")}"
-                + $"{(e.Enemy.IsStunned() ? " stunned" : "")}{(e.Spawned ? "" : " despawned")} at {e.Enemy.CenterTransform.position}");
+                + $"{(e.Enemy.IsStunned() ? " stunned" : "")}{(e.Enemy.FreezeTimer > 0f ? " frozen" : "")}{(e.Spawned ? "" : " despawned")} at {e.Enemy.CenterTransform.position}");
         }
         foreach (var item in Items())
         {
-            s.AppendLine($"item {item.item.itemName} at {item.transform.position}");
+            s.AppendLine($"item {item.item.itemName} at {item.transform.position}{(item.icon ? ", with its icon" : ", no icon")}");
         }
         // The HUD draws each text with an outline: the same text several times over.
         string last = null;
