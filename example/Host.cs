@@ -233,6 +233,10 @@ public static class Host
             s.AppendLine($"enemy {e.enemyName}: health {health.healthCurrent}/{health.health}{(health.dead ? " dead" : "")}"
                 + $"{(e.Enemy.IsStunned() ? " stunned" : "")}{(e.Enemy.FreezeTimer > 0f ? " frozen" : "")}{(e.Spawned ? "" : " despawned")} at {e.Enemy.CenterTransform.position}");
         }
+        foreach (var summon in Summon.Active)
+        {
+            s.AppendLine($"shikigami {summon.name} at {summon.Center}");
+        }
         foreach (var item in Items())
         {
             s.AppendLine($"item {item.item.itemName} at {item.transform.position}{(item.icon ? ", with its icon" : ", no icon")}");
