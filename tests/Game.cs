@@ -2,12 +2,13 @@ using System.IO;
 using BepInEx.Logging;
 using Example;
 using Photon.Pun;
+using SukunaMod;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
 /// <summary>
 /// Starts the plug-in once per test run, the way the example does, and gives each test a new run: its
-/// stats cleared, the host's seat, and a fresh level.
+/// stats cleared, the host's seat, no chance spawns, and a fresh level.
 /// </summary>
 internal static class Game
 {
@@ -31,6 +32,12 @@ internal static class Game
         {
             stat.Clear();
         }
+        // Nothing turns up by chance: a test that wants a hidden finger or a boss sets its chance.
+        foreach (var chance in new[] { SukunaConfig.LevelSpawnChance, SukunaConfig.GojoSpawnChance, SukunaConfig.SukunaSpawnChance, SukunaConfig.MegumiSpawnChance })
+        {
+            chance.Value = 0f;
+        }
+        Random.InitState(0);
         Host.NewLevel();
     }
 
