@@ -4,7 +4,8 @@ namespace SukunaMod.Model
 {
     /// <summary>
     /// The cursed finger: a dark jointed tube about 0.30 long along Z, centred, with a nail on top
-    /// of the tip. Also home of the normal computation every MeshBuilder mesh goes through.
+    /// of the tip (a placeholder shape: the finger's art is missing). Also home of the normal
+    /// computation every MeshBuilder mesh goes through.
     /// </summary>
     public static class FingerModel
     {

@@ -3,7 +3,7 @@ namespace SukunaMod.Model
     /// <summary>
     /// The shrine behind the domain: a stone plinth, a wooden hall with a glowing doorway on its
     /// +Z front, a broad eave and a pyramid roof. Base at y = 0, top at y = 7.4
-    /// (ShrineModel.Height).
+    /// (ShrineModel.Height). A placeholder shape: the shrine's art is missing.
     /// </summary>
     public static class ShrineRig
     {

@@ -2,7 +2,7 @@ namespace SukunaMod.Model
 {
     /// <summary>
     /// The Ten Shadows talisman: a thin near-black slip with rounded corners, long axis Z,
-    /// centred, 0.07 × 0.008 × 0.20.
+    /// centred, 0.07 × 0.008 × 0.20. A placeholder shape: the talisman's art is missing.
     /// </summary>
     public static class TalismanModel
     {
