@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 
 /// <summary>The three bosses as a host meets them: spawned by F9 or the level, provoked, fought and beaten with the player's techniques.</summary>
-public class BossTests : IDisposable
+public class BossTests
 {
     public BossTests()
     {
@@ -18,8 +18,6 @@ public class BossTests : IDisposable
         SukunaConfig.TestKeys.Value = true;
         Game.Me.playerHealth.maxHealth = Game.Me.playerHealth.health = 1000;
     }
-
-    public void Dispose() => SukunaConfig.TestKeys.Value = false;
 
     static int Health => Game.Me.playerHealth.health;
     static string Hud => string.Join("\n", GUI.Drawn);
@@ -86,35 +84,27 @@ public class BossTests : IDisposable
     public void ALevelHidesAFingerAndSendsOneBossLaterButNotTheShopOrAClientsLevel()
     {
         var entries = new[] { SukunaConfig.LevelSpawnChance, SukunaConfig.GojoSpawnChance, SukunaConfig.SukunaSpawnChance, SukunaConfig.MegumiSpawnChance };
-        var was = entries.Select(e => e.Value).ToArray();
-        try
-        {
-            foreach (var e in entries) e.Value = 1f;
-            Host.NewLevel();
-            Host.Wait(5f);
-            var finger = Host.Items().Single(i => i.item.itemName == "Cursed Finger").transform.position;
-            Assert.Contains("A Cursed Finger was hidden somewhere in this level.", Log);
-            Assert.NotEqual(-2f, finger.z);
-            Host.Wait(24f);
-            Assert.Equal(3, Host.Enemies().Count());
-            Host.Wait(2f);
-            var boss = Host.Enemies().Skip(3).Single();
-            Assert.Contains(boss.enemyName + " is somewhere in this level.", Log);
-            Assert.Contains(LevelGenerator.Instance.LevelPathPoints, p => !p.Truck && Vector3.Distance(p.transform.position, boss.Enemy.transform.position) < 0.5f);
+        foreach (var e in entries) e.Value = 1f;
+        Host.NewLevel();
+        Host.Wait(5f);
+        var finger = Host.Items().Single(i => i.item.itemName == "Cursed Finger").transform.position;
+        Assert.Contains("A Cursed Finger was hidden somewhere in this level.", Log);
+        Assert.NotEqual(-2f, finger.z);
+        Host.Wait(24f);
+        Assert.Equal(3, Host.Enemies().Count());
+        Host.Wait(2f);
+        var boss = Host.Enemies().Skip(3).Single();
+        Assert.Contains(boss.enemyName + " is somewhere in this level.", Log);
+        Assert.Contains(LevelGenerator.Instance.LevelPathPoints, p => !p.Truck && Vector3.Distance(p.transform.position, boss.Enemy.transform.position) < 0.5f);
 
-            Host.NewLevel(RunManager.instance.levelShop);
-            Host.Wait(31f);
-            PhotonNetwork.InRoom = true;
-            PhotonNetwork.IsMasterClient = false;
-            Host.NewLevel();
-            Host.Wait(31f);
-            Assert.Equal(3, Host.Enemies().Count());
-            Assert.Empty(Host.Items());
-        }
-        finally
-        {
-            for (int i = 0; i < entries.Length; i++) entries[i].Value = was[i];
-        }
+        Host.NewLevel(RunManager.instance.levelShop);
+        Host.Wait(31f);
+        PhotonNetwork.InRoom = true;
+        PhotonNetwork.IsMasterClient = false;
+        Host.NewLevel();
+        Host.Wait(31f);
+        Assert.Equal(3, Host.Enemies().Count());
+        Assert.Empty(Host.Items());
     }
 
     [Fact]

@@ -146,22 +146,14 @@ public class GojoTests
     public void AboveHalfATankGojoHeals5HealthEvery2Point5SecondsFor10Energy()
     {
         var g = Gojo();
-        var regen = SukunaConfig.CursedEnergyRegenMultiplier.Value;
         SukunaConfig.CursedEnergyRegenMultiplier.Value = 0.1f;
-        try
-        {
-            Assert.Equal("health 85", Host.Do("hurt 20"));
-            Host.Wait(2.6f);
-            Assert.Equal(90, Game.Me.playerHealth.health);
-            Assert.InRange(g.Energy, 282f, 285f);
-            g.Energy = 145f;
-            Host.Wait(2.6f);
-            Assert.Equal(90, Game.Me.playerHealth.health);
-        }
-        finally
-        {
-            SukunaConfig.CursedEnergyRegenMultiplier.Value = regen;
-        }
+        Assert.Equal("health 85", Host.Do("hurt 20"));
+        Host.Wait(2.6f);
+        Assert.Equal(90, Game.Me.playerHealth.health);
+        Assert.InRange(g.Energy, 282f, 285f);
+        g.Energy = 145f;
+        Host.Wait(2.6f);
+        Assert.Equal(90, Game.Me.playerHealth.health);
     }
 
     [Fact]

@@ -7,23 +7,14 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 
 /// <summary>What the HUD and the controls menu draw for a player with the test keys on, and the test keys.</summary>
-public class HudTests : IDisposable
+public class HudTests
 {
-    private readonly bool testKeys;
-
     public HudTests()
     {
         Game.Fresh();
-        testKeys = SukunaConfig.TestKeys.Value;
         SukunaConfig.TestKeys.Value = true;
         // what earlier tests put on screen has gone
         Host.Wait(5.1f);
-    }
-
-    public void Dispose()
-    {
-        SukunaConfig.TestKeys.Value = testKeys;
-        if (MenuManager.instance.currentMenuPage) Host.Do("menu");
     }
 
     /// <summary>The texts of the last frame, once each: every text is drawn five times (the outline).</summary>
@@ -69,19 +60,11 @@ public class HudTests : IDisposable
         Assert.StartsWith("INFINITY  ", Drawn()[1]);
         // without the rail the chant and its bar still show
         Game.Key(Key.F10);
-        try
-        {
-            SukunaConfig.ShowHud.Value = false;
-            Keyboard.current.Press(Key.Z);
-            Host.Wait(1f);
-            Assert.Equal(new[] { "With this treasure I summon...", "Eight-Handled Sword Divergent Sila Divine General", "Keep holding..." }, Drawn().Take(3));
-            Assert.DoesNotContain("MEGUMI", Drawn());
-        }
-        finally
-        {
-            Keyboard.current.Release(Key.Z);
-            SukunaConfig.ShowHud.Value = true;
-        }
+        SukunaConfig.ShowHud.Value = false;
+        Keyboard.current.Press(Key.Z);
+        Host.Wait(1f);
+        Assert.Equal(new[] { "With this treasure I summon...", "Eight-Handled Sword Divergent Sila Divine General", "Keep holding..." }, Drawn().Take(3));
+        Assert.DoesNotContain("MEGUMI", Drawn());
     }
 
     [Fact]
@@ -138,18 +121,10 @@ public class HudTests : IDisposable
 
         PhotonNetwork.InRoom = false;
         PhotonNetwork.IsMasterClient = true;
-        int max = SukunaConfig.MaxFingers.Value;
-        try
-        {
-            SukunaConfig.MaxFingers.Value = 2;
-            for (int i = 0; i < 3; i++) Game.Key(Key.F8);
-            Assert.Equal(2, Fingers.Get(Game.Me));
-            Assert.True(Powers.IsSukuna(Game.Me));
-        }
-        finally
-        {
-            SukunaConfig.MaxFingers.Value = max;
-        }
+        SukunaConfig.MaxFingers.Value = 2;
+        for (int i = 0; i < 3; i++) Game.Key(Key.F8);
+        Assert.Equal(2, Fingers.Get(Game.Me));
+        Assert.True(Powers.IsSukuna(Game.Me));
         Game.Key(Key.F7);
         var finger = Assert.Single(Host.Items());
         Assert.Equal("Cursed Finger", finger.item.itemName);
@@ -184,33 +159,22 @@ public class HudTests : IDisposable
     [Fact]
     public void KeyNamesAndTheUnlockTextFollowTheConfig()
     {
-        var key = SukunaConfig.DismantleKey.Value;
-        int cleave = SukunaConfig.CleaveUnlock.Value, max = SukunaConfig.MaxFingers.Value;
-        try
+        foreach (var (k, name) in new[] { (Key.Digit5, "5"), (Key.Numpad3, "NUM3"), (Key.NumpadEnter, "NUMPADENTER"), (Key.None, "-"), (Key.LeftShift, "LEFTSHIFT") })
         {
-            foreach (var (k, name) in new[] { (Key.Digit5, "5"), (Key.Numpad3, "NUM3"), (Key.NumpadEnter, "NUMPADENTER"), (Key.None, "-"), (Key.LeftShift, "LEFTSHIFT") })
-            {
-                SukunaConfig.DismantleKey.Value = k;
-                Assert.Equal(name, TechInfo.Dismantle.KeyName);
-            }
-            SukunaConfig.DismantleKey.Value = Key.Digit5;
-            SukunaConfig.CleaveUnlock.Value = 1;
-            SukunaConfig.MaxFingers.Value = 6;
-            // a rebind and a new unlock level show at once; equal levels are named in menu order
-            Game.Key(Key.F8);
-            Assert.Equal(new[] { "5", "Dismantle", "F", "Cleave", "3", "Reverse Cursed Technique" }, Drawn().Skip(2).Take(6));
-            Assert.Contains("Finger 1 / 6   -   Unlocked: Dismantle [5], Cleave [F]", Drawn());
-            Game.Key(Key.F8);
-            Assert.Contains("Finger 2 / 6   -   Next technique: Reverse Cursed Technique at 3 fingers", Drawn());
-            for (int i = 0; i < 4; i++) Game.Key(Key.F8);
-            // Fuga unlocks at 7, above the cap
-            Assert.Contains("Finger 6 / 6   -   The King of Curses grows stronger", Drawn());
+            SukunaConfig.DismantleKey.Value = k;
+            Assert.Equal(name, TechInfo.Dismantle.KeyName);
         }
-        finally
-        {
-            SukunaConfig.DismantleKey.Value = key;
-            SukunaConfig.CleaveUnlock.Value = cleave;
-            SukunaConfig.MaxFingers.Value = max;
-        }
+        SukunaConfig.DismantleKey.Value = Key.Digit5;
+        SukunaConfig.CleaveUnlock.Value = 1;
+        SukunaConfig.MaxFingers.Value = 6;
+        // a rebind and a new unlock level show at once; equal levels are named in menu order
+        Game.Key(Key.F8);
+        Assert.Equal(new[] { "5", "Dismantle", "F", "Cleave", "3", "Reverse Cursed Technique" }, Drawn().Skip(2).Take(6));
+        Assert.Contains("Finger 1 / 6   -   Unlocked: Dismantle [5], Cleave [F]", Drawn());
+        Game.Key(Key.F8);
+        Assert.Contains("Finger 2 / 6   -   Next technique: Reverse Cursed Technique at 3 fingers", Drawn());
+        for (int i = 0; i < 4; i++) Game.Key(Key.F8);
+        // Fuga unlocks at 7, above the cap
+        Assert.Contains("Finger 6 / 6   -   The King of Curses grows stronger", Drawn());
     }
 }

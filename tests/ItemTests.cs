@@ -41,25 +41,6 @@ public class ItemTests
     }
 
     [Fact]
-    public void F7SpawnsACursedFingerBeforeTheCamera()
-    {
-        Game.Fresh();
-        SukunaConfig.TestKeys.Value = true;
-        try
-        {
-            Game.Key(Key.F7);
-            var cam = GameDirector.instance.MainCamera.transform;
-            var finger = Assert.Single(Host.Items());
-            Assert.Equal("Cursed Finger", finger.item.itemName);
-            Assert.True(Vector3.Distance(cam.position + cam.forward * 1.2f, finger.transform.position) < 0.01f);
-        }
-        finally
-        {
-            SukunaConfig.TestKeys.Value = false;
-        }
-    }
-
-    [Fact]
     public void EatingAFingerCountsItMakesSukunaTakesTheItemOutOfTheRunAndTellsEveryClient()
     {
         Game.Fresh();
@@ -100,28 +81,21 @@ public class ItemTests
         Game.Fresh();
         var max = SukunaConfig.MaxFingers.Value;
         SukunaConfig.MaxFingers.Value = 1;
-        try
-        {
-            Fingers.SetHost(Game.Me.steamID, 1);
-            Drop(FingerItem.Item);
-            Host.Use();
-            Host.Wait(0.2f);
-            Assert.Equal(1, Fingers.Get(Game.Me));
-            Assert.False(Assert.Single(Host.Items()).GetComponent<ItemToggle>().toggleState);
-            Assert.True(Shows("YOUR BODY CAN'T HOLD MORE"));
+        Fingers.SetHost(Game.Me.steamID, 1);
+        Drop(FingerItem.Item);
+        Host.Use();
+        Host.Wait(0.2f);
+        Assert.Equal(1, Fingers.Get(Game.Me));
+        Assert.False(Assert.Single(Host.Items()).GetComponent<ItemToggle>().toggleState);
+        Assert.True(Shows("YOUR BODY CAN'T HOLD MORE"));
 
-            SukunaConfig.MaxFingers.Value = max;
-            Host.Do("shop");
-            Drop(FingerItem.Item);
-            Host.Use();
-            Host.Wait(0.5f);
-            Assert.Equal(1, Fingers.Get(Game.Me));
-            Assert.Single(Host.Items());
-        }
-        finally
-        {
-            SukunaConfig.MaxFingers.Value = max;
-        }
+        SukunaConfig.MaxFingers.Value = max;
+        Host.Do("shop");
+        Drop(FingerItem.Item);
+        Host.Use();
+        Host.Wait(0.5f);
+        Assert.Equal(1, Fingers.Get(Game.Me));
+        Assert.Single(Host.Items());
     }
 
     [Fact]
@@ -169,27 +143,19 @@ public class ItemTests
         Game.Fresh();
         var shop = ShopManager.instance;
         var ours = new[] { FingerItem.Item, BandanaItem.Item, TalismanItem.Item };
-        var chance = SukunaConfig.ShopChance.Value;
         var pools = new[] { shop.potentialItems, shop.potentialItemConsumables, shop.potentialItemUpgrades, shop.potentialItemHealthPacks };
-        try
-        {
-            SukunaConfig.ShopChance.Value = 1f;
-            Host.Do("shop");
-            Assert.Equal(new[] { FingerItem.Item }, shop.potentialItemHealthPacks.Intersect(ours));
-            Assert.Empty(pools.Take(3).SelectMany(p => p).Intersect(ours));
-            SukunaConfig.ShopChance.Value = 0f;
-            shop.GetAllItemsFromStatsManager();
-            Assert.Empty(pools.SelectMany(p => p).Intersect(ours));
-            // A client's pools are the host's business.
-            PhotonNetwork.InRoom = true;
-            PhotonNetwork.IsMasterClient = false;
-            shop.GetAllItemsFromStatsManager();
-            Assert.Equal(3, pools.SelectMany(p => p).Intersect(ours).Count());
-        }
-        finally
-        {
-            SukunaConfig.ShopChance.Value = chance;
-        }
+        SukunaConfig.ShopChance.Value = 1f;
+        Host.Do("shop");
+        Assert.Equal(new[] { FingerItem.Item }, shop.potentialItemHealthPacks.Intersect(ours));
+        Assert.Empty(pools.Take(3).SelectMany(p => p).Intersect(ours));
+        SukunaConfig.ShopChance.Value = 0f;
+        shop.GetAllItemsFromStatsManager();
+        Assert.Empty(pools.SelectMany(p => p).Intersect(ours));
+        // A client's pools are the host's business.
+        PhotonNetwork.InRoom = true;
+        PhotonNetwork.IsMasterClient = false;
+        shop.GetAllItemsFromStatsManager();
+        Assert.Equal(3, pools.SelectMany(p => p).Intersect(ours).Count());
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Example;
 using SukunaMod;
@@ -6,7 +5,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 
 /// <summary>Megumi's Ten Shadows as a player uses them: the power from F10 (Gojo first, then Megumi), then the keys.</summary>
-public class MegumiTests : IDisposable
+public class MegumiTests
 {
     // Power 1.6: the enemies start at 200 in front of the player, at 6 m, 10.5 m (left) and 14.3 m (right).
     public MegumiTests()
@@ -16,8 +15,6 @@ public class MegumiTests : IDisposable
         for (int i = 0; i < 2 && !Powers.IsMegumi(Game.Me); i++) Game.Key(Key.F10);
         Assert.True(Powers.IsMegumi(Game.Me));
     }
-
-    public void Dispose() => SukunaConfig.TestKeys.Value = false;
 
     static Enemy Foe(int i) => Host.Enemies().ElementAt(i).Enemy;
     static int Hp(int i) => Foe(i).Health.healthCurrent;
@@ -112,26 +109,21 @@ public class MegumiTests : IDisposable
     [Fact]
     public void MahoragaComesAfterTheChantAndStrikesHarderEachTime()
     {
-        var power = SukunaConfig.DamageMultiplier.Value;
-        try
+        SukunaConfig.DamageMultiplier.Value = 0.1f;
+        Host.Hold(Key.Z, 0.7f);
+        Assert.Equal(260f, Energy);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<MahoragaActor>());
+        Host.Hold(Key.Z, 1.6f);
+        Assert.InRange(Energy, 40f, 42f);
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<MahoragaActor>());
+        // 140 × 0.16 × 1, 1.25, 1.5
+        var seen = new[] { 200 };
+        for (int i = 0; i < 3; i++)
         {
-            SukunaConfig.DamageMultiplier.Value = 0.1f;
-            Host.Hold(Key.Z, 0.7f);
-            Assert.Equal(260f, Energy);
-            Assert.Empty(UnityEngine.Object.FindObjectsOfType<MahoragaActor>());
-            Host.Hold(Key.Z, 1.6f);
-            Assert.InRange(Energy, 40f, 42f);
-            Assert.Single(UnityEngine.Object.FindObjectsOfType<MahoragaActor>());
-            // 140 × 0.16 × 1, 1.25, 1.5
-            var seen = new[] { 200 };
-            for (int i = 0; i < 3; i++)
-            {
-                Host.Wait(i == 0 ? 1.5f : 1.85f);
-                seen = seen.Append(Hp(0)).ToArray();
-            }
-            Assert.Equal(new[] { 200, 178, 150, 116 }, seen);
+            Host.Wait(i == 0 ? 1.5f : 1.85f);
+            seen = seen.Append(Hp(0)).ToArray();
         }
-        finally { SukunaConfig.DamageMultiplier.Value = power; }
+        Assert.Equal(new[] { 200, 178, 150, 116 }, seen);
     }
 
     [Fact]

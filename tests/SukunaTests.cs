@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Linq;
 using Example;
@@ -7,23 +6,12 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 
 /// <summary>Sukuna's seven techniques, cast with their keys by a player who ate fingers with F8.</summary>
-public class SukunaTests : IDisposable
+public class SukunaTests
 {
-    private readonly bool testKeys;
-
     public SukunaTests()
     {
         Game.Fresh();
-        testKeys = SukunaConfig.TestKeys.Value;
         SukunaConfig.TestKeys.Value = true;
-    }
-
-    public void Dispose()
-    {
-        SukunaConfig.TestKeys.Value = testKeys;
-        Keyboard.current.Release(Key.C);
-        Keyboard.current.Release(Key.Z);
-        if (MenuManager.instance.currentMenuPage) Host.Do("menu");
     }
 
     private static SukunaController Sukuna => SukunaController.Instance;
@@ -201,30 +189,25 @@ public class SukunaTests : IDisposable
         Host.Wait(1f);
         Assert.Equal(new[] { 164, 200, 200 }, Health());
 
-        int unlock = SukunaConfig.FugaUnlock.Value;
         SukunaConfig.FugaUnlock.Value = 1;
-        try
-        {
-            Host.Wait(5f);
-            Keyboard.current.Press(Key.C);
-            Host.Wait(0.5f);
-            Host.Do("menu");
-            Assert.Equal(-1f, Sukuna.FugaCharge);
-            Host.Do("menu");
-            Host.Wait(1f);
-            Assert.Equal(-1f, Sukuna.FugaCharge);
-            Keyboard.current.Release(Key.C);
-            Host.Wait(0.1f);
+        Host.Wait(5f);
+        Keyboard.current.Press(Key.C);
+        Host.Wait(0.5f);
+        Host.Do("menu");
+        Assert.Equal(-1f, Sukuna.FugaCharge);
+        Host.Do("menu");
+        Host.Wait(1f);
+        Assert.Equal(-1f, Sukuna.FugaCharge);
+        Keyboard.current.Release(Key.C);
+        Host.Wait(0.1f);
 
-            Keyboard.current.Press(Key.C);
-            Host.Wait(0.5f);
-            Host.Do("hurt 100");
-            Host.Wait(0.5f);
-            Assert.Equal(-1f, Sukuna.FugaCharge);
-            Keyboard.current.Release(Key.C);
-            Host.Wait(0.5f);
-            Assert.Equal(new[] { 164, 200, 200 }, Health());
-        }
-        finally { SukunaConfig.FugaUnlock.Value = unlock; }
+        Keyboard.current.Press(Key.C);
+        Host.Wait(0.5f);
+        Host.Do("hurt 100");
+        Host.Wait(0.5f);
+        Assert.Equal(-1f, Sukuna.FugaCharge);
+        Keyboard.current.Release(Key.C);
+        Host.Wait(0.5f);
+        Assert.Equal(new[] { 164, 200, 200 }, Health());
     }
 }
