@@ -239,7 +239,6 @@ namespace BepInEx.Configuration
         protected AcceptableValueBase(Type valueType) => ValueType = valueType;
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -260,8 +259,6 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + ConfigFile.Serialize(MinValue, typeof(T)) + " to " + ConfigFile.Serialize(MaxValue, typeof(T));

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 
-public enum EnemyState { None, Spawn, Roaming, Stunned, Despawn }
+public enum EnemyState { Spawn = 1, Roaming, Stunned, Despawn }
 
-public enum EnemyType { VeryLight, Light, Medium, Heavy, VeryHeavy }
+public enum EnemyType { Heavy = 3, VeryHeavy }
 
 public class LocalizedAsset : ScriptableObject
 {
@@ -17,7 +17,7 @@ public class RarityPreset : ScriptableObject
 
 public class EnemySetup : ScriptableObject
 {
-    public enum Status { Disabled, Active }
+    public enum Status { Active = 1 }
 
     public Status status = Status.Active;
     public RarityPreset rarityPreset;
@@ -43,7 +43,7 @@ public class EnemyDirector : MonoBehaviour
 /// </summary>
 public class EnemyParent : MonoBehaviour
 {
-    public enum Difficulty { Difficulty1, Difficulty2, Difficulty3 }
+    public enum Difficulty { Difficulty3 = 2 }
 
     public string enemyName;
     public LocalizedAsset enemyNameLocalized;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class Item : ScriptableObject
 {
-    public enum Status { None, Spawnable }
+    public enum Status { Spawnable = 1 }
 
     public string itemName;
     public LocalizedAsset itemNameLocalized;

@@ -268,7 +268,7 @@ public class RenderTextureMain : MonoBehaviour
 
 public class AudioManager : MonoBehaviour
 {
-    public enum AudioType { Default, HighFalloff, LowFalloff }
+    public enum AudioType { Default, LowFalloff = 2 }
 
     public static AudioManager instance;
 

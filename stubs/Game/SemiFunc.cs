@@ -5,7 +5,7 @@ using UnityEngine;
 
 public static class SemiFunc
 {
-    public enum itemType { drone, orb, cart, item_upgrade, player_upgrade, power_crystal, grenade, melee, healthPack, gun, tracker, mine, pocket_cart, tool }
+    public enum itemType { item_upgrade = 3, player_upgrade, power_crystal, grenade, healthPack = 8, mine = 11 }
 
     public static bool IsMultiplayer() => PhotonNetwork.InRoom;
 

@@ -6,15 +6,6 @@ using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 
-namespace REPOLib
-{
-    public static class MyPluginInfo
-    {
-        public const string PLUGIN_GUID = "REPOLib";
-        public const string PLUGIN_VERSION = "4.3.0";
-    }
-}
-
 namespace REPOLib.Modules
 {
     public static class NetworkPrefabs

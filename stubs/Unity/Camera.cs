@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's Camera (a perspective projection from its transform and the Screen size), Canvas, RectTransform and RectTransformUtility.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public sealed class Camera : Behaviour
     {

@@ -18,7 +18,6 @@ namespace UnityEngine
 
         public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
 
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         public static implicit operator Color32(Color c)
         {
             byte B(float v) => (byte)Mathf.RoundToInt(Mathf.Clamp01(v) * 255f);

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextClipping { Overflow, Clip }
+    public enum EventType { Repaint = 7, Layout = 8 }
+    public enum FontStyle { Normal, Bold, BoldAndItalic = 3 }
+    public enum TextAnchor { MiddleLeft = 3, MiddleCenter, MiddleRight }
+    public enum TextClipping { Overflow }
 
     public sealed class Event
     {

@@ -9,8 +9,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
+        DontUnloadUnusedAsset = 32, HideAndDontSave = 61,
     }
 
     public class Object
@@ -35,8 +34,6 @@ namespace UnityEngine
         }
 
         public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() => id;
 
         public override string ToString() => $"{name} ({GetType().FullName})";
         public override int GetHashCode() => id;
@@ -78,20 +75,12 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (var o in All.ToArray())
-                if (o is T t && InScene(o)) return t;
-            return null;
-        }
-
         // What FindObjectsOfType sees: live objects, components and GameObjects only when active in the scene.
         static bool InScene(Object o) => !o.destroyed && (o is GameObject g ? g.activeInHierarchy : !(o is Component c) || c.gameObject.activeInHierarchy);
 
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, true, position, rotation);
 
         static T Clone<T>(T original, Transform parent, bool placed, Vector3 position, Quaternion rotation) where T : Object
         {

@@ -3,7 +3,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LineAlignment { View = 0, TransformZ = 1 }
+    public enum LineAlignment { TransformZ = 1 }
 
     public enum LightType { Point = 2 }
 

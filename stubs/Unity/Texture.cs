@@ -23,14 +23,6 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        internal int depth;
-
-        public RenderTexture(int width, int height, int depth)
-        {
-            this.width = width;
-            this.height = height;
-            this.depth = depth;
-        }
     }
 
     public sealed class Texture2D : Texture
