@@ -11,7 +11,7 @@ public static class GameContent
     public static EnemySetup Robe;
     public static Item HealthPackSmall;
 
-    /// <summary>Makes the managers and content. Does nothing while they still exist (call it again after EngineLoop.Reset).</summary>
+    /// <summary>Makes the managers and content. Does nothing while they still exist.</summary>
     public static void Install()
     {
         if (Prefabs)

@@ -49,14 +49,6 @@ namespace UnityEngine
             unscaledTime += unscaledDeltaTime;
             frameCount++;
         }
-
-        internal static void Reset()
-        {
-            time = unscaledTime = 0f;
-            deltaTime = unscaledDeltaTime = 1f / 60f;
-            timeScale = 1f;
-            frameCount = 0;
-        }
     }
 
     public static class Debug

@@ -1,8 +1,7 @@
-// Stand-in for Unity's player loop (host side, not a Unity API): frames, message dispatch by name, world reset.
+// Stand-in for Unity's player loop (host side, not a Unity API): frames, message dispatch by name.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using UnityEngine.InputSystem;
 
 namespace UnityEngine
 {
@@ -58,24 +57,6 @@ namespace UnityEngine
         {
             foreach (var o in Object.All.ToArray())
                 if (o is GameObject go && !go.kept && go.transform.parent == null) Object.DestroyNow(go);
-        }
-
-        // A fresh world: every object destroyed (OnDisable/OnDestroy run), registered resources, key state,
-        // the GUI record and state, Screen size, time, and the random seed back to their start.
-        public static void Reset()
-        {
-            Object.DestroyAll();
-            Resources.Clear();
-            Keyboard.current.Clear();
-            GUI.Drawn.Clear();
-            GUI.DrawnTextures.Clear();
-            GUI.BeginPass();
-            GUI.depth = 0;
-            Screen.width = 1920;
-            Screen.height = 1080;
-            Event.current = null;
-            Time.Reset();
-            Random.InitState(0);
         }
     }
 

@@ -38,12 +38,6 @@ namespace UnityEngine.InputSystem
         // Host side (not Input System API): the key goes down (or up) from the next Step on.
         public void Press(Key key) => this[key].Set(true);
         public void Release(Key key) => this[key].Set(false);
-
-        internal void Clear()
-        {
-            foreach (var k in keys.Values) k.pressedFrame = k.releasedFrame = -1;
-            foreach (var k in keys.Values) k.down = false;
-        }
     }
 }
 
@@ -52,17 +46,16 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl
     {
         internal bool down;
-        internal int pressedFrame = -1, releasedFrame = -1;
+        internal int pressedFrame = -1;
 
         public bool isPressed => down;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
 
         internal void Set(bool value)
         {
             if (down == value) return;
             down = value;
-            if (value) pressedFrame = Time.frameCount; else releasedFrame = Time.frameCount;
+            if (value) pressedFrame = Time.frameCount;
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Mathf and Random (UnityEngine.CoreModule); Random is seedable (InitState) and reseeded to 0 by EngineLoop.Reset.
+// Stand-in for UnityEngine's Mathf and Random (UnityEngine.CoreModule); Random is seedable (InitState).
 using System;
 
 namespace UnityEngine

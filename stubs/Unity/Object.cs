@@ -197,14 +197,5 @@ namespace UnityEngine
             }
             All.RemoveAll(o => o.destroyed);
         }
-
-        internal static void DestroyAll()
-        {
-            foreach (var o in All.ToArray())
-                if (o is GameObject go && go.transform.parent == null) DestroyNow(go);
-            foreach (var o in All) o.destroyed = true;
-            All.Clear();
-            pending.Clear();
-        }
     }
 }

@@ -53,8 +53,6 @@ namespace UnityEngine
                 if (o is T t && t) found.Add(t);
             return found.ToArray();
         }
-
-        internal static void Clear() => assets.Clear();
     }
 
     public class ScriptableObject : Object
