@@ -10,7 +10,6 @@ namespace UnityEngine
         internal bool dying;
         internal bool kept; // DontDestroyOnLoad
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
