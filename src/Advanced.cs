@@ -248,6 +248,7 @@ internal static class Sfx
         System.Random r = new System.Random(seed);
         float[] d = Buffer(0.32f);
         Biquad f = new Biquad();
+        Biquad tearBand = new Biquad();
         float ph = 0f;
         for (int i = 0; i < d.Length; i++)
         {
@@ -258,7 +259,7 @@ internal static class Sfx
             // pitch stays continuous without jumps.
             ph += 2f * Mathf.PI * Mathf.Lerp(5200f, 3100f, Mathf.Clamp01(t / 0.2f)) / Rate;
             float blade = Mathf.Sin(ph) * Env(t, 0.002f, 16f) * 0.35f;
-            float tear = f.BandPass(Noise(r), 1500f, 0.7f) * Mathf.Clamp01(t / 0.03f)
+            float tear = tearBand.BandPass(Noise(r), 1500f, 0.7f) * Mathf.Clamp01(t / 0.03f)
                          * Mathf.Exp(-t * 30f) * 0.5f;
             d[i] = air * 1.4f + blade + tear;
         }

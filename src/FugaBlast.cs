@@ -406,9 +406,9 @@ namespace SukunaMod
 
             for (int i = 0; i < spots; i++)
             {
-                // Stepping through the list by 7 picks spots spread across it instead of the first
-                // few in a row.
-                var at = smokeSpots[(i * 7) % smokeSpots.Count] + UnityEngine.Random.insideUnitSphere * radius * 0.15f;
+                // Evenly spaced indices pick spots spread across the list instead of the first few
+                // in a row; spots is at most the count, so no spot is picked twice.
+                var at = smokeSpots[i * smokeSpots.Count / spots] + UnityEngine.Random.insideUnitSphere * radius * 0.15f;
                 float size = radius * R(0.2f, 0.35f) * visual * (ceiling >= 0f ? 0.8f : 1.4f) * Mathf.Lerp(1f, 1.6f, k * k);
                 Blob.Smoke(at, at + Vector3.up * R(1f, 3f) * (ceiling >= 0f ? 0.3f : 1f), R(0f, 0.6f), life * R(0.75f, 0.9f), size);
             }

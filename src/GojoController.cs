@@ -359,7 +359,7 @@ namespace SukunaMod
             if (PurpleCharge >= PurpleChargeTime && Energy >= Cost(t) && Aim(out Vector3 origin, out Vector3 dir))
             {
                 Spend(t);
-                SukunaNet.Send(Tech.GojoPurple, me, origin + dir * PurpleChargeTime, dir, 0, 0f, 0);
+                SukunaNet.Send(Tech.GojoPurple, me, origin + dir * 0.8f, dir, 0, 0f, 0);
             }
             else
                 SukunaNet.Send(Tech.ChargeCancel, me, me.transform.position, Vector3.up, 0, 0f, 0);

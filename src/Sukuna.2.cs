@@ -183,6 +183,8 @@ public static class SukunaFuga {
 			bow = FugaBow.Create(player.gameplayCamera.transform, false);
 			remoteBows[id] = bow;
 		}
+		// With no material no bow is made; the next state tries again.
+		if (bow == null) return;
 
 		bow.Charge = newCharge;
 		// A remote bow is sent only the charge at each change, so it grows locally while charging

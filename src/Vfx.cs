@@ -619,6 +619,9 @@ internal static class Vfx
     internal static void MakeAura(GameObject go, float size, float speed, float spread)
     {
         var ps = go.AddComponent<ParticleSystem>();
+        // An active object starts the new system at once, and a playing system keeps its duration;
+        // it is stopped here and played once set up.
+        ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         var r = go.GetComponent<ParticleSystemRenderer>();
         r.sharedMaterial = SmokeMat;
         r.shadowCastingMode = ShadowCastingMode.Off;
@@ -647,6 +650,7 @@ internal static class Vfx
         var col = ps.colorOverLifetime;
         col.enabled = true;
         col.color = new ParticleSystem.MinMaxGradient(FadeGradient(Color.white, Color.white));
+        ps.Play();
     }
 
     // A short point-light flash that fades out over `life`.

@@ -127,8 +127,7 @@ namespace SukunaMod
                 Vector3 targetCenter = Combat.LocalPlayerCenter(out PlayerAvatar localPlayer);
                 Vector3 zero = targetCenter - o;
                 float at = Vector3.Dot(zero, dir);
-                // Only distance along and across the cut is tested here; height is not checked.
-                if (at > -1f && at < Length && Mathf.Abs(Vector3.Dot(zero, ax)) < HalfThickness)
+                if (at > -1f && at < Length && Mathf.Abs(Vector3.Dot(zero, ax)) < HalfThickness && Mathf.Abs(Vector3.Dot(zero, up)) < HalfHeight)
                     Combat.HurtLocalPlayer(hp, 50);
             }
         }

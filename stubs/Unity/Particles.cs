@@ -9,7 +9,7 @@ namespace UnityEngine
 
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
 
-    public enum ParticleSystemStopBehavior { StopEmitting = 1 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
 
     public struct Keyframe
     {
@@ -192,11 +192,14 @@ namespace UnityEngine
 
         public void Play() => playing = emitting = true;
 
-        /// <summary>Stops emitting; the particles already out stay.</summary>
+        /// <summary>Stops emitting; the particles already out stay, unless told to clear.</summary>
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem ps in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this })
+            {
                 ps.emitting = false;
+                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.particleCount = 0;
+            }
         }
     }
 }
