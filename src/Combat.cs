@@ -89,19 +89,19 @@ namespace SukunaMod
         {
             var result = new List<Enemy>();
             var director = EnemyDirector.instance;
-            if ((bool)!director || director.enemiesSpawned == null)
+            if (!director || director.enemiesSpawned == null)
             {
                 return result;
             }
 
             foreach (var parent in director.enemiesSpawned)
             {
-                if ((bool)parent && parent.Spawned)
+                if (parent && parent.Spawned)
                 {
                     var enemy = parent.Enemy;
                     // Enemies without a Health component are always kept; those with one must be
                     // neither dead nor at zero health.
-                    if ((bool)enemy && enemy.isActiveAndEnabled &&
+                    if (enemy && enemy.isActiveAndEnabled &&
                         (!enemy.HasHealth || !enemy.Health ||
                          (!enemy.Health.dead && enemy.Health.healthCurrent > 0)))
                     {
@@ -119,13 +119,13 @@ namespace SukunaMod
         /// </summary>
         internal static Vector3 Center(Enemy e) =>
             e.CenterTransform ? e.CenterTransform.position :
-            e.HasRigidbody && (bool)e.Rigidbody ? e.Rigidbody.transform.position :
+            e.HasRigidbody && e.Rigidbody ? e.Rigidbody.transform.position :
             e.transform.position + Vector3.up;
 
         /// <summary>
         /// Enemies without a Health component report 100.
         /// </summary>
-        internal static int MaxHealth(Enemy e) => e.HasHealth && (bool)e.Health ? e.Health.health : 100;
+        internal static int MaxHealth(Enemy e) => e.HasHealth && e.Health ? e.Health.health : 100;
 
         /// <summary>
         /// True when nothing on WorldMask lies between the points; trigger colliders never block.
@@ -139,12 +139,12 @@ namespace SukunaMod
         internal static void HurtEnemy(Enemy e, float damage, Vector3 dir, float stun, float knockback,
             float freeze = 0f)
         {
-            if (!IsHost || !(bool)e)
+            if (!IsHost || !e)
             {
                 return;
             }
 
-            if (stun > 0f && e.HasStateStunned && (bool)e.StateStunned)
+            if (stun > 0f && e.HasStateStunned && e.StateStunned)
             {
                 e.StateStunned.Set(stun);
             }
@@ -154,7 +154,7 @@ namespace SukunaMod
                 e.Freeze(freeze);
             }
 
-            if (knockback > 0f && e.HasRigidbody && (bool)e.Rigidbody && (bool)e.Rigidbody.rb)
+            if (knockback > 0f && e.HasRigidbody && e.Rigidbody && e.Rigidbody.rb)
             {
                 // VelocityChange ignores mass. A zero dir normalizes to zero and pushes nothing.
                 e.Rigidbody.rb.AddForce(dir.normalized * knockback, ForceMode.VelocityChange);
@@ -163,7 +163,7 @@ namespace SukunaMod
             // Mathf.RoundToInt rounds halves to even, e.g. 0.4 gives 0 (no Hurt call) and 2.5
             // gives 2.
             var dmg = Mathf.RoundToInt(damage);
-            if (dmg > 0 && e.HasHealth && (bool)e.Health)
+            if (dmg > 0 && e.HasHealth && e.Health)
             {
                 e.Health.Hurt(dmg, dir.normalized);
             }
@@ -224,7 +224,7 @@ namespace SukunaMod
                 {
                     doorHealth[hinge] = remaining;
                     var pgo = hinge.GetComponent<PhysGrabObject>();
-                    if ((bool)pgo && (bool)pgo.rb && !pgo.rb.isKinematic)
+                    if (pgo && pgo.rb && !pgo.rb.isKinematic)
                     {
                         // The push is horizontal only. It is skipped when `from` is almost
                         // directly above or below the centre of mass.
@@ -425,8 +425,8 @@ namespace SukunaMod
         internal static bool CanTakeFriendlyFire(Cast c, out PlayerAvatar me)
         {
             me = PlayerAvatar.instance;
-            return SukunaConfig.FriendlyFire.Value && !c.Local && !c.Hostile && (bool)me && !me.deadSet &&
-                   (bool)me.playerHealth;
+            return SukunaConfig.FriendlyFire.Value && !c.Local && !c.Hostile && me && !me.deadSet &&
+                   me.playerHealth;
         }
 
         /// <summary>
@@ -434,7 +434,7 @@ namespace SukunaMod
         /// </summary>
         internal static void HurtLocalPlayer(PlayerAvatar me, int damage)
         {
-            if ((bool)me && (bool)me.playerHealth && damage > 0)
+            if (me && me.playerHealth && damage > 0)
             {
                 me.playerHealth.Hurt(damage, true, -1, false);
             }

@@ -92,7 +92,7 @@ namespace SukunaMod
             fingers++;
             Fingers.SetHost(player.steamID, fingers);
             Powers.Grant(player, Powers.Kind.Sukuna);
-            if ((bool)attributes && !string.IsNullOrEmpty(attributes.instanceName))
+            if (attributes && !string.IsNullOrEmpty(attributes.instanceName))
             {
                 StatsManager.instance.ItemRemove(attributes.instanceName);
             }

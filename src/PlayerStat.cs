@@ -25,7 +25,7 @@ namespace SukunaMod
         internal void EnsureRegistered()
         {
             var stats = StatsManager.instance;
-            if (!(bool)stats || stats.dictionaryOfDictionaries.ContainsKey(DictKey))
+            if (!stats || stats.dictionaryOfDictionaries.ContainsKey(DictKey))
             {
                 return;
             }
@@ -47,7 +47,7 @@ namespace SukunaMod
             get
             {
                 var stats = StatsManager.instance;
-                if (!(bool)stats)
+                if (!stats)
                 {
                     return null;
                 }
@@ -73,7 +73,7 @@ namespace SukunaMod
         {
             // Negative values are clamped to 0.
             value = Mathf.Max(0, value);
-            if ((bool)PunManager.instance)
+            if (PunManager.instance)
             {
                 PunManager.instance.UpdateStat(DictKey, steamID, value);
             }

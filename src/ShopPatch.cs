@@ -12,7 +12,7 @@ namespace SukunaMod
     {
         private static bool Remove(ShopManager shop, Item item)
         {
-            if (!(bool)item)
+            if (!item)
             {
                 return false;
             }
@@ -44,7 +44,7 @@ namespace SukunaMod
             var finger = FingerItem.Item;
             // The finger is re-added only if it was in some pool, and always into the health
             // packs. Example: a chance of 0.25 keeps it in about one shop in four.
-            if ((bool)finger && Remove(__instance, finger) && Random.value < SukunaConfig.ShopChance.Value)
+            if (finger && Remove(__instance, finger) && Random.value < SukunaConfig.ShopChance.Value)
             {
                 __instance.potentialItemHealthPacks.Add(finger);
             }

@@ -67,7 +67,7 @@ namespace SukunaMod
         /// </summary>
         internal static void Grant(PlayerAvatar p, Kind kind)
         {
-            if (!(bool)p)
+            if (!p)
             {
                 return;
             }
