@@ -37,8 +37,8 @@ namespace SukunaMod
             {
                 mat.SetFloat("_Glossiness", 0.45f);
             }
-            var m = ItemFactory.ModelObject("Gojo Blindfold Model", parent, center, mesh, mat, layer);
-            ItemFactory.SmallGlow(m.transform, new Color(0.3f, 0.6f, 1f), 0.45f, 1.4f, layer);
+            var model = ItemFactory.ModelObject("Gojo Blindfold Model", parent, center, mesh, mat, layer);
+            ItemFactory.SmallGlow(model.transform, new Color(0.3f, 0.6f, 1f), 0.45f, 1.4f, layer);
         }
     }
 
@@ -61,10 +61,10 @@ namespace SukunaMod
             attributes = GetComponent<ItemAttributes>();
             physGrabObject = GetComponent<PhysGrabObject>();
 
-            NotValuableObject valuable = GetComponent<NotValuableObject>();
-            if (valuable)
+            NotValuableObject notValuable = GetComponent<NotValuableObject>();
+            if (notValuable)
             {
-                valuable.hasHealth = false;
+                notValuable.hasHealth = false;
             }
         }
 

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace SukunaMod;
 
-[BepInPlugin(ModId, "JJK Cursed Techniques", Version)]
+[BepInPlugin(ModId, ModName, Version)]
 [BepInDependency("REPOLib", "4.3.0")]
 public class Plugin : BaseUnityPlugin
 {
