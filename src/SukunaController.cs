@@ -65,7 +65,7 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
     /// Tick keeps subtracting from every entry, so stored values drift below zero. They are clamped
     /// here so callers only ever see 0 or more.
     /// </summary>
-    internal float Cooldown(TechInfo t) => cooldowns.TryGetValue(t, out var CD) ? Mathf.Max(0, CD) : 0;
+    internal float Cooldown(TechInfo t) => cooldowns.TryGetValue(t, out var cd) ? Mathf.Max(0, cd) : 0;
     internal bool IsActive(TechInfo t)
     {
         if (t == TechInfo.Fuga && FugaCharge >= 0) return true;
@@ -89,9 +89,9 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
     private void Update()
     {
         try { Tick(); }
-        catch (System.Exception E)
+        catch (System.Exception ex)
         {
-            Plugin.Log.LogError($"Sukuna controller error: {E}");
+            Plugin.Log.LogError($"Sukuna controller error: {ex}");
             // An exception drops any charge, barrage or RCT without sending ChargeCancel to other
             // players.
             CancelAll(false);
@@ -127,18 +127,18 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
         // Energy does not regenerate while RCT is channelling. Zone doubles the regen rate.
         if (!rctActive)
         {
-            float Rate = SukunaStats.EnergyRegen(FingerCount) * (ZoneTime > 0f ? 2f : 1f);
-            Energy = Mathf.Min(MaxEnergy, Energy + Rate * dt);
+            float rate = SukunaStats.EnergyRegen(FingerCount) * (ZoneTime > 0f ? 2f : 1f);
+            Energy = Mathf.Min(MaxEnergy, Energy + rate * dt);
         }
         // The keys are copied first because writing through the indexer while enumerating Keys can
         // invalidate the enumerator.
-        foreach (var T in new List<TechInfo>(cooldowns.Keys)) cooldowns[T] -= dt;
+        foreach (var t in new List<TechInfo>(cooldowns.Keys)) cooldowns[t] -= dt;
 
-        bool UIOpen = MenuManager.instance && MenuManager.instance.currentMenuPage
+        bool uiOpen = MenuManager.instance && MenuManager.instance.currentMenuPage
             || PlayerController.instance && PlayerController.instance.InputDisableTimer > 0f;
         // Unlike the inactive path above, this cancel notifies others, because the player is still
         // Sukuna and may have a visible charge.
-        if (me.deadSet || me.isDisabled || !SemiFunc.NoTextInputsActive() || UIOpen || Keyboard.current == null)
+        if (me.deadSet || me.isDisabled || !SemiFunc.NoTextInputsActive() || uiOpen || Keyboard.current == null)
         { CancelAll(true); return; }
 
         HandleDismantle(me, dt);
@@ -159,26 +159,26 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
 
     private static bool Pressed(TechInfo t)
     {
-        var K = t.Key.Value;
-        if (K == Key.None) return false;
+        var k = t.Key.Value;
+        if (k == Key.None) return false;
         // If the keyboard indexer fails for this key, it counts as not pressed.
-        try { return Keyboard.current[K].wasPressedThisFrame; } catch { return false; }
+        try { return Keyboard.current[k].wasPressedThisFrame; } catch { return false; }
     }
 
     private static bool Held(TechInfo t)
     {
-        var K = t.Key.Value;
-        if (K == Key.None) return false;
-        try { return Keyboard.current[K].isPressed; } catch { return false; }
+        var k = t.Key.Value;
+        if (k == Key.None) return false;
+        try { return Keyboard.current[k].isPressed; } catch { return false; }
     }
 
     private static bool Aim(out Vector3 origin, out Vector3 dir)
     {
-        var Cam = GameDirector.instance ? GameDirector.instance.MainCamera : null;
-        if (!Cam) Cam = Camera.main;
-        if (!Cam) { origin = dir = Vector3.zero; return false; }
-        origin = Cam.transform.position;
-        dir = Cam.transform.forward;
+        var cam = GameDirector.instance ? GameDirector.instance.MainCamera : null;
+        if (!cam) cam = Camera.main;
+        if (!cam) { origin = dir = Vector3.zero; return false; }
+        origin = cam.transform.position;
+        dir = cam.transform.forward;
         return true;
     }
 
@@ -207,15 +207,15 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
 
     private void HandleDismantle(PlayerAvatar me, float dt)
     {
-        var T = TechInfo.Dismantle;
+        var t = TechInfo.Dismantle;
         if (dismantleHeld < 0f)
         {
-            if (!Pressed(T) || !CanStart(T) || !Aim(out var O, out var D)) return;
-            Spend(T);
+            if (!Pressed(t) || !CanStart(t) || !Aim(out var origin, out var dir)) return;
+            Spend(t);
             // About 25% of slashes get a near-vertical angle of 70–110°. The rest stay within
             // ±35°.
-            float Disp = Random.value < 0.25f ? Random.Range(70f, 110f) : Random.Range(-35f, 35f);
-            SukunaNet.Send(Tech.Dismantle, me, O + D * 0.4f, D, FingerCount, Disp);
+            float roll = Random.value < 0.25f ? Random.Range(70f, 110f) : Random.Range(-35f, 35f);
+            SukunaNet.Send(Tech.Dismantle, me, origin + dir * 0.4f, dir, FingerCount, roll);
             // Hold timing starts from the tap frame. barrageTimer is zeroed so the first barrage
             // slash fires as soon as the hold passes 0.35 s.
             dismantleHeld = 0f;
@@ -224,11 +224,11 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
             return;
         }
 
-        if (!Held(T))
+        if (!Held(t))
         {
             // Only a barrage adds the 1.2 s lockout on release. A plain tap keeps the cooldown set
             // by Spend.
-            if (barrage) cooldowns[T] = 1.2f;
+            if (barrage) cooldowns[t] = 1.2f;
             dismantleHeld = -1f; barrage = false; return;
         }
         dismantleHeld += dt;
@@ -237,58 +237,58 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
         barrage = true;
         barrageTimer -= dt;
         if (barrageTimer > 0f) return;
-        if (Energy < 4f || !Aim(out var O2, out var D2)) { cooldowns[T] = 1.2f; dismantleHeld = -1f; barrage = false; return; }
+        if (Energy < 4f || !Aim(out var aimO, out var aimD)) { cooldowns[t] = 1.2f; dismantleHeld = -1f; barrage = false; return; }
         // Each slash costs 4 energy every 0.09 s, which drains about 44 energy per second.
         Energy -= 4f;
         barrageTimer = 0.09f;
-        D2 = (D2 + Random.insideUnitSphere * 0.06f).normalized;
+        aimD = (aimD + Random.insideUnitSphere * 0.06f).normalized;
         // The sideways offset is up to ±0.5 m. When aiming straight up, the cross product is zero,
         // so there is no offset.
-        Vector3 Sid = Vector3.Cross(Vector3.up, D2).normalized * Random.Range(-0.5f, 0.5f);
-        SukunaNet.Send(Tech.DismantleBarrage, me, O2 + D2 * 0.4f + Sid, D2, FingerCount, Random.Range(0f, 360f));
+        Vector3 side = Vector3.Cross(Vector3.up, aimD).normalized * Random.Range(-0.5f, 0.5f);
+        SukunaNet.Send(Tech.DismantleBarrage, me, aimO + aimD * 0.4f + side, aimD, FingerCount, Random.Range(0f, 360f));
     }
 
     private void HandleCleave(PlayerAvatar me)
     {
-        var T = TechInfo.Cleave;
-        if (!Pressed(T) || !CanStart(T) || !Aim(out var O, out var D)) return;
-        Spend(T);
-        bool Flash = Random.value < SukunaStats.BlackFlashChance(FingerCount, ZoneTime > 0f);
-        if (Flash)
+        var t = TechInfo.Cleave;
+        if (!Pressed(t) || !CanStart(t) || !Aim(out var origin, out var dir)) return;
+        Spend(t);
+        bool blackFlash = Random.value < SukunaStats.BlackFlashChance(FingerCount, ZoneTime > 0f);
+        if (blackFlash)
         {
             ZoneTime = 12f;
             // A Black Flash starts 12 s of Zone and refunds the cast cost. The refund is capped at
             // MaxEnergy.
-            Energy = Mathf.Min(MaxEnergy, Energy + T.Cost);   // cast cost refunded
+            Energy = Mathf.Min(MaxEnergy, Energy + t.Cost);   // cast cost refunded
         }
-        SukunaNet.Send(Tech.Cleave, me, O, D, FingerCount, 0f, Flash ? 1 : 0);
+        SukunaNet.Send(Tech.Cleave, me, origin, dir, FingerCount, 0f, blackFlash ? 1 : 0);
     }
 
     private void HandleSpiderweb(PlayerAvatar me)
     {
-        var T = TechInfo.Spiderweb;
-        if (!Pressed(T) || !CanStart(T) || !Aim(out _, out var D)) return;
-        Spend(T);
-        SukunaNet.Send(Tech.Spiderweb, me, me.transform.position, D, FingerCount, Random.Range(0f, 1000f));
+        var t = TechInfo.Spiderweb;
+        if (!Pressed(t) || !CanStart(t) || !Aim(out _, out var dir)) return;
+        Spend(t);
+        SukunaNet.Send(Tech.Spiderweb, me, me.transform.position, dir, FingerCount, Random.Range(0f, 1000f));
     }
 
     // ---- Fuga ---------------------------------------------------------------
 
     private void HandleFuga(PlayerAvatar me, float dt)
     {
-        var T = TechInfo.Fuga;
+        var t = TechInfo.Fuga;
         if (FugaCharge < 0f)
         {
-            if (!Pressed(T) || !CanStart(T) || !Aim(out var O, out var D)) return;
+            if (!Pressed(t) || !CanStart(t) || !Aim(out var origin, out var dir)) return;
             // Charging spends nothing. Energy is checked again at release, so energy spent during
             // the charge can make it fail.
             FugaCharge = 0f;
             StartHandFlame();
-            SukunaNet.Send(Tech.FugaCharge, me, O, D, FingerCount);
-            Sfx.Play(SfxId.FireCharge, O, FugaChargeTime);
+            SukunaNet.Send(Tech.FugaCharge, me, origin, dir, FingerCount);
+            Sfx.Play(SfxId.FireCharge, origin, FugaChargeTime);
             return;
         }
-        if (Held(T))
+        if (Held(t))
         {
             FugaCharge += dt;
             UpdateHandFlame(Mathf.Clamp01(FugaCharge / FugaChargeTime));
@@ -296,10 +296,10 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
         }
         // Releasing before 0.8 s, or without enough energy, cancels the charge with no cost and no
         // cooldown.
-        if (FugaCharge >= FugaChargeTime && Energy >= T.Cost && Aim(out var O2, out var D2))
+        if (FugaCharge >= FugaChargeTime && Energy >= t.Cost && Aim(out var aimO, out var aimD))
         {
-            Spend(T);
-            SukunaNet.Send(Tech.Fuga, me, O2 + D2 * 0.7f, D2, FingerCount, FugaCharge);
+            Spend(t);
+            SukunaNet.Send(Tech.Fuga, me, aimO + aimD * 0.7f, aimD, FingerCount, FugaCharge);
         }
         else SukunaNet.Send(Tech.ChargeCancel, me, me.transform.position, Vector3.up, FingerCount);
         FugaCharge = -1f;
@@ -310,34 +310,34 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
 
     private void HandleRct(PlayerAvatar me, float dt)
     {
-        var T = TechInfo.Rct;
-        var H = me.playerHealth;
+        var t = TechInfo.Rct;
+        var health = me.playerHealth;
         // RCT needs health above 0 and below max, plus more than 1 energy. Cost is drained per
         // second here, not once.
-        bool Active = T.Unlocked(FingerCount) && Held(T) && H && H.health > 0
-            && H.health < H.maxHealth && Energy > 1f;
-        if (!Active)
+        bool active = t.Unlocked(FingerCount) && Held(t) && health && health.health > 0
+            && health.health < health.maxHealth && Energy > 1f;
+        if (!active)
         {
             // On stop, a pooled heal of 1 hp or more is applied. Anything under 1 hp is discarded.
-            if (rctActive && rctHeal >= 1f && H) H.Heal(Mathf.FloorToInt(rctHeal));
+            if (rctActive && rctHeal >= 1f && health) health.Heal(Mathf.FloorToInt(rctHeal));
             rctActive = false; rctHeal = 0f; return;
         }
-        bool Started = !rctActive;
+        bool started = !rctActive;
         rctActive = true;
-        Energy -= T.Cost * dt;
+        Energy -= t.Cost * dt;
         // The heal rate is 9 hp/s at 1 finger, rising 0.6 per finger; for example, 11 fingers heal
         // 15 hp/s.
         rctHeal += (9f + 0.6f * (FingerCount - 1)) * dt;
         // Healing is applied in whole-point chunks of at least 5. The fractional remainder carries
         // over.
-        if (rctHeal >= 5f) { int Part = Mathf.FloorToInt(rctHeal); H.Heal(Part); rctHeal -= Part; }
+        if (rctHeal >= 5f) { int chunk = Mathf.FloorToInt(rctHeal); health.Heal(chunk); rctHeal -= chunk; }
         rctPulse -= dt;
         // Others get a pulse every 0.5 s while channelling. The first pulse carries 1f to mark the
         // start.
-        if (Started || rctPulse <= 0f)
+        if (started || rctPulse <= 0f)
         {
             rctPulse = 0.5f;
-            SukunaNet.Send(Tech.Rct, me, me.transform.position + Vector3.up, Vector3.up, FingerCount, Started ? 1f : 0f);
+            SukunaNet.Send(Tech.Rct, me, me.transform.position + Vector3.up, Vector3.up, FingerCount, started ? 1f : 0f);
         }
     }
 
@@ -345,30 +345,30 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
 
     private void HandleShrine(PlayerAvatar me)
     {
-        var T = TechInfo.Shrine;
-        if (!Pressed(T) || !CanStart(T) || !Aim(out _, out var D)) return;
-        Spend(T);
-        Vector3 Fwd = Vector3.ProjectOnPlane(D, Vector3.up);
+        var t = TechInfo.Shrine;
+        if (!Pressed(t) || !CanStart(t) || !Aim(out _, out var dir)) return;
+        Spend(t);
+        Vector3 fwd = Vector3.ProjectOnPlane(dir, Vector3.up);
         // When looking straight up or down, the flattened aim is near zero, so the body's forward
         // is used instead.
-        if (Fwd.sqrMagnitude < 0.0001f) Fwd = me.transform.forward;
-        SukunaNet.Send(Tech.Shrine, me, me.transform.position, Fwd.normalized, FingerCount);
+        if (fwd.sqrMagnitude < 0.0001f) fwd = me.transform.forward;
+        SukunaNet.Send(Tech.Shrine, me, me.transform.position, fwd.normalized, FingerCount);
     }
 
     // ---- World Slash --------------------------------------------------------
 
     private void HandleWorldSlash(PlayerAvatar me, float dt)
     {
-        var T = TechInfo.WorldSlash;
+        var t = TechInfo.WorldSlash;
         if (ChantTime < 0f)
         {
-            if (!Pressed(T) || !CanStart(T) || !Aim(out var O, out var D)) return;
+            if (!Pressed(t) || !CanStart(t) || !Aim(out var origin, out var dir)) return;
             // The chant itself is free. Cost is only taken if it runs the full ChantDuration.
             ChantTime = 0f;
-            SukunaNet.Send(Tech.WorldSlashChant, me, O, D, FingerCount);
+            SukunaNet.Send(Tech.WorldSlashChant, me, origin, dir, FingerCount);
             return;
         }
-        if (!Held(T))
+        if (!Held(t))
         {
             SukunaNet.Send(Tech.ChargeCancel, me, me.transform.position, Vector3.up, FingerCount, 1f);
             ChantTime = -1f;
@@ -377,9 +377,9 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
         ChantTime += dt;
         if (ChantTime < ChantDuration) return;
         ChantTime = -1f;
-        if (Energy < T.Cost || !Aim(out var O2, out var D2)) return;
-        Spend(T);
-        SukunaNet.Send(Tech.WorldSlash, me, O2, D2, FingerCount);
+        if (Energy < t.Cost || !Aim(out var aimO, out var aimD)) return;
+        Spend(t);
+        SukunaNet.Send(Tech.WorldSlash, me, aimO, aimD, FingerCount);
     }
 
     // ---- Glue ---------------------------------------------------------------
@@ -402,9 +402,9 @@ internal sealed class SukunaController : MonoBehaviour, IPowerHud
     {
         // Stopping first ensures a repeated start never leaves an orphaned emitter behind.
         StopHandFlame();
-        var Cam = GameDirector.instance ? GameDirector.instance.MainCamera : Camera.main;
-        if (!Cam) return;
-        handFlame = Vfx.Emitter("Fuga Hand Flames", Cam.transform.position, Cam.transform, Vfx.FireMat,
+        var cam = GameDirector.instance ? GameDirector.instance.MainCamera : Camera.main;
+        if (!cam) return;
+        handFlame = Vfx.Emitter("Fuga Hand Flames", cam.transform.position, cam.transform, Vfx.FireMat,
             Vfx.FireYellow, Vfx.FireOrange, 70f, 0.35f, 0.09f, 0.35f, 0.04f, -0.3f);
         handFlame.transform.localPosition = new Vector3(0.22f, -0.2f, 0.55f);
         var mm = handFlame.main;
