@@ -272,7 +272,7 @@ namespace SukunaMod
         private void DrawPanel(IPowerHud ctl, float s)
         {
             TechInfo[] techs = ctl.Techs;
-            float W = 300f * s;
+            float w = 300f * s;
             float row = 30f * s;
             float icon = 24f * s;
             float h = (82f + techs.Length * 30f) * s;
@@ -364,7 +364,7 @@ namespace SukunaMod
                 // A locked move shows the level that unlocks it instead of its key.
                 Text(iconR, unlocked ? t.KeyName : t.Unlock.ToString(), badgeStyle, unlocked ? Color.white : new Color(0.75f, 0.5f, 0.45f, 0.45f));
 
-                Text(new Rect(right - W, y, W - icon - 9f * s, row), t.Name, rowRightStyle, text);
+                Text(new Rect(right - w, y, w - icon - 9f * s, row), t.Name, rowRightStyle, text);
                 y += row;
             }
             GUI.color = Color.white;
@@ -378,12 +378,12 @@ namespace SukunaMod
             // s, the chant in 1.6 s.
             if (ctl.FugaCharge >= 0f)
             {
-                progress = Mathf.Clamp01(ctl.FugaCharge / 0.8f);
+                progress = Mathf.Clamp01(ctl.FugaCharge / SukunaController.FugaChargeTime);
                 label = progress >= 1f ? "FUGA  -  release!" : "Open...";
             }
             else if (ctl.ChantTime >= 0f)
             {
-                progress = Mathf.Clamp01(ctl.ChantTime / 1.6f);
+                progress = Mathf.Clamp01(ctl.ChantTime / SukunaController.ChantDuration);
                 label = "World-Cutting Slash";
                 // Lines walk onto the screen as the chant reaches them, dragon first,
                 // the twin meteors dropping last.
@@ -432,7 +432,7 @@ namespace SukunaMod
             if (g.PurpleCharge >= 0f)
             {
                 // Fills in 1.2 s, shading from blue to red, and turns purple at full.
-                float progress = Mathf.Clamp01(g.PurpleCharge / 1.2f);
+                float progress = Mathf.Clamp01(g.PurpleCharge / GojoController.PurpleChargeTime);
                 float w = 260f * s;
                 float barH = 9f * s;
                 float x = (Screen.width - w) * 0.5f;
@@ -488,7 +488,7 @@ namespace SukunaMod
             {
                 return;
             }
-            float progress = Mathf.Clamp01(m.ChantTime / 1.5f);
+            float progress = Mathf.Clamp01(m.ChantTime / Mahoraga.ChantTime);
             float lineH = 40f * s;
             float lineY = Screen.height * 0.36f;
             // The first line fades in over 0.15 s.
