@@ -20,7 +20,7 @@ namespace SukunaMod
         Texture IPowerHud.Icon => BandanaItem.IconTexture;
         Color  IPowerHud.Accent => GojoStats.Blue;
         float  IPowerHud.Energy => Energy;
-        float  IPowerHud.MaxEnergy => 300f;
+        float  IPowerHud.MaxEnergy => GojoStats.MaxEnergy;
         string IPowerHud.EnergyTag => InfinityOn ? "INFINITY" : "";
         bool   IPowerHud.EnergyPulse => InfinityOn;
         TechInfo[] IPowerHud.Techs => TechInfo.Gojo;
@@ -32,7 +32,7 @@ namespace SukunaMod
         internal bool  HudVisible;
         internal bool  InfinityOn, SixEyesOn;
         internal float PurpleCharge = -1f; // ≥ 0 while holding the purple key
-        internal float Energy = 300f;
+        internal float Energy = GojoStats.MaxEnergy;
 
         private readonly Dictionary<TechInfo, float> cooldowns = new Dictionary<TechInfo, float>();
         private LevelGenerator level;
@@ -69,13 +69,13 @@ namespace SukunaMod
 
         internal void OnBlindfoldWorn()
         {
-            Energy = 300f;
+            Energy = GojoStats.MaxEnergy;
             cooldowns.Clear();
         }
 
         internal void DebugRefill()
         {
-            Energy = 300f;
+            Energy = GojoStats.MaxEnergy;
             cooldowns.Clear();
         }
 
@@ -139,7 +139,7 @@ namespace SukunaMod
                 // Compares by reference, so any change of LevelGenerator.Instance refills the
                 // tank, clears cooldowns and turns both toggles off.
                 level = LevelGenerator.Instance;
-                Energy = 300f;
+                Energy = GojoStats.MaxEnergy;
                 cooldowns.Clear();
                 InfinityOn = SixEyesOn = false;
             }
@@ -153,7 +153,7 @@ namespace SukunaMod
             // Regen is 14 per second times the config multiplier, minus the per-second toggle
             // drains, clamped to 0–300. With a multiplier of 1, a total drain of 14 holds the tank
             // steady.
-            Energy = Mathf.Clamp(Energy + (14f * SukunaConfig.CursedEnergyRegenMultiplier.Value - drain) * dt, 0f, 300f);
+            Energy = Mathf.Clamp(Energy + (GojoStats.Regen * SukunaConfig.CursedEnergyRegenMultiplier.Value - drain) * dt, 0f, GojoStats.MaxEnergy);
             // An empty tank forces both toggles off.
             if (Energy <= 0f)
                 InfinityOn = SixEyesOn = false;
