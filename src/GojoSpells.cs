@@ -228,7 +228,7 @@ namespace SukunaMod
         internal static void Fire(Cast c)
         {
             // Clears the charge visuals before the sphere launches.
-            StopCharge(c.Hostile ? (Object)c.Enemy : (Object)c.Caster);
+            StopCharge(c.Hostile ? (Object)c.Enemy : c.Caster);
             // The banner shows for your own cast, another player's within 20 units, or the boss's
             // within 30.
             if (c.Local || (c.Caster && PlayerAvatar.instance && Vector3.Distance(c.Origin, PlayerAvatar.instance.transform.position) < 20f))
