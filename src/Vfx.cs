@@ -411,8 +411,7 @@ internal static class Vfx
                 tris.AddRange(new[] { v, v2, v2 + 1, v, v2 + 1, v + 1 });
                 tris.AddRange(new[] { v + 1, v2 + 1, v2 + 2, v + 1, v2 + 2, v + 2 });
             }
-            var m = new Mesh { name = "Dismantle Crescent" };
-            crescent = Keep(m);
+            crescent = Keep(new Mesh { name = "Dismantle Crescent" });
             crescent.SetVertices(verts);
             crescent.SetColors(cols);
             crescent.SetTriangles(tris, 0);
@@ -456,8 +455,7 @@ internal static class Vfx
                 tris.AddRange(new[] { 0, c1, c0 });
                 tris.AddRange(new[] { c0, c1, o1, c0, o1, o0 });
             }
-            var m = new Mesh { name = "Shrine Disk" };
-            disk = Keep(m);
+            disk = Keep(new Mesh { name = "Shrine Disk" });
             disk.SetVertices(verts);
             disk.SetColors(cols);
             disk.SetTriangles(tris, 0);
