@@ -43,18 +43,18 @@ internal sealed class ShadowDog : MonoBehaviour
         }
 
         if (summon && summon.Frozen) return;
-        var np = transform.position;
+        var start = transform.position;
 
         // Quiet spawn-in, then hunt.
-        if (t < 0.4f) { transform.position = np + Vector3.up * 2f * dt; return; }
+        if (t < 0.4f) { transform.position = start + Vector3.up * 2f * dt; return; }
 
         retarget -= dt;
         if (retarget <= 0f)
         {
             // Targets are re-chosen every 0.5 s, not every frame.
             retarget = 0.5f;
-            if (c.Hostile) prey = BossHits.NearestPlayer(np, 30f);
-            else foe = TenShadows.NearestEnemy(np, 25f);
+            if (c.Hostile) prey = BossHits.NearestPlayer(start, 30f);
+            else foe = TenShadows.NearestEnemy(start, 25f);
         }
         // A dead or disabled enemy is dropped at once rather than at the next retarget. Players
         // are checked through deadSet below.
@@ -75,13 +75,13 @@ internal sealed class ShadowDog : MonoBehaviour
             var ow = TenShadows.Owner(c);
             // It keeps 1.2 m to the owner's side and 0.5 m behind. With no owner it targets its
             // own position and stays put.
-            tp = ow ? ow.position + ow.right * side * 1.2f - ow.forward * 0.5f : np;
+            tp = ow ? ow.position + ow.right * side * 1.2f - ow.forward * 0.5f : start;
             reach = 1.4f;
         }
 
         var speed = c.Hostile ? 5.2f : 8.5f;
-        var pos = nav.Step(np, tp, speed, dt, reach);
-        var dir = pos - np;
+        var pos = nav.Step(start, tp, speed, dt, reach);
+        var dir = pos - start;
         transform.position = pos;
         // While hunting it faces the target; otherwise it faces the way it moves.
         var flat = hunting ? Vector3.ProjectOnPlane(at - pos, Vector3.up) : Vector3.ProjectOnPlane(dir, Vector3.up);
@@ -304,15 +304,15 @@ internal sealed class ToadTongue : MonoBehaviour
     {
         var dt = Time.deltaTime;
         t += dt;
-        var mouth_ = mouth.position;
+        var mouthPos = mouth.position;
 
         if (t < Extend + Retract)
         {
             tongue.enabled = true;
             var tip = t < Extend
-                ? Vector3.Lerp(mouth_, TargetPoint(), t / Extend)
-                : Vector3.Lerp(TargetPoint(), mouth_, (t - Extend) / Retract);
-            tongue.SetPosition(0, mouth_);
+                ? Vector3.Lerp(mouthPos, TargetPoint(), t / Extend)
+                : Vector3.Lerp(TargetPoint(), mouthPos, (t - Extend) / Retract);
+            tongue.SetPosition(0, mouthPos);
             tongue.SetPosition(1, tip);
 
             // The grab happens only once, at the moment the tongue reaches full length.
@@ -333,7 +333,7 @@ internal sealed class ToadTongue : MonoBehaviour
         var from = TargetPoint();
         var pull = into - from;
         var dist = pull.magnitude;
-        if (foe || prey) Sfx.Play(SfxId.HeavySlash, from, Retract);
+        if (foe || prey) Sfx.Play(SfxId.HeavySlash, from, 0.4f);
 
         if (!c.Hostile)
         {
@@ -341,7 +341,7 @@ internal sealed class ToadTongue : MonoBehaviour
             if (foe) Combat.HurtEnemy(foe, 10f * MegumiStats.Power, pull, 1.5f, Mathf.Min(16f, dist * 1.5f));
         }
         else if (prey && prey == PlayerAvatar.instance && BossHits.LocalTarget(out var ph))
-            BossHits.Hurt(c, ph, 6, pull.normalized * Mathf.Min(16f, dist * Stay) + Vector3.up * 3f, 1.2f);
+            BossHits.Hurt(c, ph, 6, pull.normalized * Mathf.Min(16f, dist * 1.4f) + Vector3.up * 3f, 1.2f);
     }
 }
 
