@@ -83,12 +83,12 @@ internal sealed class SlashProjectile : MonoBehaviour
         if (c.Hostile)
         {
             // The shared flag limits the local player to one hit per slash.
-            if (!friendlyFireDone && BossHits.LocalTarget(out var boss)
-                                  && Combat.DistanceToSegment(BossHits.Center(boss), pos, tip) < radius + 0.35f)
+            if (!friendlyFireDone && BossHits.LocalTarget(out var me)
+                                  && Combat.DistanceToSegment(BossHits.Center(me), pos, tip) < radius + 0.35f)
             {
                 friendlyFireDone = true;
-                Vfx.SlashLine(BossHits.Center(boss), cutAxis, 1.4f, 0.08f, Vfx.Red, 0.35f);
-                BossHits.Hurt(c, boss, barrage ? 4 : 12, c.Dir * (barrage ? 2f : 6f), 0.6f);
+                Vfx.SlashLine(BossHits.Center(me), cutAxis, 1.4f, 0.08f, Vfx.Red, 0.35f);
+                BossHits.Hurt(c, me, barrage ? 4 : 12, c.Dir * (barrage ? 2f : 6f), 0.6f);
             }
         }
         else
@@ -266,9 +266,9 @@ internal static class Spiderweb
         var r = 6.5f + 0.1f * c.Fingers;
         var center = c.Origin;
         // The web snaps to a floor within 2.4 below the origin; otherwise it stays at the origin.
-        if (Physics.Raycast(center + Vector3.up * 0.6f, Vector3.down, out var fl, 3f,
+        if (Physics.Raycast(center + Vector3.up * 0.6f, Vector3.down, out var floorHit, 3f,
                 Combat.WorldMask, QueryTriggerInteraction.Ignore))
-            center = fl.point;
+            center = floorHit.point;
 
         // Ten outward lines with jitter - irregular live strands.
         var aim = Vector3.ProjectOnPlane(c.Dir, Vector3.up);
@@ -340,24 +340,24 @@ internal static class Spiderweb
         Vfx.LightFlash(center + Vector3.up, Vfx.Red, 5f, r * 1.5f);
 
         // A boss's net cuts the local player standing inside it.
-        if (c.Hostile && BossHits.LocalTarget(out var bp))
+        if (c.Hostile && BossHits.LocalTarget(out var me))
         {
-            var v = BossHits.Center(bp) - center;
+            var v = BossHits.Center(me) - center;
             var flat = Vector3.ProjectOnPlane(v, Vector3.up);
             // The net is a cylinder of radius r that reaches 3 up or down.
             if (flat.magnitude < r && Mathf.Abs(v.y) < 3f)
             {
-                Vfx.SlashBurst(BossHits.Center(bp), 2, 1.3f, Vfx.Red, 0.35f, 0.04f);
-                BossHits.Hurt(c, bp, 22, (flat.normalized + Vector3.up * 0.9f) * 12f, 1.4f);
+                Vfx.SlashBurst(BossHits.Center(me), 2, 1.3f, Vfx.Red, 0.35f, 0.04f);
+                BossHits.Hurt(c, me, 22, (flat.normalized + Vector3.up * 0.9f) * 12f, 1.4f);
             }
         }
 
         // 2) Each enemy inside gets cut the moment the net fires - the
         //    whole pack is painted at once.
         if (!c.Hostile)
-        foreach (var f in Combat.Enemies())
+        foreach (var e in Combat.Enemies())
         {
-            var ep = Combat.Center(f);
+            var ep = Combat.Center(e);
             var v = ep - center;
             var flat = Vector3.ProjectOnPlane(v, Vector3.up);
             if (flat.magnitude > r || Mathf.Abs(v.y) > 3f) continue;
@@ -368,7 +368,7 @@ internal static class Spiderweb
                 // 3.75 out, it is 40 × Power.
                 var mult = 1f - 0.4f * flat.magnitude / r;
                 var dirOut = (flat.normalized + Vector3.up * 0.8f).normalized;
-                Combat.HurtEnemy(f, 50f * c.Power * mult, dirOut, 2f, 6f);
+                Combat.HurtEnemy(e, 50f * c.Power * mult, dirOut, 2f, 6f);
             }
         }
 
