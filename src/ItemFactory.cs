@@ -118,16 +118,16 @@ internal static class ItemFactory
         ordered.AddRange(candidates.FindAll(i => !ordered.Contains(i)));
         foreach (var candidate in ordered)
         {
-            var prefab2 = LoadPrefab(candidate);
+            var candidatePrefab = LoadPrefab(candidate);
             // `&&` binds tighter than `||`, so health packs pass without ItemEquippable and every
             // other item needs it. The `!` is sound because Usable already rejected a null prefab.
-            if (!Usable(prefab2) || candidate.itemType != SemiFunc.itemType.healthPack && !prefab2!.GetComponent<ItemEquippable>())
+            if (!Usable(candidatePrefab) || candidate.itemType != SemiFunc.itemType.healthPack && !candidatePrefab!.GetComponent<ItemEquippable>())
             {
                 continue;
             }
 
             src = candidate;
-            prefab = prefab2;
+            prefab = candidatePrefab;
             return true;
         }
 
