@@ -41,25 +41,25 @@ internal sealed class SukunaEnemyAI : BossAI
     {
         //  Drops his fingers in a ring where he falls.
         if (!FingerItem.Item) return;
-        int Count = SukunaConfig.SukunaFingerDrop.Value;
-        for (int I = 0; I < Count; I++)
+        int count = SukunaConfig.SukunaFingerDrop.Value;
+        for (int i = 0; i < count; i++)
         {
             // Fingers are spread evenly on a 0.35 m ring; for example, 4 fingers sit 90° apart. A
             // count of 0 spawns nothing.
-            Vector3 Off = Quaternion.Euler(0, I * 360f / Count, 0) * Vector3.forward * 0.35f;
-            Items.SpawnItem(FingerItem.Item, at + Vector3.up * 0.3f + Off, Quaternion.Euler(0, Random.Range(0f, 360f), 0));
+            Vector3 offset = Quaternion.Euler(0, i * 360f / count, 0) * Vector3.forward * 0.35f;
+            Items.SpawnItem(FingerItem.Item, at + Vector3.up * 0.3f + offset, Quaternion.Euler(0, Random.Range(0f, 360f), 0));
         }
     }
 
     protected override void Provoke(PlayerAvatar who)
     {
         if (!Valid(who) && !Valid(target)) return;
-        bool New = !Aggro;
+        bool fresh = !Aggro;
         aggroTimer = 30f;
         // An existing valid target is kept. He switches only on fresh aggro or when the current
         // target is gone.
-        if (Valid(who) && (New || !Valid(target))) target = who;
-        if (New)
+        if (Valid(who) && (fresh || !Valid(target))) target = who;
+        if (fresh)
         {
             attackTimer = 1f;       //  a second of grace after being seen before he acts
             Announce();
@@ -156,8 +156,8 @@ internal sealed class SukunaEnemyAI : BossAI
         if (dist > 4.5f || !see) enemy.NavMeshAgent.SetDestination(target.transform.position);
         else enemy.NavMeshAgent.Stop(0.2f);
 
-        Vector3 H = HandPoint.position;
-        Vector3 Face = (tp - H).normalized;
+        Vector3 hand = HandPoint.position;
+        Vector3 dir = (tp - hand).normalized;
 
         //  Ongoing Dismantle barrage; nothing else is cast until it ends.
         if (barrageLeft > 0)
@@ -166,19 +166,18 @@ internal sealed class SukunaEnemyAI : BossAI
             if (barrageTick > 0f) return;
             barrageTick = 0.1f;
             barrageLeft--;
-            Vector3 D = (Face + Random.insideUnitSphere * 0.07f).normalized;
-            Vector3 Side = Vector3.Cross(Vector3.up, D).normalized * Random.Range(-0.5f, 0.5f);
-            SukunaNet.SendEnemy(Tech.DismantleBarrage, this, H + Side, D, Random.Range(0f, 360f), 0, lvl: Level);
+            Vector3 shot = (dir + Random.insideUnitSphere * 0.07f).normalized;
+            Vector3 side = Vector3.Cross(Vector3.up, shot).normalized * Random.Range(-0.5f, 0.5f);
+            SukunaNet.SendEnemy(Tech.DismantleBarrage, this, hand + side, shot, Random.Range(0f, 360f), 0, lvl: Level);
             return;
         }
 
         if (attackTimer > 0f) return;
-        float HpFrac = HealthFraction;
-        Vector3 dir = Face;
+        float hpFrac = HealthFraction;
 
         // The order of this chain is his priority: heal, World Slash, Shrine, Cleave, Spiderweb,
         // Fuga, barrage, then single Dismantle.
-        if (HpFrac < 0.3f && !healed)
+        if (hpFrac < 0.3f && !healed)
         {
             healed = true;
             attackTimer = 1f;
@@ -186,25 +185,25 @@ internal sealed class SukunaEnemyAI : BossAI
             enemy.Health.Heal(enemy.Health.health / 4);
             SukunaNet.SendEnemy(Tech.Rct, this, at, Vector3.up, 1f, lvl: Level);
         }
-        else if (HpFrac < 0.4f && slashCd <= 0f && see)
+        else if (hpFrac < 0.4f && slashCd <= 0f && see)
         {
             slashCd = 35f;
-            SukunaNet.SendEnemy(Tech.WorldSlashChant, this, H, dir, lvl: Level);
+            SukunaNet.SendEnemy(Tech.WorldSlashChant, this, hand, dir, lvl: Level);
             SetState(State.Chant);
         }
-        else if (HpFrac < 0.65f && shrineCd <= 0f && dist < 12f)
+        else if (hpFrac < 0.65f && shrineCd <= 0f && dist < 12f)
         {
             shrineCd = 50f;
             attackTimer = 2f;
-            Vector3 F = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
-            SukunaNet.SendEnemy(Tech.Shrine, this, transform.position, F, lvl: Level);
+            Vector3 flat = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
+            SukunaNet.SendEnemy(Tech.Shrine, this, transform.position, flat, lvl: Level);
         }
         else if (dist < 3.2f && cleaveCd <= 0f)
         {
             cleaveCd = 2.2f;
             attackTimer = 0.9f;
-            bool Black = Random.value < 0.2f;
-            SukunaNet.SendEnemy(Tech.Cleave, this, at, (tp - at).normalized, 0f, Black ? 1 : 0, Level);
+            bool black = Random.value < 0.2f;
+            SukunaNet.SendEnemy(Tech.Cleave, this, at, (tp - at).normalized, 0f, black ? 1 : 0, Level);
         }
         else if (dist < 7f && webCd <= 0f)
         {
@@ -215,7 +214,7 @@ internal sealed class SukunaEnemyAI : BossAI
         else if (see && fugaCd <= 0f && dist > 6f && dist < 30f)
         {
             fugaCd = 15f;
-            SukunaNet.SendEnemy(Tech.FugaCharge, this, H, dir, lvl: Level);
+            SukunaNet.SendEnemy(Tech.FugaCharge, this, hand, dir, lvl: Level);
             SetState(State.Fuga);
         }
         //  Dismantle barrage at mid-range
@@ -230,8 +229,8 @@ internal sealed class SukunaEnemyAI : BossAI
         {
             dismantleCd = 1.4f;
             attackTimer = 0.6f;
-            float Disp = Random.value < 0.25f ? Random.Range(70f, 110f) : Random.Range(-35f, 35f);
-            SukunaNet.SendEnemy(Tech.Dismantle, this, H, dir, Disp, lvl: Level);
+            float roll = Random.value < 0.25f ? Random.Range(70f, 110f) : Random.Range(-35f, 35f);
+            SukunaNet.SendEnemy(Tech.Dismantle, this, hand, dir, roll, lvl: Level);
         }
     }
 
@@ -241,9 +240,9 @@ internal sealed class SukunaEnemyAI : BossAI
         if (stateTimer < 1.1f) return;
         if (Valid(target))
         {
-            Vector3 H = HandPoint.position;
-            Vector3 D = (BossHits.Center(target) - H).normalized;
-            SukunaNet.SendEnemy(Tech.Fuga, this, H + D * 0.6f, D, 1f, lvl: Level);
+            Vector3 hand = HandPoint.position;
+            Vector3 dir = (BossHits.Center(target) - hand).normalized;
+            SukunaNet.SendEnemy(Tech.Fuga, this, hand + dir * 0.6f, dir, 1f, lvl: Level);
         }
         else SukunaNet.SendEnemy(Tech.ChargeCancel, this, transform.position, Vector3.up, 0f, 0, 0);
         attackTimer = 1.5f;
@@ -257,9 +256,9 @@ internal sealed class SukunaEnemyAI : BossAI
         if (stateTimer < SukunaController.ChantDuration + 0.2f) return;
         if (Valid(target))
         {
-            Vector3 H = HandPoint.position;
-            Vector3 D = (BossHits.Center(target) - H).normalized;
-            SukunaNet.SendEnemy(Tech.WorldSlash, this, H, D, lvl: Level);
+            Vector3 hand = HandPoint.position;
+            Vector3 dir = (BossHits.Center(target) - hand).normalized;
+            SukunaNet.SendEnemy(Tech.WorldSlash, this, hand, dir, lvl: Level);
         }
         else SukunaNet.SendEnemy(Tech.ChargeCancel, this, transform.position, Vector3.up, 0f, 0, 0);
         attackTimer = 2f;
@@ -267,30 +266,30 @@ internal sealed class SukunaEnemyAI : BossAI
     }
 
     //  Cast FX
-    internal override void ProvokedFx(Cast C)
+    internal override void ProvokedFx(Cast c)
     {
         if (Model) Model.SetAggro(30f);
-        Vfx.Burst(C.Origin, new Color(0.6f, 0f, 0.05f, 0.9f), new Color(0.05f, 0f, 0f, 0.9f), 40, 4f, 0.2f, 1f, -0.1f, Vfx.SmokeMat, 0.5f);
-        Sfx.Play(SfxId.Domain, C.Origin, 0.5f);
-        var Me = PlayerAvatar.instance;
+        Vfx.Burst(c.Origin, new Color(0.6f, 0f, 0.05f, 0.9f), new Color(0.05f, 0f, 0f, 0.9f), 40, 4f, 0.2f, 1f, -0.1f, Vfx.SmokeMat, 0.5f);
+        Sfx.Play(SfxId.Domain, c.Origin, 0.5f);
+        var me = PlayerAvatar.instance;
         // The banner and flash only show for a local player within 30 m of him.
-        if (Me && Vector3.Distance(Me.transform.position, C.Origin) < 30f)
+        if (me && Vector3.Distance(me.transform.position, c.Origin) < 30f)
         {
             Hud.Banner("RYOMEN SUKUNA", "\"Know your place, fool.\"", Vfx.Red, 3f);
             Hud.Flash(new Color(0.5f, 0f, 0.02f, 0.4f), 0.6f);
         }
     }
 
-    internal override void DefeatedFx(Cast C)
+    internal override void DefeatedFx(Cast c)
     {
         // This marks him dead on each client that plays the defeat effect.
         state = State.Dead;
-        Vfx.Burst(C.Origin, Vfx.Red, Color.black, 70, 6f, 0.25f, 1.3f, -0.1f, Vfx.SmokeMat, 0.6f);
-        Vfx.BlackLightning(C.Origin, 8, 2f, 0.6f);
-        Vfx.LightFlash(C.Origin, Vfx.Red, 8f, 12f, 1f);
-        Vfx.Shake(C.Origin, 6f, 0.6f);
-        Sfx.Play(SfxId.Boom, C.Origin, 0.7f);
-        int N = SukunaConfig.SukunaFingerDrop.Value;
-        Hud.Banner("RYOMEN SUKUNA DEFEATED", $"{N} of his fingers lie where he fell", Vfx.Red, 4f);
+        Vfx.Burst(c.Origin, Vfx.Red, Color.black, 70, 6f, 0.25f, 1.3f, -0.1f, Vfx.SmokeMat, 0.6f);
+        Vfx.BlackLightning(c.Origin, 8, 2f, 0.6f);
+        Vfx.LightFlash(c.Origin, Vfx.Red, 8f, 12f, 1f);
+        Vfx.Shake(c.Origin, 6f, 0.6f);
+        Sfx.Play(SfxId.Boom, c.Origin, 0.7f);
+        int fingers = SukunaConfig.SukunaFingerDrop.Value;
+        Hud.Banner("RYOMEN SUKUNA DEFEATED", $"{fingers} of his fingers lie where he fell", Vfx.Red, 4f);
     }
 }
