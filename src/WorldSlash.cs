@@ -76,11 +76,11 @@ namespace SukunaMod
             for (int i = -4; i <= 4; i++)
             {
                 // Nine rays from -60° to +60° about ax, fanning within the plane of the cut.
-                Vector3 bias = Quaternion.AngleAxis(i * 15f, ax) * dir;
-                if (Physics.Raycast(o, bias, out RaycastHit h, Length, Combat.WorldMask, QueryTriggerInteraction.Ignore))
+                Vector3 ray = Quaternion.AngleAxis(i * 15f, ax) * dir;
+                if (Physics.Raycast(o, ray, out RaycastHit h, Length, Combat.WorldMask, QueryTriggerInteraction.Ignore))
                 {
-                    Vector3 p = h.point, nrm = Vector3.Cross(ax, h.normal);
-                    Vfx.CutMark(p, h.normal, nrm, 4f, 12f);
+                    Vector3 p = h.point, cutDir = Vector3.Cross(ax, h.normal);
+                    Vfx.CutMark(p, h.normal, cutDir, 4f, 12f);
                 }
             }
             Sfx.Play(SfxId.Tear, o, 1f);
@@ -89,27 +89,27 @@ namespace SukunaMod
             Vfx.LightFlash(o + dir * 4f, Color.white, 6f, 20f, .4f);
             if (c.Local) Hud.WorldCut();
 
-            if (c.Hostile && BossHits.LocalTarget(out PlayerAvatar boss))
+            if (c.Hostile && BossHits.LocalTarget(out PlayerAvatar me))
             {
-                Vector3 zero = BossHits.Center(boss) - o;
-                float at = Vector3.Dot(zero, dir);
-                if (at > -1f && at < Length && Mathf.Abs(Vector3.Dot(zero, ax)) < HalfThickness && Mathf.Abs(Vector3.Dot(zero, up)) < HalfHeight)
+                Vector3 rel = BossHits.Center(me) - o;
+                float along = Vector3.Dot(rel, dir);
+                if (along > -1f && along < Length && Mathf.Abs(Vector3.Dot(rel, ax)) < HalfThickness && Mathf.Abs(Vector3.Dot(rel, up)) < HalfHeight)
                 {
                     Hud.WorldCut();
                     // The +.001 gives a dead-centre target a push of +1 instead of zero.
-                    BossHits.Hurt(c, boss, 60, ax * Mathf.Sign(Vector3.Dot(zero, ax) + .001f) * HalfHeight, 2f);
+                    BossHits.Hurt(c, me, 60, ax * Mathf.Sign(Vector3.Dot(rel, ax) + .001f) * 14f, 2f);
                 }
             }
             // Enemies along the line take damage.
             if (!c.Hostile) foreach (Enemy e in Combat.Enemies())
             {
-                Vector3 p = Combat.Center(e), zero = p - o;
-                float along = Vector3.Dot(zero, dir);
+                Vector3 p = Combat.Center(e), rel = p - o;
+                float along = Vector3.Dot(rel, dir);
                 if (along < -1f || along > Length) continue;
-                if (Mathf.Abs(Vector3.Dot(zero, ax)) > HalfThickness || Mathf.Abs(Vector3.Dot(zero, up)) > HalfHeight) continue;
+                if (Mathf.Abs(Vector3.Dot(rel, ax)) > HalfThickness || Mathf.Abs(Vector3.Dot(rel, up)) > HalfHeight) continue;
                 Vfx.SlashLine(p, up, 3.5f, .15f, Vfx.Red, .6f, along / 260f);
                 Vfx.Burst(p, Vfx.Blood, Vfx.DarkRed, 30, 6f, .16f, .9f, 1.2f, Vfx.SmokeMat, .3f);
-                Combat.HurtEnemy(e, 450f * c.Power, ax * Mathf.Sign(Vector3.Dot(zero, ax) + .001f), 3f, 8f, .4f);
+                Combat.HurtEnemy(e, 450f * c.Power, ax * Mathf.Sign(Vector3.Dot(rel, ax) + .001f), 3f, 8f, .4f);
             }
             // Doors and objects are hit on the host only.
             if (Combat.IsHost)
@@ -122,13 +122,13 @@ namespace SukunaMod
                 Combat.DamageDoorsBox(bc, hh, rt, 100f, o);
                 Combat.HitObjectsBox(bc, hh, rt, Combat.Impact.Heavy, 6f, o);
             }
-            if (Combat.CanTakeFriendlyFire(c, out PlayerAvatar hp))
+            if (Combat.CanTakeFriendlyFire(c, out PlayerAvatar victim))
             {
-                Vector3 targetCenter = Combat.LocalPlayerCenter(out PlayerAvatar localPlayer);
-                Vector3 zero = targetCenter - o;
-                float at = Vector3.Dot(zero, dir);
-                if (at > -1f && at < Length && Mathf.Abs(Vector3.Dot(zero, ax)) < HalfThickness && Mathf.Abs(Vector3.Dot(zero, up)) < HalfHeight)
-                    Combat.HurtLocalPlayer(hp, 50);
+                Vector3 targetCenter = Combat.LocalPlayerCenter(out _);
+                Vector3 rel = targetCenter - o;
+                float along = Vector3.Dot(rel, dir);
+                if (along > -1f && along < Length && Mathf.Abs(Vector3.Dot(rel, ax)) < HalfThickness && Mathf.Abs(Vector3.Dot(rel, up)) < HalfHeight)
+                    Combat.HurtLocalPlayer(victim, 50);
             }
         }
     }
