@@ -64,9 +64,9 @@ internal sealed class ShrineDomain : MonoBehaviour
         float roof = 12f;
         // The ray starts 0.3 above the base, so adding 0.3 back gives the ceiling height above the
         // base.
-        if (Physics.Raycast(shrineBase + Vector3.up * TickRate, Vector3.up,
+        if (Physics.Raycast(shrineBase + Vector3.up * 0.3f, Vector3.up,
                 out RaycastHit ceiling, 12f, Combat.WorldMask, QueryTriggerInteraction.Ignore))
-            roof = ceiling.distance + TickRate;
+            roof = ceiling.distance + 0.3f;
         // This fits the shrine under the ceiling. A ceiling 4 up gives (4 - 0.2) / 7.4 ≈ 0.51.
         // With no hit, 11.8 / 7.4 is clamped to 1.25.
         float shrineScale = Mathf.Clamp((roof - 0.2f) / ShrineModel.Height, 0.35f, 1.25f);
@@ -108,7 +108,7 @@ internal sealed class ShrineDomain : MonoBehaviour
         redLight.shadows = LightShadows.None;
 
         Sfx.Play(SfxId.Domain, center, 1f);
-        Vfx.Shake(center, 6f, Sink);
+        Vfx.Shake(center, 6f, 1.2f);
 
         PlayerAvatar local = PlayerAvatar.instance;
         if (local && (c.Local || Vector3.Distance(local.transform.position, center) < radius * 2.5f))
@@ -139,7 +139,7 @@ internal sealed class ShrineDomain : MonoBehaviour
         if (progress < 1f && Random.value < dt * 20f)
             Vfx.Burst(shrineBase + Random.insideUnitSphere * 2f,
                 new Color(0.3f, 0.25f, 0.2f, 0.8f), new Color(0.1f, 0.08f, 0.08f, 0.6f),
-                6, 3f, TickRate, 1f, 0.6f, Vfx.SmokeMat, 1f);
+                6, 3f, 0.3f, 1f, 0.6f, Vfx.SmokeMat, 1f);
 
         float fade = Mathf.Clamp01(t / 0.6f) * (1f - closing);
         if (diskMat) diskMat.color = new Color(1f, 1f, 1f, fade);
@@ -185,7 +185,7 @@ internal sealed class ShrineDomain : MonoBehaviour
         // A hostile domain hurts only the local target. Enemies are skipped below.
         if (c.Hostile && BossHits.LocalTarget(out PlayerAvatar local) && Contains(local.transform.position))
         {
-            Vfx.SlashBurst(BossHits.Center(local), 2, Sink, Vfx.Red, TickRate);
+            Vfx.SlashBurst(BossHits.Center(local), 2, 1.2f, Vfx.Red, TickRate);
             BossHits.Hurt(c, local, 3);
         }
 
@@ -204,7 +204,7 @@ internal sealed class ShrineDomain : MonoBehaviour
                     Sfx.Play(SfxId.Slash, ec, 0.5f);
                     sliced = true;
                 }
-                Combat.HurtEnemy(e, 11f * c.Power, Random.onUnitSphere, 0.5f, Sink, 0f);
+                Combat.HurtEnemy(e, 11f * c.Power, Random.onUnitSphere, 0.5f, 1.2f, 0f);
             }
         }
 
@@ -213,7 +213,7 @@ internal sealed class ShrineDomain : MonoBehaviour
 
         // Host only, every third tick (0.9s).
         if (Combat.IsHost && ticks % 3 == 0)
-            Combat.HitObjectsSphere(center, radius, Combat.Impact.Light, Sink, TickRate);
+            Combat.HitObjectsSphere(center, radius, Combat.Impact.Light, 1.2f, 0.3f);
 
         if (Combat.CanTakeFriendlyFire(c, out PlayerAvatar victim) && Contains(victim.transform.position))
             Combat.HurtLocalPlayer(victim, 3);

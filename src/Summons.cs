@@ -142,7 +142,7 @@ internal sealed class GreatSerpent : MonoBehaviour
         // This places the parts underground before the first Update runs.
         Place(0f, 0f);
         // The pool lasts 0.5 s longer than the serpent.
-        ShadowFx.Pool(ground, Hold, delay + Rise + Hold + 0.5f);
+        ShadowFx.Pool(ground, 1.6f, delay + Rise + Hold + 0.5f);
         if (c.Hostile)
             Vfx.Shockwave(ground + Vector3.up * 0.1f, Vector3.up, 2f, 0.08f, MegumiStats.Glow, delay);
         Sfx.Play(SfxId.Web, ground, 0.5f);
@@ -154,7 +154,7 @@ internal sealed class GreatSerpent : MonoBehaviour
         var up = ground + Vector3.up * (Height * k);
         head.position = up;
         // The head tilts 35% toward the forward direction while rising and 75% once it has struck.
-        var aim = Vector3.Lerp(Vector3.up, -back, Rise + 0.4f * bite);
+        var aim = Vector3.Lerp(Vector3.up, -back, 0.35f + 0.4f * bite);
         head.rotation = Quaternion.LookRotation(aim, back);
         // The jaw hangs 40° open while hunting and is shut once bite reaches 1.
         jaw.localRotation = Quaternion.Euler(40f * (1f - bite), 0f, 0f);
@@ -167,7 +167,7 @@ internal sealed class GreatSerpent : MonoBehaviour
         {
             // The spine drops up to 3.38 below the top and bows back by up to 0.8 in the middle.
             var f = (i + 1f) / segments.Length;
-            var p = up - head.forward * 0.3f - Vector3.up * (2.6f * 1.3f * f)
+            var p = up - head.forward * 0.3f - Vector3.up * (Height * 1.3f * f)
                     + back * Mathf.Sin(f * Mathf.PI) * 0.8f;
             segments[i].position = p;
             // Any point more than 0.6 below the floor ends the tube there.
