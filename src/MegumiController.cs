@@ -91,7 +91,7 @@ internal sealed class MegumiController : MonoBehaviour, IPowerHud
         // own garden. At a multiplier of 1, an empty bar of 260 refills in about 21.7 s, or about
         // 7.2 s in the garden.
         float rate = SukunaConfig.CursedEnergyRegenMultiplier.Value *
-                     (ShadowGarden.LocalInOwn() ? 3f : 1f) * 12f;
+                     (ShadowGarden.LocalInOwn() ? 3f : 1f) * MegumiStats.Regen;
         Energy = Mathf.Min(MaxEnergy, Energy + rate * dt);
 
         // Energy and cooldowns above keep ticking while input is blocked; only a running chant is
@@ -274,7 +274,7 @@ internal sealed class MegumiController : MonoBehaviour, IPowerHud
             return;
         }
         ChantTime += dt;
-        if (ChantTime < 1.5f) return;
+        if (ChantTime < Mahoraga.ChantTime) return;
 
         // The chant ends here either way. If energy fell below the cost meanwhile, or no camera is
         // found, nothing is summoned, spent or sent.
