@@ -176,7 +176,7 @@ namespace SukunaMod
                 var b = Blob.Fire(center, center + dir * 1.4f, R(0f, 0.05f), speed * R(0.8f, 1.05f), size * (hot ? 0.75f : 1f), R(0.1f, 0.2f),
                     hot ? new Color(20f, 15f, 9f) : WhiteHot,
                     hot ? WhiteHot : Orange, DeepRed,
-                    peakAt: 0.35f);
+                    moveTime: 0.35f);
                 // Only core blobs are kept in `body`, because Rise moves these and not the chunks.
                 if (b != null) body.Add(b);
             }
@@ -192,7 +192,7 @@ namespace SukunaMod
                 Blob.Fire(from, from + dir * spread * R(1f, 1.8f),
                           R(0.02f, 0.25f), R(0.5f, 0.9f) * speed * 0.5f,
                           radius * R(0.1f, 0.18f) * visual * scale, 0.12f,
-                          WhiteHot, Orange, DeepRed, peakAt: 0.6f);
+                          WhiteHot, Orange, DeepRed, moveTime: 0.6f);
             }
         }
 
@@ -240,7 +240,7 @@ namespace SukunaMod
                     float size = Mathf.Min(Mathf.Lerp(radius * 0.18f, radius * 0.12f, (float)j / blobs) * visual * Mathf.Lerp(1f, 1.8f, k * k),
                                            Mathf.Max(1f, reach * 0.6f));
                     Blob.Fire(at - dir * Mathf.Min(t, tongue), at + dir * size * 0.4f, t / dirVisual, R(0.7f, 1.2f) * Mathf.Lerp(0.8f, 1.7f, k), size, 0.15f,
-                        WhiteHot, Orange, DeepRed, peakAt: 0.4f);
+                        WhiteHot, Orange, DeepRed, moveTime: 0.4f);
                 }
                 // Only streaks of two or more blobs leave a smoke spot, at 70% of their reach. The
                 // list is capped at 64 across all stages.
@@ -294,7 +294,7 @@ namespace SukunaMod
                     var flat = Vector3.ProjectOnPlane(b.transform.position - center, Vector3.up);
                     // Blobs keep their horizontal offset, widened by 30%, so the body flattens
                     // against the ceiling instead of bunching.
-                    b.MoveTo(overhead + flat * 1.3f, rise * 0.6f, passable: true);
+                    b.MoveTo(overhead + flat * 1.3f, rise * 0.6f, flatten: true);
                 }
 
                 int ring = 8 + Mathf.RoundToInt(20f * k);
@@ -325,7 +325,7 @@ namespace SukunaMod
                     if (b == null) continue;
                     var flat = Vector3.ProjectOnPlane(b.transform.position - center, Vector3.up);
                     // A random ±10% of the cap height per blob gives the top an uneven outline.
-                    b.MoveTo(cap + flat * 0.8f + Vector3.up * R(-0.1f, 0.1f) * capHeight, rise, passable: false);
+                    b.MoveTo(cap + flat * 0.8f + Vector3.up * R(-0.1f, 0.1f) * capHeight, rise, flatten: false);
                     b.Extend(rise * 0.6f);
                 }
 

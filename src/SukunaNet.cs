@@ -108,11 +108,11 @@ namespace SukunaMod
             }
             if (marked)
             {
-                SukunaCombat.SetMark(enemy, mark: true);
+                SukunaCombat.SetMark(enemy, marked: true);
             }
             if (consumedMark)
             {
-                SukunaCombat.SetMark(enemy, mark: false);
+                SukunaCombat.SetMark(enemy, marked: false);
             }
             if (stun > 0f)
             {
@@ -158,7 +158,7 @@ namespace SukunaMod
 
         public static void FugaFire(PlayerControllerB player, Vector3 origin, Vector3 target, Vector3 normal, bool hitSurface, float charge, bool indoors)
         {
-            SukunaFuga.Launch(player, sound: true, origin, target, normal, hitSurface, charge, indoors);
+            SukunaFuga.Launch(player, dealsDamage: true, origin, target, normal, hitSurface, charge, indoors);
             byte id = (byte)player.playerClientId;
             Broadcast(writer =>
             {
@@ -323,7 +323,7 @@ namespace SukunaMod
                         PlayerControllerB player = FindPlayer(id);
                         if (player != null)
                         {
-                            SukunaFuga.Launch(player, sound: false, origin, target, normal, hitSurface, Mathf.Clamp01(charge), indoors);
+                            SukunaFuga.Launch(player, dealsDamage: false, origin, target, normal, hitSurface, Mathf.Clamp01(charge), indoors);
                         }
                         break;
                     }
