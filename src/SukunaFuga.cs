@@ -125,13 +125,13 @@ public static class SukunaFuga {
 		// 0.9 ahead of and 0.12 below the eye, near where the local bow hangs.
 		var origin = eye.position + eye.forward * 0.9f - eye.up * 0.12f;
 
-		var colliders = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
-		int enemies = LayerMask.GetMask("Enemies");
+		var sceneryMask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
+		int enemyMask = LayerMask.GetMask("Enemies");
 		var target = eye.position + eye.forward * MaxDistance;
 		var normal = -eye.forward;
 		bool hitSurface = false;
 		float surface = MaxDistance;
-		if (Physics.Raycast(eye.position, eye.forward, out var sight, MaxDistance, colliders, QueryTriggerInteraction.Ignore)) {
+		if (Physics.Raycast(eye.position, eye.forward, out var sight, MaxDistance, sceneryMask, QueryTriggerInteraction.Ignore)) {
 			surface = sight.distance;
 			target = sight.point;
 			normal = sight.normal;
@@ -139,7 +139,7 @@ public static class SukunaFuga {
 		}
 		// Capped at the sight distance, so an enemy only counts when it stands nearer than the
 		// surface the camera sees; triggers are included here, unlike the sight ray.
-		if (enemies != 0 && Physics.SphereCast(eye.position, 0.3f, eye.forward, out var body, surface, enemies, QueryTriggerInteraction.Collide)
+		if (enemyMask != 0 && Physics.SphereCast(eye.position, 0.3f, eye.forward, out var body, surface, enemyMask, QueryTriggerInteraction.Collide)
 			&& body.distance > 0.5f) {
 			// The target is put on the line of sight at the enemy's distance, not at the sphere's
 			// contact point, and the normal faces back at the shooter.
@@ -331,11 +331,11 @@ public class FugaBow : MonoBehaviour {
 		}
 		// The string goes from tip to the drawn-back centre to the other tip; the nock of the
 		// arrow sits at the same drawn point.
-		Vector3 tip = bow.GetPosition(BowPoints - 1), nock = bow.GetPosition(0);
+		Vector3 tip = bow.GetPosition(BowPoints - 1), otherTip = bow.GetPosition(0);
 		Vector3 drawn = new Vector3(0f, 0f, -pull);
 		bowString.SetPosition(0, tip);
 		bowString.SetPosition(1, drawn);
-		bowString.SetPosition(2, nock);
+		bowString.SetPosition(2, otherTip);
 		bow.widthMultiplier = 0.018f * flare;
 
 		// The arrow itself, head pointing away.
@@ -402,11 +402,11 @@ public class FugaArrow : MonoBehaviour {
 		// one eighth of the extra over 60.
 		arrow.speed = Mathf.Lerp(60f, Mathf.Max(60f, Plugin.Instance.FugaMaxArrowSpeed.Value), Mathf.Pow(charge, 1.5f));
 
-		var mine = SukunaFx.SharedMaterial(CoreColor);
+		var coreMaterial = SukunaFx.SharedMaterial(CoreColor);
 		// Without the material the arrow has no lines but still flies, lights and detonates.
-		if (mine != null) {
+		if (coreMaterial != null) {
 			float size = 0.6f + charge;
-			arrow.core = SukunaFx.AddLine(holder, mine, 0.05f * size);
+			arrow.core = SukunaFx.AddLine(holder, coreMaterial, 0.05f * size);
 			float tail = Mathf.Lerp(1.2f, 9f, charge * charge);
 			arrow.core.widthMultiplier = 0.05f * size * Mathf.Lerp(1f, 0.7f, charge);
 			SukunaFx.SetSegment(arrow.core, Vector3.back * tail * size, Vector3.forward * 0.3f);
@@ -437,11 +437,11 @@ public class FugaArrow : MonoBehaviour {
 		transform.position += toTarget.normalized * move;
 		// The flames lap around the arrowhead and stream back behind it.
 		float size = 0.6f + charge;
-		foreach (var whipping in flames) {
+		foreach (var flame in flames) {
 			Vector3 from = new Vector3(Random.Range(-0.08f, 0.08f), Random.Range(-0.08f, 0.08f), Random.Range(-0.4f, 0.2f)) * size;
-			SukunaFx.SetSegment(whipping, from, from + new Vector3(
+			SukunaFx.SetSegment(flame, from, from + new Vector3(
 				Random.Range(-0.1f, 0.1f), Random.Range(-0.05f, 0.15f), -Random.Range(0.4f, 1.2f)) * size);
-			whipping.widthMultiplier = Random.Range(0.04f, 0.10f) * size;
+			flame.widthMultiplier = Random.Range(0.04f, 0.10f) * size;
 		}
 
 		trailTimer -= Time.deltaTime;
