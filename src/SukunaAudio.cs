@@ -60,13 +60,13 @@ public static class SukunaAudio
     public static void PlayBoom(Vector3 position, float charge)
     {
         float vol = Mathf.Clamp01(Plugin.Instance.FugaVolume.Value) * Mathf.Lerp(0.45f, 1f, charge);
-        PlayAt(boom, position, vol * 1f, 10f, 150f);
+        PlayAt(boom, position, vol, 10f, 150f);
     }
 
     public static void PlayLaunch(Vector3 position, float charge)
     {
         float vol = Mathf.Clamp01(Plugin.Instance.FugaVolume.Value) * Mathf.Lerp(0.35f, 0.6f, charge);
-        PlayAt(launch, position, vol * 1f, 3f, 40f);
+        PlayAt(launch, position, vol, 3f, 40f);
     }
 
     // Two zones around the listener:
@@ -228,17 +228,17 @@ public static class SukunaAudio
         float l1 = 0f, l2 = 0f, hp = 0f, crackEnv = 0f;
         for (int i = 0; i < data.Length; i++)
         {
-            float w = (float)(rng.NextDouble() * 2 - 1);
+            float white = (float)(rng.NextDouble() * 2 - 1);
             // Subtracting two one-pole low passes (1400 and 250 Hz) keeps roughly the band between
             // them.
-            l1 += Coefficient(1400f) * (w - l1);
+            l1 += Coefficient(1400f) * (white - l1);
             l2 += Coefficient(250f) * (l1 - l2);
             if (rng.NextDouble() < 18.0 / Rate)   // ~18 crackles a second
                 crackEnv = 1f;
             // Per-sample decay of each crackle burst. 0.9985^n halves in about 460 samples,
             // roughly 10 ms.
             crackEnv *= 0.9985f;
-            hp += Coefficient(500f) * (w - hp);
+            hp += Coefficient(500f) * (white - hp);
             data[i] = (l1 - l2) * 0.7f + hp * crackEnv * 1.5f;
         }
         return data;
@@ -255,19 +255,19 @@ public static class SukunaAudio
         // Angular rate of the 5.5 Hz vibrato. All three partials share the same mult, so they
         // wobble together.
         const float k = 2 * Mathf.PI * 5.5f;
-        float phase = 0f, phase2 = 0f, phase4 = 0f, noiseHp = 0f, noiseHp2 = 0f;
+        float phase = 0f, beatPhase = 0f, octavePhase = 0f, noiseHp = 0f, noiseHp2 = 0f;
         for (int i = 0; i < data.Length; i++)
         {
             float t = i / (float)Rate;
             float mult = 1f + 0.004f * Mathf.Sin(k * t);    // lungs wobbling on a rebreath
             phase += 2 * Mathf.PI * tone * mult / Rate;
-            phase2 += 2 * Mathf.PI * beat * mult / Rate;
-            phase4 += 2 * Mathf.PI * 2 * tone * mult / Rate;
+            beatPhase += 2 * Mathf.PI * beat * mult / Rate;
+            octavePhase += 2 * Mathf.PI * 2 * tone * mult / Rate;
             float white = (float)(rng.NextDouble() * 2 - 1);
             noiseHp += Coefficient(2600f) * (white - noiseHp);
             noiseHp2 += Coefficient(1300f) * (noiseHp - noiseHp2);
-            data[i] = Mathf.Sin(phase) * 0.5f + Mathf.Sin(phase2) * 0.35f
-                  + Mathf.Sin(phase4) * 0.08f + (noiseHp - noiseHp2) * 0.5f;
+            data[i] = Mathf.Sin(phase) * 0.5f + Mathf.Sin(beatPhase) * 0.35f
+                  + Mathf.Sin(octavePhase) * 0.08f + (noiseHp - noiseHp2) * 0.5f;
         }
         return data;
     }
