@@ -145,10 +145,10 @@ namespace SukunaMod
             // Shell time is size over the configured speed of sound, floored at 20 so a bad
             // setting can't divide by zero. It is clamped to 0.3–2 s. Example: 40 m at 343 gives
             // about 0.12 s, raised to 0.3.
-            float speed = Mathf.Clamp(size / Mathf.Max(20f, Plugin.Instance.FugaSpeedOfSound.Value), 0.3f, 2f);
-            Blob.Dome(center, size, speed, new Color(1.6f, 0.9f, 0.45f) * Mathf.Lerp(0.5f, 1f, k));
+            float shellTime = Mathf.Clamp(size / Mathf.Max(20f, Plugin.Instance.FugaSpeedOfSound.Value), 0.3f, 2f);
+            Blob.Dome(center, size, shellTime, new Color(1.6f, 0.9f, 0.45f) * Mathf.Lerp(0.5f, 1f, k));
             if (k > 0.5f)
-                Blob.Dome(center, size * 0.7f, speed * 1.2f, new Color(2.4f, 0.8f, 0.2f) * (k - 0.3f));
+                Blob.Dome(center, size * 0.7f, shellTime * 1.2f, new Color(2.4f, 0.8f, 0.2f) * (k - 0.3f));
             if (k > 0.5f)
                 Blob.Dome(center, radius * 1.5f * visual, 0.3f, new Color(0.9f, 0.95f, 1f) * (k - 0.4f));
         }
@@ -162,7 +162,7 @@ namespace SukunaMod
             // 6 core blobs at no charge, 40 at full (6 + 34).
             int core = 6 + Mathf.RoundToInt(34f * k2);
             float spread = radius * 0.3f * visual * scale;
-            float speed = Mathf.Lerp(1.2f, 3.6f, k);
+            float life = Mathf.Lerp(1.2f, 3.6f, k);
             for (int i = 0; i < core; i++)
             {
                 Vector3 dir = SukunaFx.Random3(rng) * spread;
@@ -173,7 +173,7 @@ namespace SukunaMod
                 // Integer division: with 40 core blobs the first 13 are the hot ones, and they are
                 // also drawn 25% smaller.
                 bool hot = i < core / 3;
-                var b = Blob.Fire(center, center + dir * 1.4f, R(0f, 0.05f), speed * R(0.8f, 1.05f), size * (hot ? 0.75f : 1f), R(0.1f, 0.2f),
+                var b = Blob.Fire(center, center + dir * 1.4f, R(0f, 0.05f), life * R(0.8f, 1.05f), size * (hot ? 0.75f : 1f), R(0.1f, 0.2f),
                     hot ? new Color(20f, 15f, 9f) : WhiteHot,
                     hot ? WhiteHot : Orange, DeepRed,
                     moveTime: 0.35f);
@@ -190,7 +190,7 @@ namespace SukunaMod
                 if (hitSurface && Vector3.Dot(dir, normal) < 0f) dir = Vector3.Reflect(dir, normal);
                 var from = center + dir * spread;
                 Blob.Fire(from, from + dir * spread * R(1f, 1.8f),
-                          R(0.02f, 0.25f), R(0.5f, 0.9f) * speed * 0.5f,
+                          R(0.02f, 0.25f), R(0.5f, 0.9f) * life * 0.5f,
                           radius * R(0.1f, 0.18f) * visual * scale, 0.12f,
                           WhiteHot, Orange, DeepRed, moveTime: 0.6f);
             }
@@ -207,10 +207,10 @@ namespace SukunaMod
             int n = 16 + Mathf.RoundToInt(32f * k);
             float want = radius * 1.1f * visual * Mathf.Lerp(1f, 1.5f, k * k);
             int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
-            // Used as a speed: a blob at distance t starts after t / dirVisual seconds, so flames
+            // Used as a speed: a blob at distance t starts after t / flameSpeed seconds, so flames
             // appear to run outward. Dividing by a smaller value at low charge makes them take
             // longer to arrive.
-            float dirVisual = want / Mathf.Lerp(0.3f, 0.7f, k);
+            float flameSpeed = want / Mathf.Lerp(0.3f, 0.7f, k);
             float tongue = Mathf.Max(1.2f, radius * 0.2f);
             int open = 0;
 
@@ -239,7 +239,7 @@ namespace SukunaMod
                     // m, so short streaks stay thin.
                     float size = Mathf.Min(Mathf.Lerp(radius * 0.18f, radius * 0.12f, (float)j / blobs) * visual * Mathf.Lerp(1f, 1.8f, k * k),
                                            Mathf.Max(1f, reach * 0.6f));
-                    Blob.Fire(at - dir * Mathf.Min(t, tongue), at + dir * size * 0.4f, t / dirVisual, R(0.7f, 1.2f) * Mathf.Lerp(0.8f, 1.7f, k), size, 0.15f,
+                    Blob.Fire(at - dir * Mathf.Min(t, tongue), at + dir * size * 0.4f, t / flameSpeed, R(0.7f, 1.2f) * Mathf.Lerp(0.8f, 1.7f, k), size, 0.15f,
                         WhiteHot, Orange, DeepRed, moveTime: 0.4f);
                 }
                 // Only streaks of two or more blobs leave a smoke spot, at 70% of their reach. The
@@ -514,7 +514,7 @@ namespace SukunaMod
             string dir = System.IO.Path.GetDirectoryName(typeof(FireSheets).Assembly.Location) ?? "";
             // A missing or unreadable PNG falls back to a generated sheet: 64 px cells (512 px)
             // for fire, 32 px (256 px) for smoke.
-            Fire = Load(System.IO.Path.Combine(dir, "fuga_fire.png")) ?? Generate(Frames, seed: 11, smoke: false);
+            Fire = Load(System.IO.Path.Combine(dir, "fuga_fire.png")) ?? Generate(64, seed: 11, smoke: false);
             Smoke = Load(System.IO.Path.Combine(dir, "fuga_smoke.png")) ?? Generate(32, seed: 23, smoke: true);
 
             // The texture name marks where a sheet came from: Load sets "loaded", Generate sets
