@@ -294,10 +294,10 @@ namespace SukunaMod
                 {
                     d = Vector3.Reflect(d, normal);
                 }
-                // The speed passed here is the visual size of the needle; the actual velocity is
+                // The length passed here is the visual size of the needle; the actual velocity is
                 // the vector given further along the call.
-                float shotSpeed = SukunaFx.Range(rng, 2f, 4f + 6f * charge) * visual;
-                Needle.Create(center, d, -d, shotSpeed,
+                float length = SukunaFx.Range(rng, 2f, 4f + 6f * charge) * visual;
+                Needle.Create(center, d, -d, length,
                     SukunaFx.Range(rng, 0.1f, 0.15f + 0.2f * charge) * visual, RayCore, RayEdge,
                     SukunaFx.Range(rng, 0.6f, 1.1f), 0.04f,
                     d * SukunaFx.Range(rng, 15f, 25f + 40f * charge), radius * 1.5f * visual, false);
@@ -347,8 +347,8 @@ namespace SukunaMod
             holder.SetActive(false);
             // Charge rounds to 1 only at 0.5 and above, so low charges get one explosion and
             // higher ones two.
-            int extra = 1 + Mathf.RoundToInt(charge);
-            for (int i = 0; i < extra; i++)
+            int blasts = 1 + Mathf.RoundToInt(charge);
+            for (int i = 0; i < blasts; i++)
             {
                 // The first explosion sits exactly at the centre; the extra one is offset by up to
                 // 0.4 of the radius and drawn at 0.7 scale.
