@@ -40,12 +40,12 @@ namespace SukunaMod
             // full charge; beyond it nothing is spawned at all.
             if (distance > range) return;
 
-            float near = Mathf.Clamp01(distance / range);
-            float exponent = lineOfSight ? 1f : 0f;
+            float far = Mathf.Clamp01(distance / range);
+            float sight = lineOfSight ? 1f : 0f;
             // With line of sight the cutoff falls from 18 kHz near the blast to 1.2 kHz at the
-            // edge of range (sqrt makes it drop early, e.g. near 0.25 gives about 9.6 kHz).
+            // edge of range (sqrt makes it drop early, e.g. far 0.25 gives about 9.6 kHz).
             // Without line of sight it is always 300 Hz.
-            float cutoff = Mathf.Lerp(Mathf.Lerp(18000f, 1200f, Mathf.Sqrt(near)), 300f, 1f - exponent);
+            float cutoff = Mathf.Lerp(Mathf.Lerp(18000f, 1200f, Mathf.Sqrt(far)), 300f, 1f - sight);
             // This sets how long the roar is held before it fades, not the clip length. It is
             // clamped by the clip itself, because Init built the roar clip with at most 15
             // seconds.
@@ -60,14 +60,14 @@ namespace SukunaMod
                     0f, 99999f, 1f);
             // A cutoff of 99999 on the crack and sub layers is above 20000, so Layer adds no
             // low-pass filter to them.
-            Layer(slam, point, distance, mix * Mathf.Lerp(0.55f, 1f, charge) * Mathf.Lerp(1f, 0.35f, near),
+            Layer(slam, point, distance, mix * Mathf.Lerp(0.55f, 1f, charge) * Mathf.Lerp(1f, 0.35f, far),
                 0f, cutoff, Mathf.Lerp(1.25f, 0.9f, charge));
-            Layer(roar, point, distance, mix * Mathf.Lerp(0.4f, 0.85f, charge) * Mathf.Lerp(1f, 0.25f, near),
+            Layer(roar, point, distance, mix * Mathf.Lerp(0.4f, 0.85f, charge) * Mathf.Lerp(1f, 0.25f, far),
                 0.04f, cutoff * 0.8f, 1f, roarLength);
             if (!mighty) return;
             // The sub layer is never filtered, so the rumble still reaches listeners behind walls
             // at full bandwidth.
-            Layer(sub, point, distance, mix * charge * Mathf.Lerp(1f, 0.55f, near), 0.08f, 99999f, 1f);
+            Layer(sub, point, distance, mix * charge * Mathf.Lerp(1f, 0.55f, far), 0.08f, 99999f, 1f);
             if (distance < 60f)
                 Layer(debris, point, distance, mix * 0.5f * charge * (1f - distance / 60f), 0.7f, cutoff, 1f);
             if (distance < 120f)

@@ -35,8 +35,8 @@ public class FugaArrival : MonoBehaviour
         int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
         // The line is traced to a point 1.5u off the surface, so the impact surface itself does
         // not block the line of sight.
-        Vector3 out_ = point + normal.normalized * 1.5f;
-        bool lineOfSight = !Physics.Linecast(listener, out_, mask, QueryTriggerInteraction.Ignore);
+        Vector3 offSurface = point + normal.normalized * 1.5f;
+        bool lineOfSight = !Physics.Linecast(listener, offSurface, mask, QueryTriggerInteraction.Ignore);
 
         // Visible blasts within sight range, and anything inside the blast
         // ring, flash and punch right away.
