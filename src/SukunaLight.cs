@@ -53,13 +53,13 @@ namespace SukunaMod
 
                 var hdData = go.AddComponent<HDAdditionalLightData>();
 
-                var fuga = go.AddComponent<SukunaLight>();
-                fuga.hd = hdData;
-                fuga.unityLight = light;
-                fuga.baseIntensity = lumens;
-                fuga.life = life;
-                fuga.flash = flash;
-                fuga.tracked = tracked;
+                var sukunaLight = go.AddComponent<SukunaLight>();
+                sukunaLight.hd = hdData;
+                sukunaLight.unityLight = light;
+                sukunaLight.baseIntensity = lumens;
+                sukunaLight.life = life;
+                sukunaLight.flash = flash;
+                sukunaLight.tracked = tracked;
 
                 go.SetActive(true);
                 // HD settings are applied after activation, when the HD light data has
@@ -99,10 +99,10 @@ namespace SukunaMod
                         Destroy(lingering[0].gameObject);
                         lingering.RemoveAt(0);
                     }
-                    lingering.Add(fuga);
+                    lingering.Add(sukunaLight);
                 }
 
-                return fuga;
+                return sukunaLight;
             }
             catch (System.Exception e)
             {
@@ -149,13 +149,13 @@ namespace SukunaMod
 
             // A flash fades from the start; other lights hold full power for the first
             // fifth of their life and then fade out.
-            float wave = flash
+            float fade = flash
                 ? Mathf.Pow(1f - f, 3f)
                 : (f < 0.2f ? 1f : Mathf.Pow(1f - (f - 0.2f) / 0.8f, 2f));
             // A slight flicker from a fast and a slow sine layered together, left out for
             // flashes, which must not strobe.
             float flicker = flash ? 1f : 1f + 0.06f * Mathf.Sin(age * 11f) * Mathf.Sin(age * 3.7f);
-            hd.SetIntensity(baseIntensity * wave * flicker, LightUnit.Lumen);
+            hd.SetIntensity(baseIntensity * fade * flicker, LightUnit.Lumen);
         }
 
         void OnDestroy()
