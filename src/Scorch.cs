@@ -76,10 +76,10 @@ namespace SukunaMod
                     // The edge radius varies from 0.75 to 0.95 with angle. Sampling noise on a
                     // circle keeps it seamless where the angle wraps.
                     float edge = 0.75f + 0.2f * Mathf.PerlinNoise(Mathf.Cos(theta) * 2f + 3f, Mathf.Sin(theta) * 2f + 3f);
-                    float n2 = Mathf.PerlinNoise(dx * 4f + 10f, dy * 4f + 10f);
+                    float noise = Mathf.PerlinNoise(dx * 4f + 10f, dy * 4f + 10f);
                     // Alpha falls from full to zero over about a third of radius inside the edge.
                     // Interior noise keeps it between 60% and 100%.
-                    float alpha = Mathf.Clamp01((edge - r) * 3f) * (0.6f + 0.4f * n2);
+                    float alpha = Mathf.Clamp01((edge - r) * 3f) * (0.6f + 0.4f * noise);
                     // The colour comes from the material's base colour; the texture only supplies
                     // alpha.
                     pixels[y * n + x] = new Color32(255, 255, 255, (byte)(alpha * 255f));
