@@ -184,10 +184,10 @@ public class Blob : MonoBehaviour
             var advance = Mathf.FloorToInt(t * frameRate * (63 - startFrame));
             var frame = Mathf.Clamp(startFrame + advance, 0, 63);
             // Scale and offset select the frame's cell in the atlas.
-            const float scaleUv = 1f / 8f;
+            const float scaleUv = 1f / FireSheets.Columns;
             // Row order is flipped (7 - row) because UV v runs bottom-up while frames count from
             // the top row. Frame 10 gives offset (0.25, 0.75).
-            block.SetVector(MapStId, new Vector4(scaleUv, scaleUv, frame % 8 * scaleUv, (7 - frame / 8) * scaleUv));
+            block.SetVector(MapStId, new Vector4(scaleUv, scaleUv, frame % FireSheets.Columns * scaleUv, (7 - frame / FireSheets.Columns) * scaleUv));
 
             if (kind == Kind.Smoke)
             {
