@@ -154,12 +154,12 @@ namespace SukunaMod.Model
                 frames[i] = t.Len < 1e-5f ? frames[i - 1] : t.Norm;
             }
             // ring list with caps: prepend/append 4 cap rings that shrink to a point
-            var P = new List<V3>();
-            var TG = new List<V3>();
-            var UP = new List<V3>();
-            var RA = new List<float>();
-            var RB = new List<float>();
-            var LID = new List<int>();
+            var centres = new List<V3>();
+            var tangents = new List<V3>();
+            var ups = new List<V3>();
+            var radiiA = new List<float>();
+            var radiiB = new List<float>();
+            var sources = new List<int>();
             // Dome cap at angle k·22.5°. With ra=rb=1 and startCap=1, the rings sit 1, 0.924,
             // 0.707 and 0.383 back along the tangent, with radii 0, 0.383, 0.707 and 0.924.
             if (!closedLoop && startCap > 0f)
@@ -168,33 +168,33 @@ namespace SukunaMod.Model
                 {
                     float e = (float)Math.Cos(k / 4.0 * Math.PI / 2.0);
                     float along = (float)Math.Sin(k / 4.0 * Math.PI / 2.0) * Math.Min(ra[0], rb[0]) * startCap;
-                    P.Add(pts[0] - tan[0] * along);
-                    TG.Add(tan[0]);
-                    UP.Add(frames[0]);
-                    RA.Add(ra[0] * e);
-                    RB.Add(rb[0] * e);
-                    LID.Add(0);
+                    centres.Add(pts[0] - tan[0] * along);
+                    tangents.Add(tan[0]);
+                    ups.Add(frames[0]);
+                    radiiA.Add(ra[0] * e);
+                    radiiB.Add(rb[0] * e);
+                    sources.Add(0);
                 }
             }
             for (int i = 0; i < n; i++)
             {
-                P.Add(pts[i]);
-                TG.Add(tan[i]);
-                UP.Add(frames[i]);
-                RA.Add(ra[i]);
-                RB.Add(rb[i]);
-                LID.Add(i);
+                centres.Add(pts[i]);
+                tangents.Add(tan[i]);
+                ups.Add(frames[i]);
+                radiiA.Add(ra[i]);
+                radiiB.Add(rb[i]);
+                sources.Add(i);
             }
             // Repeats point 0 as its own ring with new vertices, so v keeps rising past the seam.
             // Its up vector is the last transported frame.
             if (closedLoop)
             {
-                P.Add(pts[0]);
-                TG.Add(tan[0]);
-                UP.Add(frames[n - 1]);
-                RA.Add(ra[0]);
-                RB.Add(rb[0]);
-                LID.Add(0);
+                centres.Add(pts[0]);
+                tangents.Add(tan[0]);
+                ups.Add(frames[n - 1]);
+                radiiA.Add(ra[0]);
+                radiiB.Add(rb[0]);
+                sources.Add(0);
             }
             // Mirror of the start cap in reverse order, so the radius shrinks to 0 at the tip.
             if (!closedLoop && endCap > 0f)
@@ -203,12 +203,12 @@ namespace SukunaMod.Model
                 {
                     float e = (float)Math.Cos(k / 4.0 * Math.PI / 2.0);
                     float along = (float)Math.Sin(k / 4.0 * Math.PI / 2.0) * Math.Min(ra[n - 1], rb[n - 1]) * endCap;
-                    P.Add(pts[n - 1] + tan[n - 1] * along);
-                    TG.Add(tan[n - 1]);
-                    UP.Add(frames[n - 1]);
-                    RA.Add(ra[n - 1] * e);
-                    RB.Add(rb[n - 1] * e);
-                    LID.Add(n - 1);
+                    centres.Add(pts[n - 1] + tan[n - 1] * along);
+                    tangents.Add(tan[n - 1]);
+                    ups.Add(frames[n - 1]);
+                    radiiA.Add(ra[n - 1] * e);
+                    radiiB.Add(rb[n - 1] * e);
+                    sources.Add(n - 1);
                 }
             }
             // doubleSided adds an inner shell at 0.93 of the radius with the opposite winding.
@@ -218,16 +218,16 @@ namespace SukunaMod.Model
                 float push = side == 0 ? 1f : 0.93f;
                 int start = Count;
                 float dist = 0f;
-                for (int r = 0; r < P.Count; r++)
+                for (int r = 0; r < centres.Count; r++)
                 {
                     // v follows the arc length of the ring centres, so the texture does not
                     // stretch when sections are spaced unevenly.
-                    if (r > 0) dist += (P[r] - P[r - 1]).Len;
-                    V3 b = V3.Cross(UP[r], TG[r]);
+                    if (r > 0) dist += (centres[r] - centres[r - 1]).Len;
+                    V3 b = V3.Cross(ups[r], tangents[r]);
                     // π·(ra+rb) approximates the ellipse circumference, so u spans roughly the
                     // real width. The 0.05 floor keeps radius-0 cap tips from collapsing u to 0.
                     // For ra=rb=0.1, u runs 0..0.628.
-                    float avg = (float)(Math.PI * (RA[r] + RB[r]));
+                    float circ = (float)(Math.PI * (radiiA[r] + radiiB[r]));
                     // s runs to sides inclusive, so the seam column is duplicated and u reaches
                     // its full width without wrapping.
                     for (int s = 0; s <= sides; s++)
@@ -235,13 +235,13 @@ namespace SukunaMod.Model
                         float ang = (float)s / sides * (float)(2.0 * Math.PI);
                         // mod receives the source point index. Cap rings report the end they
                         // belong to.
-                        float sa = mod != null ? mod(LID[r], ang) : 1f;
-                        V3 q = P[r] + (UP[r] * ((float)Math.Cos(ang) * RA[r]) +
-                                       b * ((float)Math.Sin(ang) * RB[r])) * (sa * push);
-                        Vertex(q, (float)s / sides * Math.Max(0.05f, avg) * uTiles, dist * vTiles);
+                        float sa = mod != null ? mod(sources[r], ang) : 1f;
+                        V3 q = centres[r] + (ups[r] * ((float)Math.Cos(ang) * radiiA[r]) +
+                                             b * ((float)Math.Sin(ang) * radiiB[r])) * (sa * push);
+                        Vertex(q, (float)s / sides * Math.Max(0.05f, circ) * uTiles, dist * vTiles);
                     }
                 }
-                Quads(start, sides, P.Count - 1, side == 1);
+                Quads(start, sides, centres.Count - 1, side == 1);
             }
         }
 
