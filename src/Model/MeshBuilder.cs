@@ -367,7 +367,7 @@ namespace SukunaMod.Model
                     sy += d.Normals[i * 3 + 1];
                     sz += d.Normals[i * 3 + 2];
                 }
-                float l = (float)Math.Sqrt((double)(sx * sx + sy * sy + sz * sz));
+                float l = (float)Math.Sqrt(sx * sx + sy * sy + sz * sz);
                 // Opposing normals, such as the two faces of a Sheet, sum to near zero and are
                 // left unchanged.
                 if (l < 1e-4f) continue;
