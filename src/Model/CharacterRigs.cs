@@ -59,7 +59,7 @@ namespace SukunaMod.Model
             float depthScale = 1f, float bend = 0f, int sides = 12, float cap0 = 0.8f)
         {
             const int n = 4;
-            var ys = new List<V3>(); var x = new List<float>(); var z = new List<float>();
+            var ys = new List<V3>(); var ds = new List<float>(); var ws = new List<float>();
             for (int i = 0; i <= n; i++)
             {
                 float f = i / (float)n;
@@ -71,10 +71,10 @@ namespace SukunaMod.Model
                 // below it. bend pushes the middle out in z while both ends stay on the axis.
                 ys.Add(new V3(0f, 0.02f - (len + 0.02f) * f, bend * (float)Math.Sin(f * Math.PI)));
                 // Only the first radius list is scaled by depthScale.
-                x.Add(r * depthScale);
-                z.Add(r);
+                ds.Add(r * depthScale);
+                ws.Add(r);
             }
-            g.Tube(ys, x, z, V3.Fwd, sides, cap0, 0.8f, null, false, false, 4f, 4f);
+            g.Tube(ys, ds, ws, V3.Fwd, sides, cap0, 0.8f, null, false, false, 4f, 4f);
         }
 
         private static void Hand(MeshBuilder g, float side, float y0, float size = 1f, bool fist = false)
@@ -88,9 +88,9 @@ namespace SukunaMod.Model
             {
                 // Finger roots are laid out along z, 0.019 apart, from 0.028 for the first finger
                 // to -0.029 for the fourth.
-                float x = (0.028f - f * 0.019f) * sc;
+                float z = (0.028f - f * 0.019f) * sc;
                 float len = fl[f] * sc;
-                var j0 = new V3(-side * 0.003f * sc, y0 - 0.088f * sc, x);
+                var j0 = new V3(-side * 0.003f * sc, y0 - 0.088f * sc, z);
                 // A fist curls the fingers inward and up; the open hand only hints at a bend.
                 V3 bend = fist ? new V3(-side * 0.035f, 0.030f, 0f) * sc
                                : new V3(-side * 0.012f, 0f, 0.004f) * sc;
@@ -332,17 +332,17 @@ namespace SukunaMod.Model
             r.G("Chest", gold).Torus(Xf.Look(new V3(0f, 0.70f, 0.098f), V3.Down, V3.Fwd), 0.008f, 0.003f, 12, 6, -1f);
             Face(r, "Head", skin, skin, skin, lips, eyes: false, scale: HS);
             // blindfold band around the head at eye height
-            var lens = new List<V3>(); var lr = new List<float>(); var ld = new List<float>();
+            var band = new List<V3>(); var lr = new List<float>(); var ld = new List<float>();
             for (int i = 0; i < 32; i++)
             {
                 double a = i / 32.0 * 2 * Math.PI;
                 // The band sits at eye height (0.020 × HS ≈ 0.022). The back half uses 0.118
                 // against 0.113 in front, following the skull, whose back is 1.08× deeper.
-                lens.Add(new V3((float)Math.Cos(a) * .104f, .020f,
+                band.Add(new V3((float)Math.Cos(a) * .104f, .020f,
                     (float)Math.Sin(a) * (Math.Sin(a) > 0 ? .113f : .118f)) * HS);
                 lr.Add(0.028f); ld.Add(0.007f);
             }
-            r.G("Head", blind).Tube(lens, lr, ld, V3.Up, 6, 0f, 0f, null, true, false, 1f, 1f);  // closed ring
+            r.G("Head", blind).Tube(band, lr, ld, V3.Up, 6, 0f, 0f, null, true, false, 1f, 1f);  // closed ring
             // The knot sits at z -0.134, just behind the back of the band (0.118 × HS ≈ 0.132).
             r.G("Head", blind).Blob(Xf.At(0f, 0.022f, -0.134f), 0.024f, 0.022f, 0.015f, 10, 8, 2f, null, 1f, 1f);
             Hair(r.G("Head", hair), count: 46, len0: 0.12f, len1: 0.20f, radius: 0.024f,
@@ -441,15 +441,15 @@ namespace SukunaMod.Model
                 r.G("Chest", side > 0 ? kimono : under).Tube(pts, rr, dd, V3.Right, 6, 0.5f, 0.5f, null, false, false, 1f, 1f);
             }
             // obi sash around the waist
-            var coll = new List<V3>(); var cr = new List<float>(); var cdd = new List<float>();
+            var sash = new List<V3>(); var cr = new List<float>(); var cdd = new List<float>();
             for (int i = 0; i < 32; i++)
             {
                 double a = i / 32.0 * 2 * Math.PI;
                 // The radii carry the same 1.08 bulk as the trunk's Torso call.
-                coll.Add(new V3((float)Math.Cos(a) * .172f * 1.08f, 0.040f, (float)Math.Sin(a) * .118f * 1.08f));
+                sash.Add(new V3((float)Math.Cos(a) * .172f * 1.08f, 0.040f, (float)Math.Sin(a) * .118f * 1.08f));
                 cr.Add(0.070f); cdd.Add(0.014f);
             }
-            r.G("Chest", obi).Tube(coll, cr, cdd, V3.Up, 6, 0f, 0f, null, true, false, 1f, 1f);
+            r.G("Chest", obi).Tube(sash, cr, cdd, V3.Up, 6, 0f, 0f, null, true, false, 1f, 1f);
             r.G("Chest", obi).Blob(Xf.At(0f, 0.05f, -0.135f), 0.080f, 0.05f, 0.035f, 12, 8, 2.6f, null, 1f, 1f);  // knot
             // skirt over the waist
             r.G("Chest", kimono).Tube(new List<V3> { new V3(0f, 0f, 0f), new V3(0f, -0.18f, -0.005f),
