@@ -137,7 +137,7 @@ namespace SukunaMod.Model
         }
 
         /// <summary>Skull surface built from HeadPoint.</summary>
-        private static void Skull(MeshBuilder g, float scale = 1.12f)
+        private static void Skull(MeshBuilder g, float scale = HS)
         {
             g.Grid(24, 16, (u, v) =>
             {
@@ -149,7 +149,7 @@ namespace SukunaMod.Model
 
         /// <summary>Skull, nose, ears, cheeks, jaw, lips and optional eyes on the head part.</summary>
         private static void Face(Rig r, string head, int skin, int white, int iris, int lips,
-            bool eyes, float scale = 1.12f)
+            bool eyes, float scale = HS)
         {
             var g = r.G(head, skin);
             // Skull and the OnFace calls get the same scale, so the features sit on the surface.
