@@ -155,7 +155,7 @@ namespace SukunaMod.Model
         {
             var r = new Rig("Nue");
             var dark = Shadow(r, "feather");
-            var bloom = Pale(r, "feather");
+            var pale = Pale(r, "feather");
             var eyeM = Eyes(r);
             var beak = r.Mat("Beak", .85f, .68f, .30f, .15f, .10f, .02f, "metal", .6f);
 
@@ -174,7 +174,7 @@ namespace SukunaMod.Model
                         new V3(s * .14f, .33f, .24f), .030f, 5, 5);
 
             // Face, eyes and beak: pale against the dark.
-            r.G("Body", bloom).Blob(Xf.At(0, .10f, .41f), .125f, .115f, .030f, 18, 10, 2,
+            r.G("Body", pale).Blob(Xf.At(0, .10f, .41f), .125f, .115f, .030f, 18, 10, 2,
                 b => 1 - .18f * Math.Max(0, -b.Y) * (1 - Math.Abs(b.X)));
             foreach (var s in new[] { -1f, 1f })
                 r.G("Body", eyeM).Blob(Xf.At(s * .05f, .12f, .44f), .025f, .020f, .010f, 10, 6);
@@ -203,9 +203,9 @@ namespace SukunaMod.Model
                 var part = "Wing " + s;
                 r.G(part, dark).Tube(new[] { V3.Zero, new V3(sign * .45f, .03f, .02f), new V3(sign * .95f, 0, -.05f) },
                                      new[] { .05f, .035f, .02f }, V3.Up, 8, .5f, 1);
-                r.G(part, bloom).Tube(new[] { new V3(sign * .05f, .015f, .04f), new V3(sign * .45f, .04f, .05f),
-                                              new V3(sign * .92f, .01f, -.02f) },
-                                      new[] { .012f, .012f, .008f }, V3.Up, 6, .5f, 1);
+                r.G(part, pale).Tube(new[] { new V3(sign * .05f, .015f, .04f), new V3(sign * .45f, .04f, .05f),
+                                             new V3(sign * .92f, .01f, -.02f) },
+                                     new[] { .012f, .012f, .008f }, V3.Up, 6, .5f, 1);
                 for (var i = 0; i < 14; i++)
                 {
                     // t runs from 0 to 1 inclusive across the 14 feathers. At the root a feather
