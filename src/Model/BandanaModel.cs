@@ -91,22 +91,22 @@ namespace SukunaMod.Model
             {
                 b.Sheet(40, 5, (a, t) =>
                 {
-                    float yRad = 0.16f;
+                    float tailLen = 0.16f;
                     // The tail angle runs outward from 0.45 to 0.80 rad, so the tails spread apart
                     // as they hang.
                     float d = side * (0.45f + 0.35f * a);
-                    float ribbon = kx + side * 0.012f + (float)Math.Sin(d) * yRad * a;
-                    float cz = kz - (float)Math.Cos(d) * yRad * a * 0.9f;
+                    float cx = kx + side * 0.012f + (float)Math.Sin(d) * tailLen * a;
+                    float cz = kz - (float)Math.Cos(d) * tailLen * a * 0.9f;
                     // Tail width narrows from 0.042 at the knot to 0.032 at the tip.
-                    float thick = 0.042f - 0.010f * a;
+                    float width = 0.042f - 0.010f * a;
                     float twist = side * 0.6f * a;
-                    float w = (t - 0.5f) * thick;
+                    float w = (t - 0.5f) * width;
                     float wx = (float)Math.Cos(d) * w, wz = (float)Math.Sin(d) * w;
                     float wy = -0.022f + 0.012f * (1f - a) + w * (float)Math.Sin(twist) * 0.5f
                              + 0.003f * (float)Math.Sin(a * 9f);
                     return new[]
                     {
-                        ribbon + wx * (float)Math.Cos(twist),
+                        cx + wx * (float)Math.Cos(twist),
                         wy,
                         cz + wz * (float)Math.Cos(twist)
                     };
@@ -118,15 +118,15 @@ namespace SukunaMod.Model
 
         public static byte[] BuildTexture()
         {
-            int N = TexSize;
-            byte[] px = new byte[N * N * 4];
-            for (int v = 0; v < N; v++)
+            int n = TexSize;
+            byte[] px = new byte[n * n * 4];
+            for (int v = 0; v < n; v++)
             {
-                for (int u = 0; u < N; u++)
+                for (int u = 0; u < n; u++)
                 {
                     // Sample at pixel centres: u = 0 gives x = 0.5/256.
-                    float x = (u + 0.5f) / N;
-                    float y = (v + 0.5f) / N;
+                    float x = (u + 0.5f) / n;
+                    float y = (v + 0.5f) / n;
                     float ripple = 0.5f + 0.25f * (float)Math.Sin(x * 2f * Math.PI * 90.0)
                                                           * (float)Math.Sin(y * 2f * Math.PI * 24.0);
                     float w1 = 0.85f + 0.15f * (float)Math.Sin(x * 2f * Math.PI * 7.0 + y * 2.5);
@@ -136,7 +136,7 @@ namespace SukunaMod.Model
                     // channels land near 8–24 of 255, with blue raised 25%.
                     float q = (Height + 0.035f * ripple) * w1 * edge;
                     float R = q, G = q * 1.020f, B = q * 1.250f;
-                    int i = (v * N + u) * 4;
+                    int i = (v * n + u) * 4;
                     px[i] = ToByte(R); px[i + 1] = ToByte(G); px[i + 2] = ToByte(B); px[i + 3] = 255;
                 }
             }
