@@ -27,19 +27,19 @@ namespace SukunaMod
         {
             // Floored so a zero frame time never reaches Step.
             float dt = Mathf.Max(Time.deltaTime, 0.0001f);
-            float speed = Step(dt, out float swing);
-            Legs(speed, swing, legL, legR, kneeL, kneeR);
+            float walk = Step(dt, out float swing);
+            Legs(walk, swing, legL, legR, kneeL, kneeR);
             // Hips bob with the stride. At standstill or mid-swing they stay at height 1.
-            hips.localPosition = new Vector3(0f, 1f + Mathf.Abs(swing) * 0.03f * speed, 0f);
+            hips.localPosition = new Vector3(0f, 1f + Mathf.Abs(swing) * 0.03f * walk, 0f);
             bool fighting = Fighting;
             Quaternion restL = Quaternion.Euler(10f, 0f, 12f), restR = Quaternion.Euler(10f, 0f, -12f);
             Quaternion offL = Quaternion.Euler(-40f, 0f, 15f), offR = Quaternion.Euler(-30f, 0f, -10f);
             // Opposite signs make each arm swing against its leg.
-            Quaternion supL = Quaternion.Euler(-swing * 18f * speed, 0f, 0f), supR = Quaternion.Euler(swing * 18f * speed, 0f, 0f);
-            armL.localRotation = Quaternion.Slerp(armL.localRotation, (fighting ? offL : restL) * supL, dt * 8f);
+            Quaternion swingL = Quaternion.Euler(-swing * 18f * walk, 0f, 0f), swingR = Quaternion.Euler(swing * 18f * walk, 0f, 0f);
+            armL.localRotation = Quaternion.Slerp(armL.localRotation, (fighting ? offL : restL) * swingL, dt * 8f);
             // While castTimer runs, the right arm points straight ahead, turns faster (18 vs 8)
             // and its elbow straightens.
-            Quaternion wantR = castTimer > 0f ? Quaternion.Euler(-90f, 0f, 0f) : (fighting ? offR : restR) * supR;
+            Quaternion wantR = castTimer > 0f ? Quaternion.Euler(-90f, 0f, 0f) : (fighting ? offR : restR) * swingR;
             armR.localRotation = Quaternion.Slerp(armR.localRotation, wantR, dt * (castTimer > 0f ? 18f : 8f));
             elbowL.localRotation = Quaternion.Slerp(elbowL.localRotation, Quaternion.Euler(fighting ? -60f : -25f, 0f, 0f), dt * 8f);
             elbowR.localRotation = Quaternion.Slerp(elbowR.localRotation, Quaternion.Euler(castTimer > 0f ? 0f : (fighting ? -50f : -25f), 0f, 0f), dt * 10f);

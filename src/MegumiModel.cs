@@ -24,20 +24,20 @@ internal sealed class MegumiModel : BossModel
     {
         // The time step is floored above zero for Step and the blend factors below.
         float dt = Mathf.Max(Time.deltaTime, 0.0001f);
-        float sway = Step(dt, out float bob);
-        Legs(sway, bob, legL, legR, kneeL, kneeR);
-        // The hips bob up to 0.03 × sway above their rest height of 1.
-        hips.localPosition = new Vector3(0f, 1f + Mathf.Abs(bob) * 0.03f * sway, 0f);
+        float walk = Step(dt, out float swing);
+        Legs(walk, swing, legL, legR, kneeL, kneeR);
+        // The hips bob up to 0.03 × walk above their rest height of 1.
+        hips.localPosition = new Vector3(0f, 1f + Mathf.Abs(swing) * 0.03f * walk, 0f);
 
         bool fight = Fighting;
-        var swing = Quaternion.Euler(-bob * 20f * sway, 0f, 0f);
-        var swingR = Quaternion.Euler(bob * 20f * sway, 0f, 0f);
+        var swingL = Quaternion.Euler(-swing * 20f * walk, 0f, 0f);
+        var swingR = Quaternion.Euler(swing * 20f * walk, 0f, 0f);
         Quaternion tl, tr;
         float el, er;
         // Pose priority: casting, then fighting, then idle.
         if (castTimer > 0f) { tl = Quaternion.Euler(-75f, 0f, -28f); tr = Quaternion.Euler(-75f, 0f, 28f); el = er = -45f; }
-        else if (fight) { tl = Quaternion.Euler(-35f, 0f, 12f) * swing; tr = Quaternion.Euler(-35f, 0f, -12f) * swingR; el = er = -55f; }
-        else { tl = Quaternion.Euler(5f, 0f, 6f) * swing; tr = Quaternion.Euler(5f, 0f, -6f) * swingR; el = er = -12f; }
+        else if (fight) { tl = Quaternion.Euler(-35f, 0f, 12f) * swingL; tr = Quaternion.Euler(-35f, 0f, -12f) * swingR; el = er = -55f; }
+        else { tl = Quaternion.Euler(5f, 0f, 6f) * swingL; tr = Quaternion.Euler(5f, 0f, -6f) * swingR; el = er = -12f; }
         // Per-frame blend toward the pose. At 60 fps this is about 0.13, and twice that while
         // casting. Slerp clamps it to 1, so long frames snap straight to the pose.
         float s = dt * (castTimer > 0f ? 16f : 8f);
