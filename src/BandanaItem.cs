@@ -30,7 +30,7 @@ namespace SukunaMod
         private static void BuildModel(Transform parent, Vector3 center, Material baseMat, int layer)
         {
             var mesh = ItemFactory.ToMesh(BandanaModel.BuildMesh(), "Gojo Blindfold");
-            var tex = ItemFactory.ToTexture(BandanaModel.BuildTexture(), 256, "Gojo Blindfold");
+            var tex = ItemFactory.ToTexture(BandanaModel.BuildTexture(), BandanaModel.TexSize, "Gojo Blindfold");
             var mat = ItemFactory.ModelMaterial(baseMat, tex, new Color(0.004f, 0.01f, 0.03f), "Gojo Blindfold");
             // Glossiness is set only when the material's shader has that property.
             if (mat.HasProperty("_Glossiness"))

@@ -41,7 +41,7 @@ namespace SukunaMod
         private static void BuildModel(Transform parent, Vector3 center, Material baseMat, int layer)
         {
             var mesh = ItemFactory.ToMesh(Model.FingerModel.BuildMesh(), "Cursed Finger");
-            var tex = ItemFactory.ToTexture(Model.FingerModel.BuildTexture(), 256, "Cursed Finger");
+            var tex = ItemFactory.ToTexture(Model.FingerModel.BuildTexture(), Model.FingerModel.TexSize, "Cursed Finger");
             var material = ItemFactory.ModelMaterial(baseMat, tex, new Color(0.025f, 0.004f, 0.004f),
                 "Cursed Finger");
             var model = ItemFactory.ModelObject("Cursed Finger Model", parent, center, mesh, material, layer);

@@ -92,7 +92,7 @@ internal static class RigFactory
     {
         // A destroyed texture is regenerated.
         if (textures.TryGetValue(kind, out var t) && t != null) return t;
-        t = ItemFactory.ToTexture(TexGen.Make(kind), 128, "Rig " + kind);
+        t = ItemFactory.ToTexture(TexGen.Make(kind), TexGen.Size, "Rig " + kind);
         t.anisoLevel = 4;
         textures[kind] = t;
         return t;

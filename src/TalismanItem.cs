@@ -28,7 +28,7 @@ namespace SukunaMod {
         /// </summary>
         static void BuildModel(Transform parent, Vector3 center, Material baseMat, int layer) {
             Mesh mesh = ItemFactory.ToMesh(TalismanModel.BuildMesh(), "Ten Shadows Talisman");
-            Texture2D tex = ItemFactory.ToTexture(TalismanModel.BuildTexture(), 256, "Ten Shadows Talisman");
+            Texture2D tex = ItemFactory.ToTexture(TalismanModel.BuildTexture(), TalismanModel.TexSize, "Ten Shadows Talisman");
             Material itemMat = ItemFactory.ModelMaterial(baseMat, tex, new Color(0.006f, 0.005f, 0.012f), "Ten Shadows Talisman");
             GameObject model = ItemFactory.ModelObject("Ten Shadows Talisman Model", parent, center, mesh, itemMat, layer);
             ItemFactory.SmallGlow(model.transform, new Color(0.5f, 0.45f, 1f), 0.4f, 1.3f, layer);
