@@ -103,8 +103,7 @@ internal static class RigFactory
         var col = new Color(m.R, m.G, m.B, m.A);
         if (m.Unlit)
         {
-            var unlit = Vfx.Unlit(col);
-            return unlit;
+            return Vfx.Unlit(col);
         }
         Material mat;
         var template = ItemFactory.LitTemplate;
